@@ -1,0 +1,10 @@
+using System.Windows.Forms;
+using KSeFClient.Constants;
+using KSeFClient.Signal;
+
+namespace KSeFClient.Forms
+{
+    public partial class MainForm : Form
+    {
+    }
+}
