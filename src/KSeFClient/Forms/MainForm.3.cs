@@ -54,7 +54,7 @@ namespace KSeFClient.Forms
                 // Initialize so the service uses the values shown in the form.
                 var identity = NipValidator.ParseIdentifier(txtNIP.Text.Trim());
                 config.NIP = identity.Value;
-                config.IdentifierType = identity.Type;
+                config.IdentifierType = identity.Mode;
                 config.BaseUrl = GetSelectedEnvironmentUrl();
 
                 _authService.Initialize(config);
@@ -716,7 +716,7 @@ namespace KSeFClient.Forms
                     // NIP z GUI = identyfikator firmy
                     var identity = NipValidator.ParseIdentifier(txtNIP.Text.Trim());
                     config.NIP = identity.Value;
-                    config.IdentifierType = identity.Type;
+                    config.IdentifierType = identity.Mode;
 
                     // Ustaw URL środowiska przed użyciem usługi uwierzytelniania
                     config.BaseUrl = GetSelectedEnvironmentUrl();

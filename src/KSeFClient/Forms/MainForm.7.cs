@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using KSeFClient.Constants;
-using KSeFClient.Signal;
 
 namespace KSeFClient.Forms
 {

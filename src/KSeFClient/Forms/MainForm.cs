@@ -11,7 +11,6 @@ using KSeFClient.Models;
 using KSeFClient.Services;
 using KSeFClient.Forms;
 using System.Resources;
-using KSeFClient.Properties;
 
 namespace KSeFClient.Forms
 {

@@ -362,3 +362,19 @@ namespace KSeFClient.Infrastructure
 		};
 	}
 }
+
+namespace KSeFClient.Infrastructure
+{
+	/// <summary>
+	/// Binary twin of HttpResult (GetBytes): Data instead of Body, plus the response ContentType.
+	/// </summary>
+	public class HttpBytesResult
+	{
+		public int StatusCode { get; set; }
+		public byte[] Data { get; set; }
+		public bool Success { get; set; }
+		public string ContentType { get; set; } = "";
+		public string ErrorMessage { get; set; }
+		public int RetryAfterSeconds { get; set; }
+	}
+}
