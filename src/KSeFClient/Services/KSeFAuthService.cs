@@ -249,6 +249,7 @@ namespace KSeFClient.Services
                 // it once NIP or BaseUrl differ.
                 config.TokenNIP = config.NIP;
                 config.TokenBaseUrl = config.BaseUrl;
+                config.SessionId = result.ReferenceNumber;
 
                 // Resetuj stany blokad - nowy token = nowa sesja
                 AppState.Instance.LastExportTime = DateTime.MinValue;
@@ -371,6 +372,7 @@ namespace KSeFClient.Services
                 config.TokenExpiry = DateTime.Now.AddSeconds(result.ExpiresIn);
                 config.TokenNIP = config.NIP;
                 config.TokenBaseUrl = config.BaseUrl;
+                config.SessionId = result.ReferenceNumber;
 
                 // Resetuj stany blokad - nowy token = nowa sesja
                 AppState.Instance.LastExportTime = DateTime.MinValue;
@@ -732,7 +734,8 @@ namespace KSeFClient.Services
                 // success. Local state is then left as is.
                 if (string.IsNullOrEmpty(config.AccessToken)) return true;
 
-                // An empty SessionId yields "/sessions//terminate".
+                // SessionId is the reference number of the login; empty before the first one
+                // ("/sessions//terminate").
                 var url = config.BaseUrl + "/sessions/" + config.SessionId + "/terminate";
                 var result = _http.Get(url, config.AccessToken);
 

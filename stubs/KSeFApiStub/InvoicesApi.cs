@@ -1,0 +1,8 @@
+namespace KSeFApiStub;
+
+public static class InvoicesApi
+{
+    public static void Map(RouteGroupBuilder v2, Store store)
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace KSeFApiStub;
+
+public static class UpdateApi
+{
+    public static void Map(WebApplication app, Store store)
+    {
+    }
+}
