@@ -211,7 +211,7 @@ namespace KSeFClient.Services
             {
                 ServicePointManager.SecurityProtocol =
                     SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                var req = (HttpWebRequest)WebRequest.Create("https://www.dalnemex.net/pliki/ksef2027/version.json");
+                var req = (HttpWebRequest)WebRequest.Create(AppConstants.UpdateVersionUrl);
                 req.Timeout = 10000;
                 req.UserAgent = "KSeF-Client/" + AppConstants.ModuleVersion;
                 using (var resp = (HttpWebResponse)req.GetResponse())
