@@ -12,7 +12,10 @@ nip="${1:-1234567890}"
 shift || true
 data="$root/run/ksef-stub-data"
 stub="$root/stubs/KSeFApiStub/bin/Debug/net10.0/KSeFApiStub.dll"
-mkdir -p "$data"
+mkdir -p "$data/update"
+# The update server's version.json (ksef-api.md §8): a version not newer than the client's, so no
+# update is offered; put a newer version, its "url" and "sha256" there to offer one.
+[ -f "$data/update/version.json" ] || echo '{"version":"0.0.1","notes":"KSeF API stand-in"}' > "$data/update/version.json"
 
 dotnet build "$root/KSeFClient.slnx" -v q -nologo
 
