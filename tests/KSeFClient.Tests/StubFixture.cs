@@ -11,8 +11,8 @@ using Xunit;
 namespace KSeFClient.Tests
 {
     /// <summary>
-    /// Starts the KSeF API stand-in (stubs/KSeFApiStub) on http://127.0.0.1:&lt;free port&gt; for the
-    /// test run, and builds the program's services the way MainForm_Load joins them.
+    /// Starts the KSeF API stand-in (stubs/KSeFApiStub) on http://127.0.0.1:&lt;free port&gt; (and https
+    /// on another) for the test run, and builds the program's services the way MainForm_Load joins them.
     /// </summary>
     public sealed class StubFixture : IDisposable
     {
@@ -21,6 +21,9 @@ namespace KSeFClient.Tests
         private readonly string _dataDir;
 
         public string BaseUrl { get; }
+        /// <summary>The stand-in's data folder, and its port serving the same over https (its own CA).</summary>
+        public string DataDir => _dataDir;
+        public int HttpsPort { get; }
         public Logger Logger { get; } = AppState.Instance.Logger;
         public KSeFHttpClient Http { get; }
         public KSeFCryptoService Crypto { get; }
@@ -37,11 +40,15 @@ namespace KSeFClient.Tests
             _dataDir = Path.Combine(Path.GetTempPath(), "ksef-stub-test-" + Guid.NewGuid().ToString("N"));
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
+            var httpsListener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
+            httpsListener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            HttpsPort = ((IPEndPoint)httpsListener.LocalEndpoint).Port;
             listener.Stop();
+            httpsListener.Stop();
 
-            _process = Process.Start(Start("--urls http://127.0.0.1:" + port + " --data \"" + _dataDir + "\""));
+            _process = Process.Start(Start("--urls \"http://127.0.0.1:" + port + ";https://127.0.0.1:" + HttpsPort + "\" --data \"" + _dataDir + "\""));
             BaseUrl = "http://127.0.0.1:" + port + "/v2";
             for (int i = 0; i < 100; i++)
             {
