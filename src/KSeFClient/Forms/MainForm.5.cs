@@ -309,6 +309,8 @@ namespace KSeFClient.Forms
                     txtBatchFolder.Text = @"C:\DALNEMEX\KSEF2027\out";
                 if (string.IsNullOrEmpty(txtUpoFolder.Text))
                     txtUpoFolder.Text = @"C:\DALNEMEX\KSEF2027\upo";
+                AppState.Instance.Config.OutFolder = txtBatchFolder.Text;
+                AppState.Instance.Config.UpoFolder = txtUpoFolder.Text;
 
                 // Jeśli w configu nie ma tokena - wpisz placeholder, który pokaże się jako
                 // szara podpowiedź "Uwierzytelnij się...". Dzięki temu przy pierwszym
@@ -452,6 +454,8 @@ namespace KSeFClient.Forms
                 txtSyncFolder.Text = folders["InFolder"];
                 txtBatchFolder.Text = folders["OutFolder"];
                 txtUpoFolder.Text = folders["UpoFolder"];
+                AppState.Instance.Config.OutFolder = folders["OutFolder"];
+                AppState.Instance.Config.UpoFolder = folders["UpoFolder"];
                 LoadDownloadSubject1Checkbox();
 
                 _logger.Log("Konfiguracja wczytana dla NIP: " + nip);
