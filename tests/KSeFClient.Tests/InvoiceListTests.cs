@@ -82,6 +82,7 @@ namespace KSeFClient.Tests
             corrections.GetNumeracjaPath();
             corrections.LoadNumberingSettings();
             string korFolder = Path.Combine(Path.GetDirectoryName(new ConfigService(_stub.Logger).GetFoldersForNIP(nip)["OutFolder"]), "korekty");
+            if (Directory.Exists(korFolder)) Directory.Delete(korFolder, true);
             Directory.CreateDirectory(korFolder);
             var sent = new List<string>();
             for (int n = 0; n < 2; n++)
