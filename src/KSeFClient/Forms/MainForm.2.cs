@@ -276,6 +276,7 @@ private void MainForm_Load(object sender, EventArgs e)
                 string activeNIP = IniFileHelper.ReadValue("KSeF", "ActiveNIP", "",
                     @"C:\DALNEMEX\KSEF2027\ksef_config.ini").Trim();
                 string cleanActiveNIP = NipValidator.NormalizeNIP(activeNIP);
+                _lastActiveNIP = cleanActiveNIP;
                 
                 // Diagnostyka: zaloguj, jeśli normalizacja zmieniła wartość
                 if (activeNIP != cleanActiveNIP)

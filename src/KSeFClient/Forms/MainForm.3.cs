@@ -206,19 +206,18 @@ namespace KSeFClient.Forms
 
                 // Check ActiveNIP change
                 string activeNIP = NipValidator.NormalizeNIP(IniFileHelper.ReadValue("KSeF", "ActiveNIP", "", "C:\\DALNEMEX\\KSEF2027\\ksef_config.ini"));
-                // The first tick only records ActiveNIP. Later ticks reload the profile only when
+                // MainForm_Load records the start-up value. A tick reloads the profile only when
                 // the value changes to another non-empty NIP; a value cleared in the ini is
                 // ignored.
-                if (!string.IsNullOrEmpty(_lastActiveNIP) && !string.IsNullOrEmpty(activeNIP) && activeNIP != _lastActiveNIP)
+                if (!string.IsNullOrEmpty(activeNIP) && activeNIP != _lastActiveNIP)
                 {
                     _lastActiveNIP = activeNIP;
                     AppState.Instance.CurrentProfileNIP = activeNIP;
                     LoadConfigForNIP(activeNIP);
+                    // The session NIP follows the loaded profile (as in LoadConfiguration), so the
+                    // previous NIP's token no longer counts as valid and the timers log in again.
+                    AppState.Instance.Config.NIP = NipValidator.ParseIdentifier(txtNIP.Text.Trim()).Value;
                     _logger.Log("Timer: ActiveNIP zmieniony na " + activeNIP);
-                }
-                else if (string.IsNullOrEmpty(_lastActiveNIP))
-                {
-                    _lastActiveNIP = activeNIP;
                 }
 
                 // Throttles the "checking signal folder" log line to at most one per minute.
