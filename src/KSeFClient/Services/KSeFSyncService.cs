@@ -2255,12 +2255,16 @@ namespace KSeFClient.Services
 
                 _logger.Log($"Sync: Zakupowe - Pobrano {downloadedCount} faktur, Pominieto {skippedCount}, Bledy {errorCount}");
 
-                // === SPRZEDAZOWE: DownloadSubject1 odczytywane bezposrednio z ini (sekcja profilu, potem KSeF) ===
+                // === SPRZEDAZOWE: DownloadSubject1 odczytywane bezposrednio z ini (sekcja profilu, potem KSeF, potem sekcja NIP sesji) ===
                 string downloadSubject1Value = IniFileHelper.ReadValue(hwmSection, "DownloadSubject1", "", "C:\\DALNEMEX\\KSEF2027\\ksef_config.ini");
                 if (string.IsNullOrEmpty(downloadSubject1Value) && hwmSection != "KSeF")
                 {
                     downloadSubject1Value = IniFileHelper.ReadValue("KSeF", "DownloadSubject1", "", "C:\\DALNEMEX\\KSEF2027\\ksef_config.ini");
                 }
+                // Without a profile the checkbox value sits in the section of the form's NIP
+                // (chkPobierajSprzedazowe_CheckedChanged), which is the session's NIP.
+                if (string.IsNullOrEmpty(downloadSubject1Value))
+                    downloadSubject1Value = IniFileHelper.ReadValue(_configService.GetConfigSectionForNIP(config.NIP), "DownloadSubject1", "", "C:\\DALNEMEX\\KSEF2027\\ksef_config.ini");
 
                 int salesDownloaded = 0;
                 int salesSkipped = 0;
