@@ -20,7 +20,6 @@ namespace KSeFClient.Tests
         public InvoiceDownloadTests(StubFixture stub)
         {
             _stub = stub;
-            VirtualDisplay.Ensure();
             // Joined as in MainForm_Load.
             _config = new ConfigService(stub.Logger);
             _sync = new KSeFSyncService(stub.Auth, stub.Invoices, stub.Sessions, _config, new FileService(),
