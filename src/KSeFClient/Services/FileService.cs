@@ -78,6 +78,9 @@ namespace KSeFClient.Services
             {
                 sb.AppendLine("ERROR_DETAILS=" + statusDetails);
             }
+            sb.AppendLine("INVOICE_REF=" + invoiceRef);
+            sb.AppendLine("SESSION_REF=" + sessionRef);
+            sb.AppendLine("ERROR_DATE=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
             sb.AppendLine("SEND_DATE=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
             File.WriteAllText(errorPath, sb.ToString(), Win1250);

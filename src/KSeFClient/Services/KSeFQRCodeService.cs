@@ -118,7 +118,7 @@ namespace KSeFClient.Services
             try
             {
                 var fileService = new FileService();
-                string[] infoFiles = Directory.GetFiles(outFolder, "*.info");
+                string[] infoFiles = Directory.GetFiles(Path.Combine(outFolder, "info"), "*.info");
 
                 foreach (string infoPath in infoFiles)
                 {
@@ -135,7 +135,7 @@ namespace KSeFClient.Services
                         continue; // QR już istnieje
 
                     // Znajdź odpowiadający XML
-                    string xmlPath = Path.ChangeExtension(infoPath, ".xml");
+                    string xmlPath = Path.Combine(outFolder, "archive", Path.GetFileNameWithoutExtension(infoPath) + ".xml");
                     string generatedUrl;
                     if (File.Exists(xmlPath) && GenerateQRCode(xmlPath, ksefNumber, environment, out generatedUrl))
                         count++;
