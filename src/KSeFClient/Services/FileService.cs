@@ -191,7 +191,8 @@ namespace KSeFClient.Services
 
                 // Wczytaj i parsuj XML
                 var doc = new XmlDocument();
-                doc.Load(xmlFilePath);
+                // Read through a stream: Mono takes a path string as a URI and loses folders named with '\'.
+                using (var xmlStream = File.OpenRead(xmlFilePath)) doc.Load(xmlStream);
 
                 // Filtr daty - tylko dla DEMO i PROD
                 if (environment == "DEMO" || environment == "PROD")

@@ -1311,7 +1311,8 @@ namespace KSeFClient.Services
             try
             {
                 var doc = new System.Xml.XmlDocument();
-                doc.Load(xmlPath);
+                // Read through a stream: Mono takes a path string as a URI and loses folders named with '\'.
+                using (var xmlStream = File.OpenRead(xmlPath)) doc.Load(xmlStream);
                 // local-name() ignores XML namespaces. P_2A is preferred over P_2, and the first
                 // element in document order is used. Load or parse errors give an empty string.
                 var n = doc.SelectSingleNode("//*[local-name()='P_2A']");
