@@ -78,6 +78,9 @@ namespace KSeFClient.Services
             {
                 sb.AppendLine("ERROR_DETAILS=" + statusDetails);
             }
+            sb.AppendLine("INVOICE_REF=" + invoiceRef);
+            sb.AppendLine("SESSION_REF=" + sessionRef);
+            sb.AppendLine("ERROR_DATE=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
             sb.AppendLine("SEND_DATE=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
             File.WriteAllText(errorPath, sb.ToString(), Win1250);
@@ -188,7 +191,8 @@ namespace KSeFClient.Services
 
                 // Wczytaj i parsuj XML
                 var doc = new XmlDocument();
-                doc.Load(xmlFilePath);
+                // Read through a stream: Mono takes a path string as a URI and loses folders named with '\'.
+                using (var xmlStream = File.OpenRead(xmlFilePath)) doc.Load(xmlStream);
 
                 // Filtr daty - tylko dla DEMO i PROD
                 if (environment == "DEMO" || environment == "PROD")
