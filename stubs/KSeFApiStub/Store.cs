@@ -23,6 +23,9 @@ public class Store
     public List<Invoice> Invoices { get; } = new();
     /// <summary>Unauthenticated downloads and uploads by id (batch parts, export parts, UPOs).</summary>
     public Dictionary<string, byte[]> Blobs { get; } = new();
+    /// <summary>KSeF certificates the stand-in issued, by upper-case hex serial, and enrollments by reference (CertApi).</summary>
+    public Dictionary<string, KsefCertificate> Certificates { get; } = new();
+    public Dictionary<string, Enrollment> Enrollments { get; } = new();
 
     public Store(string dataDir, Keys keys)
     {
