@@ -455,6 +455,9 @@ namespace KSeFClient.Forms
                 // The auth service is reinitialized on every login so it picks up the environment
                 // URL and identifier currently chosen on the form.
                 _authService.Initialize(config);
+                // The login itself needs no KSeF public keys, but batch and export encryption do,
+                // so they are loaded here as the token login does.
+                _authService.LoadPublicKeys();
 
                 _logger.Log("Logowanie podpisem (" + KSeFClient.Models.KSeFAuthMethods.GetDisplayName(_authSettings.AuthMethod) + ")...");
                 KSeFClient.Models.KSeFAuthChallenge chall = _authService.GetAuthChallenge("nip");
