@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using KSeFClient.Infrastructure;
 using KSeFClient.Services;
@@ -23,20 +22,6 @@ namespace KSeFClient.Tests
         public BatchUploadTests(StubFixture stub)
         {
             _stub = stub;
-        }
-
-        /// <summary>
-        /// The batch pumps WinForms messages (Application.DoEvents), which under Mono needs an X
-        /// display: without one, a virtual display (Xvfb) serves this test process and ends with it.
-        /// </summary>
-        static BatchUploadTests()
-        {
-            if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) return;
-            string watch = "Xvfb -displayfd 1 -nolisten tcp & x=$!; while kill -0 " + Process.GetCurrentProcess().Id +
-                " 2>/dev/null; do sleep 1; done; kill $x";
-            var xvfb = Process.Start(new ProcessStartInfo("sh", "-c \"" + watch + "\"")
-                { UseShellExecute = false, RedirectStandardOutput = true });
-            Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine().Trim());
         }
 
         [Fact]
