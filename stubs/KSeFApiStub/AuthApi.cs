@@ -48,15 +48,8 @@ public static class AuthApi
             if (ctxValue == "" || challengeValue == "" || encrypted == "")
                 return Api.Error(400, 21405, "Błąd walidacji danych wejściowych: wymagane contextIdentifier, challenge i encryptedToken");
 
-            Challenge challenge;
-            lock (store.Lock)
-            {
-                if (!store.Challenges.TryGetValue(challengeValue, out challenge) || challenge.Used)
-                    return Api.Error(400, 21401, "Nieznany lub wykorzystany challenge");
-                challenge.Used = true;
-            }
-            if (DateTimeOffset.UtcNow - challenge.Timestamp > TimeSpan.FromMinutes(10))
-                return Api.Error(400, 21402, "Challenge wygasł");
+            var refused = UseChallenge(store, challengeValue, out var challenge);
+            if (refused != null) return refused;
 
             string plain;
             try { plain = Encoding.UTF8.GetString(store.Keys.DecryptToken(Convert.FromBase64String(encrypted))); }
@@ -154,6 +147,19 @@ public static class AuthApi
             }
             return Results.NoContent();
         });
+    }
+
+    /// <summary>Marks an issued challenge used; an error answer when it is unknown, used or older than 10 minutes.</summary>
+    public static IResult UseChallenge(Store store, string value, out Challenge challenge)
+    {
+        lock (store.Lock)
+        {
+            if (!store.Challenges.TryGetValue(value, out challenge) || challenge.Used)
+                return Api.Error(400, 21401, "Nieznany lub wykorzystany challenge");
+            challenge.Used = true;
+        }
+        return DateTimeOffset.UtcNow - challenge.Timestamp > TimeSpan.FromMinutes(10)
+            ? Api.Error(400, 21402, "Challenge wygasł") : null;
     }
 
     /// <summary>Starts a login (token or signature) that polls as 200 unless failed later.</summary>

@@ -78,15 +78,8 @@ public static class CertApi
             try { signer = VerifiedSigner(doc, (XmlElement)signatures[0], ns); }
             catch (CryptographicException e) { return Api.Error(400, 21406, "Nieprawidłowy podpis XAdES", e.Message); }
 
-            Challenge challenge;
-            lock (store.Lock)
-            {
-                if (!store.Challenges.TryGetValue(challengeValue, out challenge) || challenge.Used)
-                    return Api.Error(400, 21401, "Nieznany lub wykorzystany challenge");
-                challenge.Used = true;
-            }
-            if (DateTimeOffset.UtcNow - challenge.Timestamp > TimeSpan.FromMinutes(10))
-                return Api.Error(400, 21402, "Challenge wygasł");
+            var challengeRefused = AuthApi.UseChallenge(store, challengeValue, out var challenge);
+            if (challengeRefused != null) return challengeRefused;
 
             var op = AuthApi.Start(store, ctx.LocalName, ctx.InnerText, "QualifiedSignature", signer);
             var refusal = Refusal(store, signer, ctx.LocalName, ctx.InnerText, verifyChain);
