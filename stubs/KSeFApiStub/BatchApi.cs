@@ -132,11 +132,7 @@ public static class BatchApi
             lock (store.Lock)
             {
                 var session = Own(store, grant, reference);
-                if (session == null) return NoSession(reference);
-                var list = new JsonArray();
-                foreach (var inv in session.Invoices.OrderBy(i => i.OrdinalNumber).Take(PageSize(req)))
-                    list.Add(Item(req, session, inv));
-                return Api.Json(list);
+                return session == null ? NoSession(reference) : Api.Json(Items(req, session, i => true));
             }
         });
 
@@ -148,11 +144,11 @@ public static class BatchApi
             lock (store.Lock)
             {
                 var session = Own(store, grant, reference);
-                if (session == null) return NoSession(reference);
-                var list = new JsonArray();
-                foreach (var inv in session.Invoices.Where(i => i.ErrorCode != 0).OrderBy(i => i.OrdinalNumber).Take(PageSize(req)))
-                    list.Add(Item(req, session, inv));
-                return Api.Json(new JsonObject { ["continuationToken"] = null, ["invoices"] = list });
+                return session == null ? NoSession(reference) : Api.Json(new JsonObject
+                {
+                    ["continuationToken"] = null,
+                    ["invoices"] = Items(req, session, i => i.ErrorCode != 0)
+                });
             }
         });
 
@@ -232,7 +228,6 @@ public static class BatchApi
         {
             byte[] key = store.Keys.UnwrapKey(session.AesKey);
             if (key.Length != 32) throw new CryptographicException("Klucz symetryczny nie ma 32 bajtów");
-            session.AesKey = key;
             using var aes = Aes.Create();
             aes.Key = key;
             zip = aes.DecryptCbc(part, session.Iv, PaddingMode.PKCS7);
@@ -350,6 +345,11 @@ public static class BatchApi
         item["status"] = status;
         return item;
     }
+
+    /// <summary>The session's invoices that match, by ordinal, up to the requested page size.</summary>
+    private static JsonArray Items(HttpRequest req, Session session, Func<Invoice, bool> which) =>
+        new(session.Invoices.Where(which).OrderBy(i => i.OrdinalNumber).Take(PageSize(req))
+            .Select(i => (JsonNode)Item(req, session, i)).ToArray());
 
     private static string Hash(byte[] data) => Convert.ToBase64String(SHA256.HashData(data));
 

@@ -110,12 +110,10 @@ namespace KSeFClient.Tests
             return f;
         }
 
-        /// <summary>The services joined as in MainForm_Load, called as ProcessSignalFile calls them.</summary>
+        /// <summary>The sync service (joined as in MainForm_Load), called as ProcessSignalFile calls it.</summary>
         private string Run(Dictionary<string, string> f, bool skipForeign = false, bool skipPrivate = false)
         {
-            var sync = new KSeFSyncService(_stub.Auth, _stub.Invoices, _stub.Sessions, new ConfigService(_stub.Logger),
-                _files, new SignalFileService(), new KSeFQRCodeService(_stub.Logger), _stub.Logger);
-            return sync.BatchUploadFromFolder(f["OutFolder"], f["InfoFolder"], f["ErrorFolder"], f["OutArchiveFolder"],
+            return _stub.Sync.BatchUploadFromFolder(f["OutFolder"], f["InfoFolder"], f["ErrorFolder"], f["OutArchiveFolder"],
                 f["OutSkippedFolder"], "TEST", skipForeign, skipPrivate, false);
         }
     }

@@ -20,10 +20,9 @@ namespace KSeFClient.Tests
         public InvoiceDownloadTests(StubFixture stub)
         {
             _stub = stub;
-            // Joined as in MainForm_Load.
+            // The sync service is joined as in MainForm_Load (StubFixture).
             _config = new ConfigService(stub.Logger);
-            _sync = new KSeFSyncService(stub.Auth, stub.Invoices, stub.Sessions, _config, new FileService(),
-                new SignalFileService(), new KSeFQRCodeService(stub.Logger), stub.Logger);
+            _sync = stub.Sync;
         }
 
         /// <summary>SyncInvoicesFromConfig with "30" days in cboSyncDays.</summary>

@@ -30,6 +30,7 @@ namespace KSeFClient.Tests
         public KSeFAuthService Auth { get; }
         public KSeFInvoiceService Invoices { get; }
         public KSeFSessionService Sessions { get; }
+        public KSeFSyncService Sync { get; }
 
         public StubFixture()
         {
@@ -65,6 +66,8 @@ namespace KSeFClient.Tests
             Auth = new KSeFAuthService(Http, Crypto, Logger);
             Invoices = new KSeFInvoiceService(Http, Crypto, new FileService(), Logger, Auth);
             Sessions = new KSeFSessionService(Http, Crypto, Logger) { AuthService = Auth };
+            Sync = new KSeFSyncService(Auth, Invoices, Sessions, new ConfigService(Logger), new FileService(),
+                new SignalFileService(), new KSeFQRCodeService(Logger), Logger);
         }
 
         /// <summary>A KSeF token the stand-in issues for the NIP (its "generate token" command).</summary>
