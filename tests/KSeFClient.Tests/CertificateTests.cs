@@ -205,11 +205,20 @@ namespace KSeFClient.Tests
             return doc.OuterXml;
         }
 
+        /// <summary>
+        /// An RSA key whose private fields, padded to full length, begin with a non-zero byte: Mono
+        /// loses the private half of the others (GetRSAPrivateKey gives null, about one key in 30).
+        /// </summary>
         private static AsymmetricCipherKeyPair NewKey()
         {
             var gen = new RsaKeyPairGenerator();
             gen.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
-            return gen.GenerateKeyPair();
+            while (true)
+            {
+                var key = gen.GenerateKeyPair();
+                var p = DotNetUtilities.ToRSAParameters((RsaPrivateCrtKeyParameters)key.Private);
+                if (new[] { p.D, p.DP, p.DQ, p.InverseQ }.All(field => field[0] != 0)) return key;
+            }
         }
 
         private static Org.BouncyCastle.X509.X509Certificate SelfSigned(AsymmetricCipherKeyPair key, string subject)
