@@ -37,7 +37,8 @@ namespace KSeFClient.Tests
             byte[] unwrapped = _invoiceKeys.Decrypt(Convert.FromBase64String(_crypto.EncryptAESKeyWithRSA(key)));
 
             Assert.Equal(key, unwrapped);
-            Assert.Throws<Org.BouncyCastle.Crypto.InvalidCipherTextException>(
+            // The other key can't unwrap it: a bad OAEP block, or a block above its modulus.
+            Assert.ThrowsAny<Org.BouncyCastle.Crypto.CryptoException>(
                 () => _tokenKeys.Decrypt(Convert.FromBase64String(_crypto.EncryptAESKeyWithRSA(key))));
         }
 
