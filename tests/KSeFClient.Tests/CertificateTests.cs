@@ -115,6 +115,56 @@ namespace KSeFClient.Tests
         }
 
         [Fact]
+        public void MainFormLoadsTheProfilesProdCertificateAndTakesNoPlaceholderForAToken()
+        {
+            // The saved settings of a certificate user on PROD with no PROD token, selected by ActiveNIP.
+            const string nip = "5550000005", ini = @"C:\DALNEMEX\KSEF2027\ksef_config.ini";
+            byte[] savedIni = File.Exists(ini) ? File.ReadAllBytes(ini) : null;
+            var cert = new X509Certificate2(SelfSigned(NewKey(), "CN=Jan Kowalski,SERIALNUMBER=TINPL-" + nip + ",C=PL").GetEncoded());
+            var my = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            my.Open(OpenFlags.ReadWrite);
+            my.Add(cert);
+            File.WriteAllText(ini, "[KSeF]\r\nActiveNIP=" + nip + "\r\n\r\n[KSeF_" + nip + "]\r\nNIP=" + nip +
+                "\r\nEnvironment=PROD\r\nAuthMethod=Certificate\r\nAuthCertThumbprint_PROD=" + cert.Thumbprint + "\r\n");
+            AppState.Instance.Config.AccessToken = "";
+            var form = new KSeFClient.Forms.MainForm(true);
+            try
+            {
+                Invoke(form, "MainForm_Load", form, EventArgs.Empty);
+                Assert.Equal(KSeFCertificateStore.Describe(cert), Field<System.Windows.Forms.Label>(form, "lblCertInfo").Text);
+
+                // Ticking "Tryb KSeF" sends no token login with the placeholder and keeps the mode on.
+                var mode = Field<System.Windows.Forms.CheckBox>(form, "chkKSeFMode");
+                mode.Checked = false;
+                mode.Checked = true;
+                Assert.True(mode.Checked);
+
+                // tmrTokenCheck: an expiring session that can't be refreshed goes to the certificate login.
+                bool certLogin = false;
+                Field<KSeFAuthService>(form, "_authService").CertReAuthCallback = () => certLogin = true;
+                AppState.Instance.Config.AccessToken = "expiring";
+                AppState.Instance.Config.RefreshToken = "";
+                AppState.Instance.Config.TokenExpiry = DateTime.Now;
+                for (int tick = 0; tick < 5; tick++) Invoke(form, "tmrTokenCheck_Tick", form, EventArgs.Empty);
+                Assert.True(certLogin);
+                mode.Checked = false;
+            }
+            finally
+            {
+                form.Dispose();
+                my.Remove(cert);
+                my.Close();
+                if (savedIni != null) File.WriteAllBytes(ini, savedIni); else File.Delete(ini);
+            }
+        }
+
+        private static T Field<T>(object target, string name) =>
+            (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
+
+        private static void Invoke(object target, string name, params object[] args) =>
+            target.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
+
+        [Fact]
         public void QrOfflineSignalGivesKod1ForFoundDocumentsAndErrorsForMissingOnes()
         {
             string nip = "5550000004";

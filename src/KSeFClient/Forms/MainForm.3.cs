@@ -289,7 +289,7 @@ namespace KSeFClient.Forms
                         {
                             _logger.Log("Timer: Refresh nieudany - proba ponownego logowania...");
 
-                            if (!String.IsNullOrEmpty(txtToken.Text.Trim()))
+                            if (!String.IsNullOrEmpty(txtToken.Text.Trim()) && !IsTokenPlaceholder(txtToken.Text))
                             {
                                 AutoAuthenticateOnStartup();
                             }
@@ -302,7 +302,7 @@ namespace KSeFClient.Forms
                         UpdateStatusLabels();
                     }
                 }
-                else if (!String.IsNullOrEmpty(txtToken.Text.Trim()) && !_authService.IsTokenValid())
+                else if (!String.IsNullOrEmpty(txtToken.Text.Trim()) && !IsTokenPlaceholder(txtToken.Text) && !_authService.IsTokenValid())
                 {
                     _logger.Log("Timer: Brak waznego tokena sesji - automatyczne logowanie...");
                     AutoAuthenticateOnStartup();
@@ -399,6 +399,7 @@ namespace KSeFClient.Forms
                 // The previous index moves forward even on error; otherwise the next switch would
                 // store the token under the wrong environment.
                 m_PrevEnvIndex = cboEnvironment.SelectedIndex;
+                LoadAuthSettings();
             }
             catch (Exception ex)
             {

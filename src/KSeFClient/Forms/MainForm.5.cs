@@ -259,6 +259,7 @@ namespace KSeFClient.Forms
                 // Records the index as the previous selection before any user change, so later
                 // environment-switch handling compares against the loaded value.
                 m_PrevEnvIndex = cboEnvironment.SelectedIndex;
+                LoadAuthSettings();
 
                 string envName = GetSelectedEnvironmentName();
                 // Tokens are stored per environment, for example Token_PROD. The environment must
@@ -401,6 +402,7 @@ namespace KSeFClient.Forms
                 }
 
                 m_PrevEnvIndex = cboEnvironment.SelectedIndex;
+                LoadAuthSettings();
                 m_IsLoading = false;
 
                 string envName = GetSelectedEnvironmentName();

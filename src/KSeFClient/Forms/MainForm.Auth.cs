@@ -210,8 +210,9 @@ namespace KSeFClient.Forms
         {
             try
             {
-                // A token that is empty or only whitespace fails at once, with no network call.
-                if (String.IsNullOrEmpty(txtToken.Text.Trim()))
+                // A token that is empty, only whitespace or the placeholder fails at once, with no
+                // network call.
+                if (String.IsNullOrEmpty(txtToken.Text.Trim()) || IsTokenPlaceholder(txtToken.Text))
                 {
                     return false;
                 }
@@ -264,7 +265,7 @@ namespace KSeFClient.Forms
         {
             try
             {
-                if (String.IsNullOrEmpty(txtToken.Text.Trim()) || String.IsNullOrEmpty(txtNIP.Text.Trim()))
+                if (String.IsNullOrEmpty(txtToken.Text.Trim()) || IsTokenPlaceholder(txtToken.Text) || String.IsNullOrEmpty(txtNIP.Text.Trim()))
                 {
                     _logger.Log("Auto-auth: Brak tokena lub NIP - pomijam automatyczne uwierzytelnianie");
                     return;

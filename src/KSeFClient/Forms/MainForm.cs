@@ -165,6 +165,7 @@ namespace KSeFClient.Forms
 
                 // A stored thumbprint takes priority over a PFX path. cmdBrowsePfx clears the
                 // thumbprint, so a PFX selection is not shadowed by an earlier store certificate.
+                _selectedCert = null;
                 if (!string.IsNullOrEmpty(_authSettings.CertThumbprint)) {
                     _selectedCert = _certStore.FindByThumbprint(_authSettings.CertThumbprint);
                     lblCertInfo.Text = _selectedCert != null
