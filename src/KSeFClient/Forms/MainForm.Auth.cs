@@ -265,7 +265,7 @@ namespace KSeFClient.Forms
         {
             try
             {
-                if (String.IsNullOrEmpty(txtToken.Text.Trim()) || IsTokenPlaceholder(txtToken.Text) || String.IsNullOrEmpty(txtNIP.Text.Trim()))
+                if (!IsConfigurationValid())
                 {
                     _logger.Log("Auto-auth: Brak tokena lub NIP - pomijam automatyczne uwierzytelnianie");
                     return;
