@@ -723,10 +723,10 @@ namespace KSeFClient.Forms
                     _authService.Initialize(config);
                     // Sprawdź token oraz zgodność NIP i środowiska sesji
                     bool sessionMatches = _authService.IsTokenValid()
-                        && string.Equals(config.NIP ?? "",
+                        && string.Equals(config.TokenNIP ?? "",
                                          NipValidator.ParseIdentifier(txtNIP.Text.Trim()).Value,
                                          StringComparison.Ordinal)
-                        && string.Equals(config.BaseUrl ?? "",
+                        && string.Equals(config.TokenBaseUrl ?? "",
                                          GetSelectedEnvironmentUrl(),
                                          StringComparison.OrdinalIgnoreCase);
                     if (!sessionMatches)
