@@ -101,6 +101,43 @@ namespace KSeFClient.Tests
             Assert.True(File.Exists(Path.Combine(f["OutArchiveFolder"], "prywatna.xml")));
         }
 
+        [Fact]
+        public void ProcessingCheckTakesA440NumberOnlyFromTheScannedTree()
+        {
+            // tmrProcessingCheck's pass over profile 5100000004 while the form holds 5100000005, whose
+            // tree has a 440 .error under the same base name as one of the profile's invoices.
+            const string nip = "5100000004", formNip = "5100000005";
+            var f = Folders(nip);
+            var other = Folders(formNip);
+            Directory.CreateDirectory(f["InfoFolder"]);
+            Directory.CreateDirectory(f["ErrorFolder"]);
+            Directory.CreateDirectory(other["ErrorFolder"]);
+            string own = nip + "-20261201-0123456789AB-01", foreign = formNip + "-20261201-0123456789AB-02";
+            _files.WriteInfoFile(f["InfoFolder"], "fv6", "PROCESSING", "100", "", "FV/6/B", "", "", "", "", "");
+            _files.WriteErrorFile(f["ErrorFolder"], "fv6", "440", "Duplikat faktury", "Duplikat faktury KSeF: " + own + " z dnia", "FV/6/B", "", "");
+            _files.WriteInfoFile(f["InfoFolder"], "fv7", "PROCESSING", "100", "", "FV/7/B", "", "", "", "", "");
+            _files.WriteErrorFile(other["ErrorFolder"], "fv7", "440", "Duplikat faktury", "Duplikat faktury KSeF: " + foreign + " z dnia", "FV/1/X", "", "");
+
+            var form = new KSeFClient.Forms.MainForm(true);
+            try
+            {
+                CertificateTests.Invoke(form, "MainForm_Load", form, EventArgs.Empty);
+                _stub.LoginAs(formNip);
+                AppState.Instance.CurrentProfileNIP = nip;
+                CertificateTests.Field<System.Windows.Forms.TextBox>(form, "txtNIP").Text = formNip;
+                CertificateTests.Invoke(form, "CheckAndUpdateProcessingInvoices");
+            }
+            finally
+            {
+                form.Dispose();
+            }
+
+            Assert.Equal(own, _files.ReadInfoFile(Path.Combine(f["InfoFolder"], "fv6.info"))["KSEF_NUMBER"]);
+            Assert.False(File.Exists(Path.Combine(f["ErrorFolder"], "fv6.error")));
+            Assert.Equal("PROCESSING", _files.ReadInfoFile(Path.Combine(f["InfoFolder"], "fv7.info"))["STATUS"]);
+            Assert.True(File.Exists(Path.Combine(other["ErrorFolder"], "fv7.error")));
+        }
+
         /// <summary>The NIP's folders, emptied, with the out folder in place.</summary>
         private Dictionary<string, string> Folders(string nip)
         {

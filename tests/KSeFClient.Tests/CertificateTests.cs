@@ -158,10 +158,10 @@ namespace KSeFClient.Tests
             }
         }
 
-        private static T Field<T>(object target, string name) =>
+        internal static T Field<T>(object target, string name) =>
             (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
 
-        private static void Invoke(object target, string name, params object[] args) =>
+        internal static void Invoke(object target, string name, params object[] args) =>
             target.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
 
         [Fact]

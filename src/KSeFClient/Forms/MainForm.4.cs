@@ -424,26 +424,31 @@ namespace KSeFClient.Forms
                                 _logger.Log(transitionTag + " -> OK: " + baseName + " -> " + newKsef);
                                 PruneProcessingIndexEntry(dir, baseName);
 
-                                // Generate QR code now that we have the KSeF number
-                                if (newKsef.Length > 10)
+                                // Generate QR code now that we have the KSeF number. A failure
+                                // here is logged and does not skip the UPO step below.
+                                try
                                 {
-                                    string outFolder = Path.GetFullPath(Path.Combine(dir, ".."));
-                                    string xmlPath = Path.Combine(outFolder, baseName + ".xml");
-                                    if (!File.Exists(xmlPath)) xmlPath = Path.Combine(outFolder, "archive", baseName + ".xml");
-                                    if (File.Exists(xmlPath))
+                                    if (newKsef.Length > 10)
                                     {
-                                        string qrUrl;
-                                        _qrService.GenerateQRCode(xmlPath, newKsef, GetSelectedEnvironmentName(), out qrUrl);
-                                        // The QR line is appended only when generation produced a
-                                        // URL and the .info exists.
-                                        if (!string.IsNullOrEmpty(qrUrl))
+                                        string outFolder = Path.GetFullPath(Path.Combine(dir, ".."));
+                                        string xmlPath = Path.Combine(outFolder, baseName + ".xml");
+                                        if (!File.Exists(xmlPath)) xmlPath = Path.Combine(outFolder, "archive", baseName + ".xml");
+                                        if (File.Exists(xmlPath))
                                         {
-                                            string infoPath = Path.Combine(dir, baseName + ".info");
-                                            if (File.Exists(infoPath))
-                                                File.AppendAllText(infoPath, "QR_URL=" + qrUrl + "\r\n", Encoding.GetEncoding(1250));
+                                            string qrUrl;
+                                            _qrService.GenerateQRCode(xmlPath, newKsef, GetSelectedEnvironmentName(), out qrUrl);
+                                            // The QR line is appended only when generation
+                                            // produced a URL and the .info exists.
+                                            if (!string.IsNullOrEmpty(qrUrl))
+                                            {
+                                                string infoPath = Path.Combine(dir, baseName + ".info");
+                                                if (File.Exists(infoPath))
+                                                    File.AppendAllText(infoPath, "QR_URL=" + qrUrl + "\r\n", Encoding.GetEncoding(1250));
+                                            }
                                         }
                                     }
                                 }
+                                catch (Exception qrEx) { _logger.Log("QR blad przy PROCESSING->OK: " + qrEx.Message); }
 
                                 // Download UPO for PROCESSING→OK
                                 try
@@ -664,10 +669,11 @@ namespace KSeFClient.Forms
 
                     // Dodatkowo folder per-NIP oraz folder domyslny
                     string sourceNip = "";
-                    // The extra paths come from the NIP typed in the form, not from baseFolder, so
-                    // they may point to another tree than the one scanned.
-                    try { sourceNip = KSeFClient.Services.NipValidator.NormalizeNIP(txtNIP.Text.Trim()); }
-                    catch { }
+                    // The extra paths come from the scanned tree, not from the NIP typed in the
+                    // form: a per-NIP folder is named by its NIP, and the default folder, which has
+                    // none, is searched alone.
+                    if (string.Equals(Path.GetDirectoryName(baseFolder), @"C:\DALNEMEX\KSEF2027", StringComparison.OrdinalIgnoreCase))
+                        sourceNip = Path.GetFileName(baseFolder);
                     if (!string.IsNullOrEmpty(sourceNip))
                     {
                         string perNipError = Path.Combine(@"C:\DALNEMEX\KSEF2027", sourceNip, "out", "error", baseName + ".error");
