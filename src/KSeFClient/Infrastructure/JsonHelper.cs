@@ -159,9 +159,10 @@ namespace KSeFClient.Infrastructure
 
                 info.ExceptionCode = GetLong(d, "exceptionCode");
                 info.ExceptionDescription = GetString(d, "exceptionDescription");
-                // When exceptionDetailList is an array, this yields its type name, not its
-                // contents.
-                info.Details = GetString(d, "exceptionDetailList");
+                // exceptionDetailList is normally an array; it is kept as its JSON text, since its
+                // ToString would give only the collection's type name.
+                var detailList = GetArray(d, "exceptionDetailList");
+                info.Details = detailList != null ? _serializer.Serialize(detailList) : GetString(d, "exceptionDetailList");
                 info.ReferenceNumber = GetString(d, "referenceNumber");
                 info.Timestamp = GetString(d, "timestamp");
 
