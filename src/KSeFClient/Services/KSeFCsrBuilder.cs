@@ -108,20 +108,24 @@ namespace KSeFClient.Services
         }
 
         /// <summary>
-        /// Ucieczka znakow specjalnych stringu DN: "," "+" """ "\" "<" ">" ";" oraz "=".
+        /// Wartosc DN ze znakami specjalnymi: "," "+" """ "\" "<" ">" ";" oraz "=" ujeta w cudzyslow,
+        /// cudzyslow w srodku podwojony (parser nazw Windows nie przyjmuje ucieczki "\").
         /// </summary>
         private static string EscapeDnValue(string value)
         {
+            bool quote = false;
             StringBuilder sb = new StringBuilder(value.Length + 8);
             foreach (char c in value)
             {
-                // Only these eight characters are escaped; leading or trailing spaces and a
-                // leading '#' pass through unchanged.
+                // Only these eight characters make the value quoted; leading or trailing spaces
+                // and a leading '#' pass through unchanged.
                 if (c == ',' || c == '+' || c == '"' || c == '\\' || c == '<' || c == '>' || c == ';' || c == '=')
-                    sb.Append('\\');
+                    quote = true;
+                if (c == '"')
+                    sb.Append('"');
                 sb.Append(c);
             }
-            return sb.ToString();
+            return quote ? "\"" + sb.ToString() + "\"" : sb.ToString();
         }
 
         /// <summary>
