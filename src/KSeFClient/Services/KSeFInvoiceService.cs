@@ -122,8 +122,8 @@ namespace KSeFClient.Services
                     string url = config.BaseUrl + "/invoices/" + invoiceRef + "/status";
                     HttpResult r = _http.Get(url, config.AccessToken);
 
-                    // A failed HTTP call and an unrecognised processingCode both fall through to
-                    // the sleep and are retried until the time runs out.
+                    // A failed HTTP call and an unrecognised processingCode below 400 both fall
+                    // through to the sleep and are retried until the time runs out.
                     if (r.Success)
                     {
                         Dictionary<string, object> json = JsonHelper.Parse(r.Body);
@@ -144,7 +144,7 @@ namespace KSeFClient.Services
                             // jeszcze przetwarzane - kontynuuj czekanie
                             _logger.Log("Przetwarzanie... (" + (waited / 1000) + "s)");
                         }
-                        else if (processingCode == "400" || processingCode == "ERROR")
+                        else if (processingCode == "ERROR" || (int.TryParse(processingCode, out int rejectionCode) && rejectionCode >= 400))
                         {
                             result.ErrorCode = processingCode;
                             string desc = JsonHelper.GetString(json, "processingDescription");
