@@ -106,5 +106,44 @@ namespace KSeFClient.Tests
             var listed = Search("Subject1", DateTime.Today.AddDays(-7)).Where(i => JsonHelper.GetString(i, "invoiceType") == "KOR").Select(i => JsonHelper.GetString(i, "invoiceNumber"));
             Assert.Equal(sent, listed.ToList());
         }
+
+        [Fact]
+        public void ZeroingCorrectionClickedAgainWhileSendingIsNotSentTwice()
+        {
+            const string nip = "6100000004";
+            _stub.LoginAs(nip);
+            for (int i = 1; i <= 2; i++)
+                Assert.True(_stub.Invoices.SendInvoice(SampleInvoices.Fa3(nip, "6100000002", "FV/" + i + "/C"), "c" + i).Success);
+            AppState.Instance.Config.OutFolder = new ConfigService(_stub.Logger).GetFoldersForNIP(nip)["OutFolder"];
+
+            using (var form = new KSeFClient.Forms.InvoiceListForm())
+            {
+                form.SetServices(_stub.Invoices, new KSeFCorrectionService(_stub.Logger), _stub.Sessions, new ConfigService(_stub.Logger), new FileService(), _stub.Logger);
+                form.Show();
+                CertificateTests.Invoke(form, "cmdSearch_Click", form, EventArgs.Empty);
+                CertificateTests.Invoke(form, "cmdSelectAll_Click", form, EventArgs.Empty);
+                var button = CertificateTests.Field<System.Windows.Forms.Button>(form, "cmdCreateZeroCorrection");
+                // The user clicks the button once more while the first correction is being sent.
+                var status = CertificateTests.Field<System.Windows.Forms.Label>(form, "lblStatus");
+                bool clickedAgain = false;
+                status.TextChanged += (s, e) =>
+                {
+                    if (!clickedAgain && status.Text.StartsWith("Wysyłanie korekty 1/")) { clickedAgain = true; button.PerformClick(); }
+                };
+                // Every message box is answered Yes (the confirmation) or closed (the summary).
+                var answer = new System.Windows.Forms.Timer { Interval = 50 };
+                answer.Tick += (s, e) =>
+                {
+                    foreach (var open in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().ToArray())
+                        if (open.Modal) open.DialogResult = System.Windows.Forms.DialogResult.Yes;
+                };
+                answer.Start();
+                button.PerformClick();
+                answer.Stop();
+                Assert.True(clickedAgain);
+            }
+
+            Assert.Equal(2, Search("Subject1", DateTime.Today.AddDays(-7)).Count(i => JsonHelper.GetString(i, "invoiceType") == "KOR"));
+        }
     }
 }

@@ -558,6 +558,9 @@ namespace KSeFClient.Forms
                 try { Directory.CreateDirectory(upoFolder); } catch { }
 
                 Cursor = Cursors.WaitCursor;
+                // DoEvents in the loop below would otherwise let a search, a type change or either
+                // batch button clear the lists or start another batch over the rows still checked.
+                cmdSearch.Enabled = cboInvoiceType.Enabled = cmdDownloadUPO.Enabled = cmdCreateZeroCorrection.Enabled = false;
                 int downloaded = 0, failed = 0, skipped = 0, skippedUnprocessed = 0, failedPresignedUrl = 0, failedPresignedException = 0, notRecoveredFallback = 0, retryLater7 = 0, directStatusOk = 0, recoveredByFallback = 0;
                 bool enableScanFallback = EnableScanFallbackDefault;
 
@@ -797,6 +800,7 @@ namespace KSeFClient.Forms
             {
                 prgDownload.Visible = false;
                 Cursor = Cursors.Default;
+                cmdSearch.Enabled = cboInvoiceType.Enabled = cmdDownloadUPO.Enabled = cmdCreateZeroCorrection.Enabled = true;
             }
         }
         private void cmdCreateZeroCorrection_Click(object sender, EventArgs e)
@@ -865,6 +869,9 @@ namespace KSeFClient.Forms
                 _correctionService.LoadNumberingSettings();
 
                 Cursor = Cursors.WaitCursor;
+                // DoEvents in the loop below would otherwise let a search, a type change or either
+                // batch button clear the lists or start another batch over the rows still checked.
+                cmdSearch.Enabled = cboInvoiceType.Enabled = cmdDownloadUPO.Enabled = cmdCreateZeroCorrection.Enabled = false;
                 int created = 0, failed = 0;
                 int sent = 0;
 
@@ -890,11 +897,12 @@ namespace KSeFClient.Forms
                     Application.DoEvents();
                     lblStatus.Text = "Pobieranie XML faktury " + processed + "/" + selectedInvoices.Count + "...";
                     prgDownload.Value = Math.Min(processed, prgDownload.Maximum);
+                    string tempFile = null;
                     try
                     {
                         // The temp file path is handed to both the download and the generator. The
-                        // file is deleted after the correction file is saved.
-                        string tempFile = Path.GetTempFileName();
+                        // file is deleted once this invoice is done, whatever the outcome.
+                        tempFile = Path.GetTempFileName();
                         string invoiceXml = _invoiceService.DownloadInvoiceXml(ksefNumber, tempFile);
 
                         if (string.IsNullOrEmpty(invoiceXml))
@@ -925,9 +933,6 @@ namespace KSeFClient.Forms
                         File.WriteAllText(corrFilePath, corrXml, new UTF8Encoding(false));
                         created++;
 
-                        // Usuń tymczasowy plik
-                        try { if (File.Exists(tempFile)) File.Delete(tempFile); } catch { }
-
                         // Inkrementuj licznik
                         _correctionService.IncrementCounter();
 
@@ -952,6 +957,11 @@ namespace KSeFClient.Forms
                     {
                         failed++;
                         _logger.Error("Błąd przetwarzania " + ksefNumber + ": " + ex.Message);
+                    }
+                    finally
+                    {
+                        // Usuń tymczasowy plik
+                        try { if (File.Exists(tempFile)) File.Delete(tempFile); } catch { }
                     }
 
                     // A 200 ms pause follows every invoice, whether it succeeded or not.
@@ -993,6 +1003,7 @@ namespace KSeFClient.Forms
             {
                 prgDownload.Visible = false;
                 Cursor = Cursors.Default;
+                cmdSearch.Enabled = cboInvoiceType.Enabled = cmdDownloadUPO.Enabled = cmdCreateZeroCorrection.Enabled = true;
             }
         }
 
