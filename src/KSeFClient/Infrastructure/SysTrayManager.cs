@@ -113,14 +113,14 @@ namespace KSeFClient.Infrastructure
                     "$Notifier = [Windows.UI.Notifications.ToastNotificationManager]::CreateToastNotifier('KSeF Client');" +
                     "$Notifier.Show($Toast);";
 
-                Process.Start(new ProcessStartInfo
+                using (Process.Start(new ProcessStartInfo
                 {
                     FileName = "powershell",
                     Arguments = "-NoLogo -NoProfile -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(script)),
                     CreateNoWindow = true,
                     UseShellExecute = false,
                     WindowStyle = ProcessWindowStyle.Hidden
-                });
+                })) { }
             }
             catch { }
         }

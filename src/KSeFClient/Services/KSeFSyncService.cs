@@ -1794,6 +1794,7 @@ namespace KSeFClient.Services
                 LastSyncErrorsSales = 0;
                 LastSyncDownloadedSales = 0;
                 LastSyncSkippedSales = 0;
+                LastRangeTrimmedFrom = null; LastRangeTrimmedWanted = null; LastRangeTrimmedTo = null;
 
                 // The in-progress flag is set only after this check and is cleared on every return
                 // path below.

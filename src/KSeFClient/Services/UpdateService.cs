@@ -179,7 +179,9 @@ namespace KSeFClient.Services
                 bat.AppendLine("endlocal");
                 bat.AppendLine("exit /b 1");
 
-                File.WriteAllText(batPath, bat.ToString(), Encoding.Default);
+                // cmd reads a batch file in the OEM code page, not the ANSI one, so non-ASCII
+                // letters in the paths stay intact.
+                File.WriteAllText(batPath, bat.ToString(), Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
 
                 _logger.Log("UpdateService: zamykam aplikację i uruchamiam ksef_update.bat");
 
