@@ -514,6 +514,16 @@ namespace KSeFClient.Forms
             lblStatus.Text = "Zaznaczono " + checked_ + " z " + lvInvoices.Items.Count + " faktur";
         }
 
+        /// <summary>
+        /// The UPO and correction loops call DoEvents; while they run, a search, a type change or
+        /// either batch button would clear the lists or start another batch over the rows still
+        /// checked, so these controls are off until the loop's finally.
+        /// </summary>
+        private void SetBatchControlsEnabled(bool enabled)
+        {
+            cmdSearch.Enabled = cboInvoiceType.Enabled = cmdDownloadUPO.Enabled = cmdCreateZeroCorrection.Enabled = enabled;
+        }
+
         private void cmdDownloadUPO_Click(object sender, EventArgs e)
         {
             try
@@ -558,9 +568,7 @@ namespace KSeFClient.Forms
                 try { Directory.CreateDirectory(upoFolder); } catch { }
 
                 Cursor = Cursors.WaitCursor;
-                // DoEvents in the loop below would otherwise let a search, a type change or either
-                // batch button clear the lists or start another batch over the rows still checked.
-                cmdSearch.Enabled = cboInvoiceType.Enabled = cmdDownloadUPO.Enabled = cmdCreateZeroCorrection.Enabled = false;
+                SetBatchControlsEnabled(false);
                 int downloaded = 0, failed = 0, skipped = 0, skippedUnprocessed = 0, failedPresignedUrl = 0, failedPresignedException = 0, notRecoveredFallback = 0, retryLater7 = 0, directStatusOk = 0, recoveredByFallback = 0;
                 bool enableScanFallback = EnableScanFallbackDefault;
 
@@ -800,7 +808,7 @@ namespace KSeFClient.Forms
             {
                 prgDownload.Visible = false;
                 Cursor = Cursors.Default;
-                cmdSearch.Enabled = cboInvoiceType.Enabled = cmdDownloadUPO.Enabled = cmdCreateZeroCorrection.Enabled = true;
+                SetBatchControlsEnabled(true);
             }
         }
         private void cmdCreateZeroCorrection_Click(object sender, EventArgs e)
@@ -869,9 +877,7 @@ namespace KSeFClient.Forms
                 _correctionService.LoadNumberingSettings();
 
                 Cursor = Cursors.WaitCursor;
-                // DoEvents in the loop below would otherwise let a search, a type change or either
-                // batch button clear the lists or start another batch over the rows still checked.
-                cmdSearch.Enabled = cboInvoiceType.Enabled = cmdDownloadUPO.Enabled = cmdCreateZeroCorrection.Enabled = false;
+                SetBatchControlsEnabled(false);
                 int created = 0, failed = 0;
                 int sent = 0;
 
@@ -1003,7 +1009,7 @@ namespace KSeFClient.Forms
             {
                 prgDownload.Visible = false;
                 Cursor = Cursors.Default;
-                cmdSearch.Enabled = cboInvoiceType.Enabled = cmdDownloadUPO.Enabled = cmdCreateZeroCorrection.Enabled = true;
+                SetBatchControlsEnabled(true);
             }
         }
 
