@@ -1091,8 +1091,10 @@ namespace KSeFClient.Services
             catch (Exception ex)
             {
                 // An exception ends the loop. Files not yet handled get neither a .info nor a
-                // .error and stay in outFolder, and the ref counters hold only partial totals.
+                // .error and stay in outFolder; the failure is counted as an error, so the batch
+                // does not report OK.
                 _logger.Log($"Batch: BŁĄD ProcessBatchResults: {ex.Message}");
+                errorCount++;
             }
         }
 
