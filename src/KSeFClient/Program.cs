@@ -10,6 +10,7 @@ using System.Security.AccessControl;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using KSeFClient.Forms;
+using KSeFClient.Constants;
 
 namespace KSeFClient
 {
@@ -63,7 +64,7 @@ namespace KSeFClient
             {
                 // Requesting initial ownership means this thread owns the mutex only when
                 // createdNew is true; otherwise another process holds it.
-                _mutex = CreateGlobalMutex(@"Global\KSeF_Client_2027_SingleInstance", out createdNew);
+                _mutex = CreateGlobalMutex(AppConstants.MutexName, out createdNew);
             }
             catch (UnauthorizedAccessException)
             {
@@ -155,7 +156,7 @@ namespace KSeFClient
         private static bool IsUpdateInProgress()
         {
             // Any I/O error counts as no update, so a second copy then exits at once.
-            try { return File.Exists(Path.Combine(@"C:\DALNEMEX\KSEF2027\signal", "close.cmd")); }
+            try { return File.Exists(Path.Combine(AppConstants.SignalFolder, AppConstants.SignalFileClose)); }
             catch { return false; }
         }
 
@@ -164,10 +165,10 @@ namespace KSeFClient
             try
             {
                 // Creates the signal folder first so the write does not fail on a fresh machine.
-                Directory.CreateDirectory(@"C:\DALNEMEX\KSEF2027\signal");
+                Directory.CreateDirectory(AppConstants.SignalFolder);
                 // Overwrites any earlier show.cmd; the running copy is expected to watch for this
                 // file.
-                File.WriteAllText(Path.Combine(@"C:\DALNEMEX\KSEF2027\signal", "show.cmd"), "SHOW" + Environment.NewLine);
+                File.WriteAllText(Path.Combine(AppConstants.SignalFolder, AppConstants.SignalFileShow), "SHOW" + Environment.NewLine);
             }
             catch { }
         }

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using KSeFClient.Infrastructure;
 using KSeFClient.Services;
+using KSeFClient.Constants;
 
 namespace KSeFClient.Forms
 {
@@ -561,7 +562,7 @@ namespace KSeFClient.Forms
                 catch { }
 
                 if (string.IsNullOrEmpty(upoFolder))
-                    upoFolder = @"C:\DALNEMEX\KSEF2027\upo";
+                    upoFolder = AppConstants.DefaultUpoFolder;
 
                 // A failure here is ignored. Writing into a missing folder then throws at
                 // File.WriteAllText, and the outer catch ends the whole batch.

@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using KSeFClient.Infrastructure;
 using KSeFClient.Models;
 using KSeFClient.Services;
+using KSeFClient.Constants;
 
 namespace KSeFClient.Forms
 {
@@ -57,7 +58,7 @@ namespace KSeFClient.Forms
                 // end is today and the start is 5 months back, the start becomes today minus 3
                 // months.
                 if (dtFrom < dtTo.AddMonths(-3)) { _logger.Log("SCOPE=SALES: zakres ograniczony do 3 miesiecy"); dtFrom = dtTo.AddMonths(-3); }
-                // If both dates are older than 24 months, line 47 pushes dtFrom past dtTo. This
+                // If both dates are older than 24 months, the 24-month raise pushes dtFrom past dtTo. This
                 // line then collapses the range to the single day dtTo.
                 if (dtFrom > dtTo) dtFrom = dtTo;
 
@@ -104,7 +105,7 @@ namespace KSeFClient.Forms
         /// </summary>
         private void ProcessQrOfflineSignal()
         {
-            string qrFile = _signalService.GetSignalFilePath("qr_offline.cmd");
+            string qrFile = _signalService.GetSignalFilePath(AppConstants.SignalFileQrOffline);
             KSeFClient.Services.QrOfflineRequest req;
             try
             {
@@ -114,7 +115,7 @@ namespace KSeFClient.Forms
                 try { System.IO.File.Delete(qrFile); } catch { }
                 // The old result is deleted before processing, so a reader never mixes it up with
                 // this request's answer.
-                _signalService.DeleteSignalFile("qr_offline.result");
+                _signalService.DeleteSignalFile(AppConstants.SignalFileQrOfflineResult);
 
                 // A wrong command or an empty document list gets ERROR/BAD_REQUEST with a null
                 // list and no per-document entries.
@@ -291,10 +292,10 @@ namespace KSeFClient.Forms
                 Application.DoEvents();
 
                 bool authSuccess = false;
-                for (int i = 1; i <= 3; i++)
+                for (int i = 1; i <= MAX_AUTH_RETRIES; i++)
                 {
-                    _logger.Log($"Próba {i} z {3}...");
-                    lblStatus.Text = $"Status: Uwierzytelnianie - próba {i}/{3}";
+                    _logger.Log($"Próba {i} z {MAX_AUTH_RETRIES}...");
+                    lblStatus.Text = $"Status: Uwierzytelnianie - próba {i}/{MAX_AUTH_RETRIES}";
                     Application.DoEvents();
 
                     if (AutoAuthenticate())
@@ -309,7 +310,7 @@ namespace KSeFClient.Forms
                     _logger.Log($"Próba {i} nieudana");
                     // There is no wait after the last attempt, so 3 attempts mean at most 2
                     // delays.
-                    if (i < 3)
+                    if (i < MAX_AUTH_RETRIES)
                     {
                         _logger.Log($"Czekam {RETRY_DELAY_MS / 1000} sek. przed kolejna proba...");
                         // The delay is polled in 100 ms steps with DoEvents instead of one long
@@ -326,7 +327,7 @@ namespace KSeFClient.Forms
 
                 if (!authSuccess)
                 {
-                    _logger.Log($"OSTRZEŻENIE: Automatyczne uwierzytelnienie nieudane po {3} próbach");
+                    _logger.Log($"OSTRZEŻENIE: Automatyczne uwierzytelnienie nieudane po {MAX_AUTH_RETRIES} próbach");
                     _logger.Log("Użyj przycisku 'Uwierzytelnij' aby zalogować się ręcznie");
                     lblStatus.Text = "Status: Nie uwierzytelniono";
                     UpdateStatusLabels();
@@ -380,9 +381,9 @@ namespace KSeFClient.Forms
                 _authService.Initialize(config);
 
                 bool authSuccess = false;
-                for (int i = 1; i <= 3; i++)
+                for (int i = 1; i <= MAX_AUTH_RETRIES; i++)
                 {
-                    _logger.Log($"Próba {i} z {3}...");
+                    _logger.Log($"Próba {i} z {MAX_AUTH_RETRIES}...");
 
                     try
                     {
@@ -421,7 +422,7 @@ namespace KSeFClient.Forms
                         _logger.Log($"Próba {i} wyjątek: {ex.Message}");
                     }
 
-                    if (i < 3)
+                    if (i < MAX_AUTH_RETRIES)
                     {
                         // A plain Sleep is fine here because this runs off the UI thread.
                         Thread.Sleep(RETRY_DELAY_MS);
@@ -430,7 +431,7 @@ namespace KSeFClient.Forms
 
                 if (!authSuccess)
                 {
-                    _logger.Log($"OSTRZEŻENIE: Auto-auth nieudane po {3} próbach");
+                    _logger.Log($"OSTRZEŻENIE: Auto-auth nieudane po {MAX_AUTH_RETRIES} próbach");
                     UpdateUIFromBackground(() =>
                     {
                         lblStatus.Text = "Status: Nie uwierzytelniono";
@@ -473,7 +474,7 @@ namespace KSeFClient.Forms
             SetKSeFModeCheckedByProgram(false);
             if (_modeRestore.DisableAfterFailedAuth(prevMode))
             {
-                _logger.Log($"Tryb KSeF wyłączony po {3} nieudanych próbach logowania - włączy się sam po udanym logowaniu");
+                _logger.Log($"Tryb KSeF wyłączony po {MAX_AUTH_RETRIES} nieudanych próbach logowania - włączy się sam po udanym logowaniu");
             }
         }
 
@@ -567,7 +568,7 @@ namespace KSeFClient.Forms
         {
             // Codes written to error.cmd here: 2 means authentication failed, 3 means the download
             // failed, 5 means a partial download.
-            string errorFilePath = System.IO.Path.Combine(@"C:\DALNEMEX\KSEF2027\signal", "error.cmd");
+            string errorFilePath = System.IO.Path.Combine(AppConstants.SignalFolder, AppConstants.SignalFileError);
             
             if (chkPominPobieranie.Checked)
             {
@@ -583,13 +584,13 @@ namespace KSeFClient.Forms
                     Application.DoEvents();
 
                     bool authOk = false;
-                    for (int att = 1; att <= 3; att++)
+                    for (int attempt = 1; attempt <= MAX_AUTH_RETRIES; attempt++)
                     {
-                        _logger.Log("Próba uwierzytelnienia " + att + " z 3...");
+                        _logger.Log("Próba uwierzytelnienia " + attempt + " z 3...");
                         Application.DoEvents();
                         if (AutoAuthenticate()) { authOk = true; _logger.Log("Uwierzytelnienie udane!"); break; }
-                        _logger.Log("Próba " + att + " nieudana");
-                        if (att < 3) { int u = Environment.TickCount + RETRY_DELAY_MS; while (Environment.TickCount < u) { Application.DoEvents(); System.Threading.Thread.Sleep(100); } }
+                        _logger.Log("Próba " + attempt + " nieudana");
+                        if (attempt < MAX_AUTH_RETRIES) { int waitUntil = Environment.TickCount + RETRY_DELAY_MS; while (Environment.TickCount < waitUntil) { Application.DoEvents(); System.Threading.Thread.Sleep(100); } }
                     }
                     if (!authOk)
                     {
@@ -628,7 +629,7 @@ namespace KSeFClient.Forms
                 string invoiceFolder = txtSyncFolder.Text.Trim();
                 if (String.IsNullOrEmpty(invoiceFolder))
                 {
-                    invoiceFolder = @"C:\DALNEMEX\KSEF2027\in";
+                    invoiceFolder = AppConstants.DefaultInFolder;
                 }
                 // A failure to create the folder is ignored here and shows up as a sync failure
                 // instead.

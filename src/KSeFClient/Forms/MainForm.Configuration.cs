@@ -12,6 +12,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using KSeFClient.Constants;
 
 namespace KSeFClient.Forms
 {
@@ -95,21 +96,21 @@ namespace KSeFClient.Forms
                 // number, int.TryParse sets syncDays to 0, so the window becomes today only, not
                 // 30 days.
                 int syncDays = 30;
-                string endDateTime, startDateTime;
+                string endDate, startDate;
 
-                endDateTime = DateTime.Today.ToString("yyyy-MM-dd");
+                endDate = DateTime.Today.ToString("yyyy-MM-dd");
                 // The special option starts the window at a fixed date instead of counting back.
                 // For any other option, choosing 30 gives a start date 30 days before today, and
                 // both ends are whole days in UTC, from T00:00:00Z to T23:59:59Z.
                 if (cboSyncDays.SelectedItem?.ToString() == "Od 01.04.2026")
                 {
-                    startDateTime = "2026-04-01";
+                    startDate = "2026-04-01";
                 }
                 else
                 {
                     if (cboSyncDays.SelectedItem != null)
                         int.TryParse(cboSyncDays.SelectedItem.ToString(), out syncDays);
-                    startDateTime = DateTime.Today.AddDays(-syncDays).ToString("yyyy-MM-dd");
+                    startDate = DateTime.Today.AddDays(-syncDays).ToString("yyyy-MM-dd");
                 }
 
                 // An empty folder field falls back to the default inbox path, so the sync always
@@ -117,13 +118,13 @@ namespace KSeFClient.Forms
                 // SyncInvoices to report.
                 string syncFolder = txtSyncFolder.Text.Trim();
                 if (string.IsNullOrEmpty(syncFolder))
-                    syncFolder = @"C:\DALNEMEX\KSEF2027\in";
+                    syncFolder = AppConstants.DefaultInFolder;
 
                 try { Directory.CreateDirectory(syncFolder); } catch { }
 
                 bool syncOk = _syncService.SyncInvoices(
-                    startDateTime + "T00:00:00Z",
-                    endDateTime + "T23:59:59Z",
+                    startDate + "T00:00:00Z",
+                    endDate + "T23:59:59Z",
                     syncFolder);
 
                 // Retries only when the sync failed and the token is no longer valid. Any other
@@ -142,8 +143,8 @@ namespace KSeFClient.Forms
                     if (_authService.IsTokenValid())
                     {
                         syncOk = _syncService.SyncInvoices(
-                            startDateTime + "T00:00:00Z",
-                            endDateTime + "T23:59:59Z",
+                            startDate + "T00:00:00Z",
+                            endDate + "T23:59:59Z",
                             syncFolder);
                     }
                 }
@@ -305,11 +306,11 @@ namespace KSeFClient.Forms
                 // Defaults are applied only after all config keys are read, so a path present in
                 // the config is never overwritten.
                 if (string.IsNullOrEmpty(txtSyncFolder.Text))
-                    txtSyncFolder.Text = @"C:\DALNEMEX\KSEF2027\in";
+                    txtSyncFolder.Text = AppConstants.DefaultInFolder;
                 if (string.IsNullOrEmpty(txtBatchFolder.Text))
-                    txtBatchFolder.Text = @"C:\DALNEMEX\KSEF2027\out";
+                    txtBatchFolder.Text = AppConstants.DefaultOutFolder;
                 if (string.IsNullOrEmpty(txtUpoFolder.Text))
-                    txtUpoFolder.Text = @"C:\DALNEMEX\KSEF2027\upo";
+                    txtUpoFolder.Text = AppConstants.DefaultUpoFolder;
                 AppState.Instance.Config.OutFolder = txtBatchFolder.Text;
                 AppState.Instance.Config.UpoFolder = txtUpoFolder.Text;
 
@@ -350,10 +351,10 @@ namespace KSeFClient.Forms
                 {
                     // Brak NIP: tylko gdy ActiveNIP w sekcji [KSeF] jest pusty, wczytaj
                     // profil NIP wykryty na dysku.
-                    string _iniActiveNIP = IniFileHelper.ReadValue("KSeF", "ActiveNIP", "", @"C:\DALNEMEX\KSEF2027\ksef_config.ini");
+                    string iniActiveNip = IniFileHelper.ReadValue(AppConstants.ConfigSection, "ActiveNIP", "", AppConstants.ConfigFile);
                     // With no taxpayer number entered and no active one recorded, a single profile
                     // found on disk is loaded automatically.
-                    if (string.IsNullOrEmpty(_iniActiveNIP.Trim()))
+                    if (string.IsNullOrEmpty(iniActiveNip.Trim()))
                     {
                         string singleNip = _configService.FindSingleProfileNIP();
                         if (!string.IsNullOrEmpty(singleNip))
@@ -369,9 +370,9 @@ namespace KSeFClient.Forms
             }
             catch (Exception)
             {
-                txtSyncFolder.Text = @"C:\DALNEMEX\KSEF2027\in";
-                txtBatchFolder.Text = @"C:\DALNEMEX\KSEF2027\out";
-                txtUpoFolder.Text = @"C:\DALNEMEX\KSEF2027\upo";
+                txtSyncFolder.Text = AppConstants.DefaultInFolder;
+                txtBatchFolder.Text = AppConstants.DefaultOutFolder;
+                txtUpoFolder.Text = AppConstants.DefaultUpoFolder;
                 chkDownloadUpo.Checked = false;
                 _logger.Log("Brak pliku konfiguracji - użyto domyślnych ścieżek");
             }
@@ -435,16 +436,16 @@ namespace KSeFClient.Forms
 
                 InitAutoSync();
 
-                bool tokenFoundInSection = false;
+                bool sectionMatches = false;
                 string expectedSection = _configService.GetConfigSectionForNIP(nip);
                 string declaredSection = config.ContainsKey("Section") ? config["Section"] : "";
                 // Only logs when the section declared in the profile differs from the expected
                 // one. The token already read is used either way.
                 if (string.Equals(declaredSection, expectedSection, StringComparison.OrdinalIgnoreCase))
                 {
-                    tokenFoundInSection = true;
+                    sectionMatches = true;
                 }
-                if (!tokenFoundInSection)
+                if (!sectionMatches)
                 {
                     _logger.Log("UWAGA: LoadConfigForNIP: Brak tokena per-NIP w sekcji [" + expectedSection + "] — używam tokena z sekcji globalnej [KSeF]");
                 }
@@ -511,7 +512,7 @@ namespace KSeFClient.Forms
                 // file already has a NIP entry in that section.
                 if (string.IsNullOrEmpty(profileNip))
                 {
-                    string iniNip = IniFileHelper.ReadValue(_configService.GetConfigSectionForNIP(normalizedNip), "NIP", "", @"C:\DALNEMEX\KSEF2027\ksef_config.ini");
+                    string iniNip = IniFileHelper.ReadValue(_configService.GetConfigSectionForNIP(normalizedNip), "NIP", "", AppConstants.ConfigFile);
                     if (!string.IsNullOrEmpty(iniNip))
                         profileNip = normalizedNip;
                 }
@@ -558,7 +559,7 @@ namespace KSeFClient.Forms
             {
                 if (!string.IsNullOrEmpty(_authSettings.CertThumbprint))
                     return true;
-                if (_authSettings.AuthMethod == "Pfx" &&
+                if (_authSettings.AuthMethod == KSeFAuthMethods.Pfx &&
                     !string.IsNullOrEmpty(_authSettings.PfxPath))
                     return true;
             }
@@ -588,7 +589,7 @@ namespace KSeFClient.Forms
             try
             {
                 _logger.Log("Tray: Synchronizacja reczna z menu tray");
-                string filePath = _signalService.GetSignalFilePath("ksef.cmd");
+                string filePath = _signalService.GetSignalFilePath(AppConstants.SignalFileSync);
                 string targetNip = AppState.Instance.CurrentProfileNIP ?? "";
                 // The command file is overwritten, not appended to. SYNC comes first, and the NIP
                 // line is added only when a profile is active. The signal timer reads the file, so
@@ -740,9 +741,9 @@ namespace KSeFClient.Forms
             // selected, maps to TEST.
             switch (cboEnvironment.SelectedIndex)
             {
-                case 1: return "https://api-demo.ksef.mf.gov.pl/v2";
-                case 2: return "https://api.ksef.mf.gov.pl/v2";
-                default: return "https://api-test.ksef.mf.gov.pl/v2";
+                case 1: return AppConstants.EnvDemo;
+                case 2: return AppConstants.EnvProd;
+                default: return AppConstants.EnvTest;
             }
         }
 
@@ -777,10 +778,10 @@ namespace KSeFClient.Forms
             {
                 // Clears status and lock files left from an earlier run. Missing files are
                 // skipped, and the first failed delete ends the loop silently.
-                string[] files = { "busy.lock", "done.cmd", "error.cmd", "progress.txt", "refresh.cmd" };
+                string[] files = { AppConstants.SignalFileBusy, AppConstants.SignalFileDone, AppConstants.SignalFileError, AppConstants.SignalFileProgress, AppConstants.SignalFileRefresh };
                 foreach (string f in files)
                 {
-                    string fp = Path.Combine(@"C:\DALNEMEX\KSEF2027\signal", f);
+                    string fp = Path.Combine(AppConstants.SignalFolder, f);
                     if (File.Exists(fp)) File.Delete(fp);
                 }
             }
@@ -820,7 +821,7 @@ namespace KSeFClient.Forms
         /// returns an empty string for null or empty input, for no match, or on any error while
         /// reading the records.
         /// </summary>
-        private static string FindKSefNumberByInvoiceNumber(List<Dictionary<string, object>> metaList, string invoiceNumber)
+        private static string FindKsefNumberByInvoiceNumber(List<Dictionary<string, object>> metaList, string invoiceNumber)
         {
             if (metaList == null || string.IsNullOrEmpty(invoiceNumber))
                 return "";
@@ -889,7 +890,7 @@ namespace KSeFClient.Forms
                 // use those functions can share these values. A missing key or value returns the
                 // default.
                 using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(
-                    @"Software\VB and VBA Program Settings\DALNEMEX_KSEF2027\" + section))
+                    REG_BASE + @"\" + section))
                 {
                     if (rk != null)
                     {
@@ -908,7 +909,7 @@ namespace KSeFClient.Forms
             try
             {
                 using (RegistryKey rk = Registry.CurrentUser.CreateSubKey(
-                    @"Software\VB and VBA Program Settings\DALNEMEX_KSEF2027\" + section))
+                    REG_BASE + @"\" + section))
                 {
                     if (rk != null)
                         rk.SetValue(key, value);
@@ -924,7 +925,7 @@ namespace KSeFClient.Forms
                 // The key is opened writable. A value that is not present is ignored instead of
                 // throwing.
                 using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(
-                    @"Software\VB and VBA Program Settings\DALNEMEX_KSEF2027\" + section, true))
+                    REG_BASE + @"\" + section, true))
                 {
                     if (rk != null)
                         rk.DeleteValue(key, false);

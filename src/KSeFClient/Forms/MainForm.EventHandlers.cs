@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using KSeFClient.Models;
 using KSeFClient.Infrastructure;
 using KSeFClient.Services;
+using KSeFClient.Constants;
 
 namespace KSeFClient.Forms
 {
@@ -187,25 +188,25 @@ namespace KSeFClient.Forms
             try
             {
                 // Check for close.cmd
-                if (_signalService.SignalFileExists("close.cmd"))
+                if (_signalService.SignalFileExists(AppConstants.SignalFileClose))
                 {
-                    _signalService.DeleteSignalFile("close.cmd");
+                    _signalService.DeleteSignalFile(AppConstants.SignalFileClose);
                     _logger.Log("Timer: Wykryto close.cmd - zamykam aplikację dla aktualizacji");
                     ExitApplication();
                     return;
                 }
 
                 // Check for show.cmd
-                if (_signalService.SignalFileExists("show.cmd"))
+                if (_signalService.SignalFileExists(AppConstants.SignalFileShow))
                 {
-                    _signalService.DeleteSignalFile("show.cmd");
+                    _signalService.DeleteSignalFile(AppConstants.SignalFileShow);
                     _logger.Log("Timer: Wykryto show.cmd - pokazuje okno ustawień");
                     ShowMainWindow();
                     return;
                 }
 
                 // Check ActiveNIP change
-                string activeNIP = NipValidator.NormalizeNIP(IniFileHelper.ReadValue("KSeF", "ActiveNIP", "", "C:\\DALNEMEX\\KSEF2027\\ksef_config.ini"));
+                string activeNIP = NipValidator.NormalizeNIP(IniFileHelper.ReadValue(AppConstants.ConfigSection, "ActiveNIP", "", AppConstants.ConfigFile));
                 // MainForm_Load records the start-up value. A tick reloads the profile only when
                 // the value changes to another non-empty NIP; a value cleared in the ini is
                 // ignored.
@@ -228,14 +229,14 @@ namespace KSeFClient.Forms
                 }
 
                 // Check for qr_offline.cmd
-                if (_signalService.SignalFileExists("qr_offline.cmd"))
+                if (_signalService.SignalFileExists(AppConstants.SignalFileQrOffline))
                 {
                     ProcessQrOfflineSignal();
                     return;
                 }
 
                 // Check for main signal (ksef.cmd)
-                if (!_signalService.SignalFileExists("ksef.cmd"))
+                if (!_signalService.SignalFileExists(AppConstants.SignalFileSync))
                     return;
 
                 _logger.Log("Timer: Wykryto plik ksef.cmd - przetwarzam...");
@@ -252,7 +253,7 @@ namespace KSeFClient.Forms
             try
             {
                 // Run only every 5th tick
-                if (++_tokenCheckTicks < 5)
+                if (++_tokenCheckTicks < TOKEN_CHECK_MINUTES)
                     return;
                 _tokenCheckTicks = 0;
 
@@ -364,9 +365,9 @@ namespace KSeFClient.Forms
                 // never saved.
                 if (!String.IsNullOrEmpty(currentToken) && !IsTokenPlaceholder(currentToken))
                 {
-                    string cfgSec = AppState.Instance.CurrentProfileNIP;
-                    string section = !String.IsNullOrEmpty(cfgSec) ? _configService.GetConfigSectionForNIP(cfgSec) : "KSeF";
-                    IniFileHelper.WriteValue(section, "Token_" + oldEnvName, currentToken, "C:\\DALNEMEX\\KSEF2027\\ksef_config.ini");
+                    string profileNip = AppState.Instance.CurrentProfileNIP;
+                    string section = !String.IsNullOrEmpty(profileNip) ? _configService.GetConfigSectionForNIP(profileNip) : AppConstants.ConfigSection;
+                    IniFileHelper.WriteValue(section, "Token_" + oldEnvName, currentToken, AppConstants.ConfigFile);
                 }
 
                 // Wczytaj token dla NEW środowiska (from NIP_xxx section if logged in)
@@ -442,7 +443,7 @@ namespace KSeFClient.Forms
                         // Unchecking here fires this handler again. The nested call writes "0" and
                         // logs the mode off, and the session is closed only if the token is valid.
                         chkKSeFMode.Checked = false;
-                        WriteRegistrySetting("Konfiguracja", "TrybKSeF", "0");
+                        WriteRegistrySetting(KSeFModeAutoRestore.Section, KSeFModeAutoRestore.ModeKey, "0");
                         string missing;
                         string credMissingTxt = "sposobu logowania (tokena albo certyfikatu)";
                         if (nipEmpty && noCredentials) missing = "brak NIP i " + credMissingTxt;
@@ -463,7 +464,7 @@ namespace KSeFClient.Forms
                 }
 
                 // Save config regardless of auth status
-                WriteRegistrySetting("Konfiguracja", "TrybKSeF", chkKSeFMode.Checked ? "1" : "0");
+                WriteRegistrySetting(KSeFModeAutoRestore.Section, KSeFModeAutoRestore.ModeKey, chkKSeFMode.Checked ? "1" : "0");
 
                 if (chkKSeFMode.Checked)
                 {
@@ -580,7 +581,7 @@ namespace KSeFClient.Forms
             if (m_IsLoading) return;
             string nip = NipValidator.NormalizeNIP(txtNIP.Text.Trim());
             string section = _configService.GetConfigSectionForNIP(nip);
-            IniFileHelper.WriteValue(section, "DownloadSubject1", chkPobierajSprzedazowe.Checked ? "1" : "0", "C:\\DALNEMEX\\KSEF2027\\ksef_config.ini");
+            IniFileHelper.WriteValue(section, "DownloadSubject1", chkPobierajSprzedazowe.Checked ? "1" : "0", AppConstants.ConfigFile);
             _logger.Log(chkPobierajSprzedazowe.Checked ? "Ustawienie: pobieranie faktur sprzedazowych (Subject1) WLACZONE - sekcja [" + section + "]" : "Ustawienie: pobieranie faktur sprzedazowych (Subject1) WYLACZONE - sekcja [" + section + "]");
         }
 
@@ -590,10 +591,10 @@ namespace KSeFClient.Forms
             {
                 string nip = NipValidator.NormalizeNIP(txtNIP.Text.Trim());
                 string section = _configService.GetConfigSectionForNIP(nip);
-                // Odczyt: cfgSection > fallback [KSeF]
-                string val = IniFileHelper.ReadValue(section, "DownloadSubject1", "", "C:\\DALNEMEX\\KSEF2027\\ksef_config.ini");
-                if (string.IsNullOrEmpty(val) && section != "KSeF")
-                    val = IniFileHelper.ReadValue("KSeF", "DownloadSubject1", "", "C:\\DALNEMEX\\KSEF2027\\ksef_config.ini");
+                // Odczyt: section > fallback [KSeF]
+                string val = IniFileHelper.ReadValue(section, "DownloadSubject1", "", AppConstants.ConfigFile);
+                if (string.IsNullOrEmpty(val) && section != AppConstants.ConfigSection)
+                    val = IniFileHelper.ReadValue(AppConstants.ConfigSection, "DownloadSubject1", "", AppConstants.ConfigFile);
                 bool oldIsLoading = m_IsLoading;
                 // Raises the loading flag so setting Checked does not write the value straight
                 // back to the ini, then restores the caller's flag.
@@ -617,9 +618,9 @@ namespace KSeFClient.Forms
         /// </summary>
         private void ProcessSignalFile()
         {
-            string errorFile = System.IO.Path.Combine("C:\\DALNEMEX\\KSEF2027\\signal", "error.cmd");
-            string doneFile = System.IO.Path.Combine("C:\\DALNEMEX\\KSEF2027\\signal", "done.cmd");
-            string ksefFile = _signalService.GetSignalFilePath("ksef.cmd");
+            string errorFile = System.IO.Path.Combine(AppConstants.SignalFolder, AppConstants.SignalFileError);
+            string doneFile = System.IO.Path.Combine(AppConstants.SignalFolder, AppConstants.SignalFileDone);
+            string ksefFile = _signalService.GetSignalFilePath(AppConstants.SignalFileSync);
 
             try
             {
@@ -645,9 +646,9 @@ namespace KSeFClient.Forms
                     // left from earlier.
                     if (string.IsNullOrEmpty(currentProfileNIP))
                     {
-                        txtSyncFolder.Text = "C:\\DALNEMEX\\KSEF2027\\in";
-                        txtBatchFolder.Text = "C:\\DALNEMEX\\KSEF2027\\out";
-                        txtUpoFolder.Text = "C:\\DALNEMEX\\KSEF2027\\upo";
+                        txtSyncFolder.Text = AppConstants.DefaultInFolder;
+                        txtBatchFolder.Text = AppConstants.DefaultOutFolder;
+                        txtUpoFolder.Text = AppConstants.DefaultUpoFolder;
                         _logger.Log("Sygnal bez NIP= (fvat2026 START) - wymuszono sciezki bez NIP");
                     }
 
@@ -691,10 +692,10 @@ namespace KSeFClient.Forms
                         if (primaryEmpty)
                         {
                             string nipFromGlobal = NipValidator.NormalizeNIP(
-                                IniFileHelper.ReadValue("KSeF", "NIP", "", "C:\\DALNEMEX\\KSEF2027\\ksef_config.ini"));
+                                IniFileHelper.ReadValue(AppConstants.ConfigSection, "NIP", "", AppConstants.ConfigFile));
                             if (nipFromGlobal.Length == 10)
                             {
-                                string nipSubFolder = System.IO.Path.Combine("C:\\DALNEMEX\\KSEF2027", nipFromGlobal, "out");
+                                string nipSubFolder = System.IO.Path.Combine(AppConstants.BaseFolder, nipFromGlobal, "out");
                                 if (System.IO.Directory.Exists(nipSubFolder) &&
                                     System.IO.Directory.GetFiles(nipSubFolder, "*.xml").Length > 0)
                                 {
@@ -737,7 +738,7 @@ namespace KSeFClient.Forms
                         bool authSuccess = false;
                         // Up to three attempts with RETRY_DELAY_MS between them. Only the gaps
                         // after attempts 1 and 2 wait, so there are at most two delays.
-                        for (int attempt = 1; attempt <= 3; attempt++)
+                        for (int attempt = 1; attempt <= MAX_AUTH_RETRIES; attempt++)
                         {
                             _logger.Log("Próba uwierzytelnienia " + attempt + " z 3...");
                             Application.DoEvents();
@@ -748,7 +749,7 @@ namespace KSeFClient.Forms
                                 break;
                             }
                             _logger.Log("Próba " + attempt + " nieudana");
-                            if (attempt < 3)
+                            if (attempt < MAX_AUTH_RETRIES)
                             {
                                 int delayEnd = Environment.TickCount + RETRY_DELAY_MS;
                                 // Keeps the UI responsive while waiting by pumping messages in 100

@@ -10,6 +10,7 @@ using KSeFClient.Infrastructure;
 using System.Linq;
 using KSeFClient.Services;
 using System.Collections.Concurrent;
+using KSeFClient.Constants;
 
 namespace KSeFClient.Forms
 {
@@ -110,7 +111,7 @@ namespace KSeFClient.Forms
                 int updated = 0;
 
                 bool downloadUpo = false;
-                string upoFolder = "C:\\DALNEMEX\\KSEF2027\\upo";
+                string upoFolder = AppConstants.DefaultUpoFolder;
                 try
                 {
                     string activeNip = AppState.Instance.CurrentProfileNIP;
@@ -125,7 +126,7 @@ namespace KSeFClient.Forms
                 catch { }
                 // Falls back to the default folder if the config was unreadable or gave an empty
                 // value.
-                if (string.IsNullOrEmpty(upoFolder)) upoFolder = "C:\\DALNEMEX\\KSEF2027\\upo";
+                if (string.IsNullOrEmpty(upoFolder)) upoFolder = AppConstants.DefaultUpoFolder;
 
                 foreach (string ksefSession in ksefSessionsSet)
                 {
@@ -489,8 +490,8 @@ namespace KSeFClient.Forms
                     {
                         // The signal file holds the count of invoices updated in this run and is
                         // written only when that count is above zero.
-                        string refreshPath = Path.Combine("C:\\DALNEMEX\\KSEF2027\\signal", "refresh.cmd");
-                        Directory.CreateDirectory("C:\\DALNEMEX\\KSEF2027\\signal");
+                        string refreshPath = Path.Combine(AppConstants.SignalFolder, AppConstants.SignalFileRefresh);
+                        Directory.CreateDirectory(AppConstants.SignalFolder);
                         File.WriteAllText(refreshPath, updated.ToString(), Encoding.GetEncoding(1250));
                     }
                     catch (Exception refEx)
@@ -533,20 +534,20 @@ namespace KSeFClient.Forms
             {
                 string currentNip = AppState.Instance.CurrentProfileNIP ?? "";
                 Dictionary<string, string> folders = _configService.GetFoldersForNIP(currentNip);
-                string primaryBase = folders.ContainsKey("BaseFolder") ? folders["BaseFolder"] : @"C:\DALNEMEX\KSEF2027";
-                if (string.IsNullOrWhiteSpace(primaryBase)) primaryBase = @"C:\DALNEMEX\KSEF2027";
+                string primaryBase = folders.ContainsKey("BaseFolder") ? folders["BaseFolder"] : AppConstants.BaseFolder;
+                if (string.IsNullOrWhiteSpace(primaryBase)) primaryBase = AppConstants.BaseFolder;
                 list.Add(primaryBase);
 
                 if (string.IsNullOrWhiteSpace(currentNip))
                 {
-                    string defaultConfigPath = @"C:\DALNEMEX\KSEF2027\ksef_config.ini";
-                    string defaultNipRaw = IniFileHelper.ReadValue("KSeF", "NIP", "", defaultConfigPath);
+                    string defaultConfigPath = AppConstants.ConfigFile;
+                    string defaultNipRaw = IniFileHelper.ReadValue(AppConstants.ConfigSection, "NIP", "", defaultConfigPath);
                     string defaultNip = NipValidator.NormalizeNIP(defaultNipRaw);
                     // The per-NIP folder is added only for a normalized 10-digit NIP, and only
                     // when its out/info folder exists.
                     if (defaultNip.Length == 10)
                     {
-                        string perNipFolder = Path.Combine(@"C:\DALNEMEX\KSEF2027", defaultNip);
+                        string perNipFolder = Path.Combine(AppConstants.BaseFolder, defaultNip);
                         // The same folder is never listed twice; names compare case-insensitively.
                         if (list.FindIndex(x => string.Equals(x, perNipFolder, StringComparison.OrdinalIgnoreCase)) < 0)
                         {
@@ -557,7 +558,7 @@ namespace KSeFClient.Forms
                 }
                 else
                 {
-                    string defaultBase = @"C:\DALNEMEX\KSEF2027";
+                    string defaultBase = AppConstants.BaseFolder;
                     if (list.FindIndex(x => string.Equals(x, defaultBase, StringComparison.OrdinalIgnoreCase)) < 0)
                     {
                         string defaultInfoPath = Path.Combine(defaultBase, "out", "info");
@@ -672,12 +673,12 @@ namespace KSeFClient.Forms
                     // The extra paths come from the scanned tree, not from the NIP typed in the
                     // form: a per-NIP folder is named by its NIP, and the default folder, which has
                     // none, is searched alone.
-                    if (string.Equals(Path.GetDirectoryName(baseFolder), @"C:\DALNEMEX\KSEF2027", StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(Path.GetDirectoryName(baseFolder), AppConstants.BaseFolder, StringComparison.OrdinalIgnoreCase))
                         sourceNip = Path.GetFileName(baseFolder);
                     if (!string.IsNullOrEmpty(sourceNip))
                     {
-                        string perNipError = Path.Combine(@"C:\DALNEMEX\KSEF2027", sourceNip, "out", "error", baseName + ".error");
-                        string defaultError = Path.Combine(@"C:\DALNEMEX\KSEF2027", "out", "error", baseName + ".error");
+                        string perNipError = Path.Combine(AppConstants.BaseFolder, sourceNip, "out", "error", baseName + ".error");
+                        string defaultError = Path.Combine(AppConstants.BaseFolder, "out", "error", baseName + ".error");
                         if (!searchPaths.Contains(perNipError)) searchPaths.Add(perNipError);
                         if (!searchPaths.Contains(defaultError)) searchPaths.Add(defaultError);
                     }

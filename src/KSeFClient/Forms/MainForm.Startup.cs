@@ -31,9 +31,9 @@ namespace KSeFClient.Forms
 
         // --- Automatyczne przywracanie trybu KSeF (rejestr Windows) ---
         private readonly KSeFModeAutoRestore _modeRestore = new KSeFModeAutoRestore(
-            key => ReadRegistrySetting("Konfiguracja", key, ""),
-            (key, value) => WriteRegistrySetting("Konfiguracja", key, value),
-            key => DeleteRegistrySetting("Konfiguracja", key));
+            key => ReadRegistrySetting(KSeFModeAutoRestore.Section, key, ""),
+            (key, value) => WriteRegistrySetting(KSeFModeAutoRestore.Section, key, value),
+            key => DeleteRegistrySetting(KSeFModeAutoRestore.Section, key));
 
         #endregion
 
@@ -257,8 +257,8 @@ private void MainForm_Load(object sender, EventArgs e)
                 // v10.0.2: dodatkowe katalogi KSeF2027 ktore moga nie istniec
                 try
                 {
-                    Directory.CreateDirectory(@"C:\DALNEMEX\KSEF2027");
-                    Directory.CreateDirectory(@"C:\DALNEMEX\KSEF2027\signal");
+                    Directory.CreateDirectory(AppConstants.BaseFolder);
+                    Directory.CreateDirectory(AppConstants.SignalFolder);
                 }
                 catch { }
 
@@ -273,8 +273,8 @@ private void MainForm_Load(object sender, EventArgs e)
                 _logger.LogStartup("Konfiguracja zaladowana z INI");
 
                 // v10.0.16: Weryfikacja wczytania NIP — diagnostyka problemu z NIP w configu
-                string activeNIP = IniFileHelper.ReadValue("KSeF", "ActiveNIP", "",
-                    @"C:\DALNEMEX\KSEF2027\ksef_config.ini").Trim();
+                string activeNIP = IniFileHelper.ReadValue(AppConstants.ConfigSection, "ActiveNIP", "",
+                    AppConstants.ConfigFile).Trim();
                 string cleanActiveNIP = NipValidator.NormalizeNIP(activeNIP);
                 _lastActiveNIP = cleanActiveNIP;
                 
@@ -300,7 +300,7 @@ private void MainForm_Load(object sender, EventArgs e)
                 _logger.LogStartup("SignalFolder: C:\\DALNEMEX\\KSEF2027\\signal");
 
                 // Stany checkboxów (rejestr Windows)
-                chkKSeFMode.Checked = ReadRegistrySetting("Konfiguracja", "TrybKSeF", "0") == "1";
+                chkKSeFMode.Checked = ReadRegistrySetting(KSeFModeAutoRestore.Section, KSeFModeAutoRestore.ModeKey, "0") == "1";
                 chkWysylajZagraniczne.Checked = ReadRegistrySetting("Filtrowanie", "WysylajZagraniczne", "1") == "1";
                 chkWysylajPrywatne.Checked = ReadRegistrySetting("Filtrowanie", "WysylajPrywatne", "1") == "1";
                 chkOgraniczNazwa.Checked = ReadRegistrySetting("Konfiguracja", "OgraniczDlugoscNazwy", "1") == "1";
@@ -317,7 +317,7 @@ private void MainForm_Load(object sender, EventArgs e)
                     if (string.IsNullOrEmpty(txtNIP.Text.Trim()) || !HasUsableAuthMethod())
                     {
                         chkKSeFMode.Checked = false;
-                        WriteRegistrySetting("Konfiguracja", "TrybKSeF", "0");
+                        WriteRegistrySetting(KSeFModeAutoRestore.Section, KSeFModeAutoRestore.ModeKey, "0");
                     }
                 }
 
@@ -609,12 +609,12 @@ private void MainForm_Load(object sender, EventArgs e)
                         return;
                     }
 
-                    _authSettings.AuthMethod = "InternalCertificate";
+                    _authSettings.AuthMethod = KSeFAuthMethods.InternalCertificate;
                     _authSettings.CertThumbprint = thumbprint;
                     _authSettings.KsefCertSerial = status.CertificateSerialNumber;
                     SaveAuthSettings();
                     _selectedCert = _certStore.FindByThumbprint(thumbprint);
-                    cboAuthMethod.SelectedIndex = MethodToIndex("InternalCertificate");
+                    cboAuthMethod.SelectedIndex = MethodToIndex(KSeFAuthMethods.InternalCertificate);
                     lblCertInfo.Text = KSeFCertificateStore.Describe(_selectedCert);
                     // Reloads the certificate list so the newly issued certificate appears without
                     // a manual refresh.

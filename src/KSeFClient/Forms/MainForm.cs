@@ -171,7 +171,7 @@ namespace KSeFClient.Forms
                     lblCertInfo.Text = _selectedCert != null
                         ? KSeFClient.Services.KSeFCertificateStore.Describe(_selectedCert)
                         : "Zapisany certyfikat nie został odnaleziony w magazynie Windows";
-                } else if (_authSettings.AuthMethod == "Pfx" && !string.IsNullOrEmpty(_authSettings.PfxPath)) {
+                } else if (_authSettings.AuthMethod == KSeFAuthMethods.Pfx && !string.IsNullOrEmpty(_authSettings.PfxPath)) {
                     lblCertInfo.Text = "Plik PFX: " + _authSettings.PfxPath;
                     // The decrypted PFX password is cached in memory so later logins do not have
                     // to decrypt or prompt again.
@@ -257,19 +257,19 @@ namespace KSeFClient.Forms
         /// </summary>
         static int MethodToIndex(string method) {
             switch (method) {
-                case "Certificate": return 1;
-                case "Pfx": return 2;
-                case "InternalCertificate": return 3;
+                case KSeFAuthMethods.Certificate: return 1;
+                case KSeFAuthMethods.Pfx: return 2;
+                case KSeFAuthMethods.InternalCertificate: return 3;
                 default: return 0;
             }
         }
 
         static string IndexToMethod(int index) {
             switch (index) {
-                case 1: return "Certificate";
-                case 2: return "Pfx";
-                case 3: return "InternalCertificate";
-                default: return "Token";
+                case 1: return KSeFAuthMethods.Certificate;
+                case 2: return KSeFAuthMethods.Pfx;
+                case 3: return KSeFAuthMethods.InternalCertificate;
+                default: return KSeFAuthMethods.Token;
             }
         }
 
@@ -280,7 +280,7 @@ namespace KSeFClient.Forms
         /// </summary>
         private void UpdateAuthTabState() {
             bool certBased = _authSettings.IsCertificateBased;
-            bool pfx = _authSettings.AuthMethod == "Pfx";
+            bool pfx = _authSettings.AuthMethod == KSeFAuthMethods.Pfx;
 
             cmdSelectCert.Visible = certBased && !pfx;
             cmdBrowsePfx.Visible = pfx;
@@ -500,7 +500,7 @@ namespace KSeFClient.Forms
             // PFX path: the password comes first from memory, then from the protected copy in
             // settings; only an interactive call may prompt. A prompted password is kept in memory
             // for the session but is not written back to settings here.
-            if (_authSettings.AuthMethod == "Pfx") {
+            if (_authSettings.AuthMethod == KSeFAuthMethods.Pfx) {
                 string password = _pfxPasswordPlain;
                 if (string.IsNullOrEmpty(password))
                     password = KSeFClient.Infrastructure.SecretProtector.Unprotect(_authSettings.PfxPasswordProtected);

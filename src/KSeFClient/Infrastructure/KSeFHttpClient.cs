@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
+using KSeFClient.Constants;
 
 namespace KSeFClient.Infrastructure
 {
@@ -36,7 +37,7 @@ namespace KSeFClient.Infrastructure
 			// 120000 ms is 120 s per request, including reading the body. When it elapses,
 			// SendAsync throws TaskCanceledException, which each method maps to its timeout
 			// message.
-			_client.Timeout = TimeSpan.FromMilliseconds(120000);
+			_client.Timeout = TimeSpan.FromMilliseconds(AppConstants.HttpTimeoutLongMs);
 			_client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 		}
 

@@ -12,13 +12,13 @@ namespace KSeFClient.Infrastructure
         private readonly string _startupLogPath;
         private string _lastStartupMessage;
         private DateTime _lastStartupMessageAt;
-        private const string ErrorLogPath = @"C:\DALNEMEX\KSEF2027\error.log";
+        private const string ErrorLogPath = AppConstants.ErrorLogFile;
         private readonly object _startupLogLock = new object();
         private static readonly Encoding Win1250 = Encoding.GetEncoding(1250);
 
         public Logger()
         {
-            _startupLogPath = @"C:\DALNEMEX\KSEF2027\ksef_startup.log";
+            _startupLogPath = AppConstants.StartupLogFile;
         }
 
         /// <summary>

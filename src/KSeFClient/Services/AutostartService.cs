@@ -30,7 +30,7 @@ namespace KSeFClient.Services
                 // Without a path no command can be built, so the registry is left untouched.
                 if (string.IsNullOrEmpty(exePath)) return "Autostart: BLAD - nie udalo sie ustalic sciezki EXE";
                 // The path is quoted so folders containing spaces still parse as one path.
-                string expected = "\"" + exePath + "\" /tray";
+                string expected = "\"" + exePath + "\" " + TraySwitch;
 
                 using (RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RUN_KEY))
                 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using KSeFClient.Infrastructure;
 using KSeFClient.Models;
+using KSeFClient.Constants;
 
 namespace KSeFClient.Services
 {
@@ -25,7 +26,7 @@ namespace KSeFClient.Services
             // Empty and "0" both mean "no taxpayer" and map to the global [KSeF] section; any
             // other normalised value, whatever its length, gets its own KSeF_<nip> section.
             if (string.IsNullOrEmpty(normalized) || normalized == "0")
-                return "KSeF";
+                return AppConstants.ConfigSection;
             return "KSeF_" + normalized;
         }
 
@@ -39,19 +40,19 @@ namespace KSeFClient.Services
             {
                 EnsureBaseFolder();
                 var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                result["NIP"] = ReadIni("KSeF", "NIP", "");
-                result["Environment"] = ReadIni("KSeF", "Environment", "TEST");
-                result["SyncDays"] = ReadIni("KSeF", "SyncDays", "30");
-                result["DownloadUpo"] = ReadIni("KSeF", "DownloadUpo", "0");
-                result["SyncFolder"] = ReadIni("KSeF", "SyncFolder", @"C:\DALNEMEX\KSEF2027\in");
-                result["BatchFolder"] = ReadIni("KSeF", "BatchFolder", @"C:\DALNEMEX\KSEF2027\out");
-                result["UpoFolder"] = ReadIni("KSeF", "UpoFolder", @"C:\DALNEMEX\KSEF2027\upo");
-                result["Token_TEST"] = ReadIni("KSeF", "Token_TEST", "");
-                result["Token_DEMO"] = ReadIni("KSeF", "Token_DEMO", "");
-                result["Token_PROD"] = ReadIni("KSeF", "Token_PROD", "");
+                result["NIP"] = ReadIni(AppConstants.ConfigSection, "NIP", "");
+                result["Environment"] = ReadIni(AppConstants.ConfigSection, "Environment", "TEST");
+                result["SyncDays"] = ReadIni(AppConstants.ConfigSection, "SyncDays", "30");
+                result["DownloadUpo"] = ReadIni(AppConstants.ConfigSection, "DownloadUpo", "0");
+                result["SyncFolder"] = ReadIni(AppConstants.ConfigSection, "SyncFolder", AppConstants.DefaultInFolder);
+                result["BatchFolder"] = ReadIni(AppConstants.ConfigSection, "BatchFolder", AppConstants.DefaultOutFolder);
+                result["UpoFolder"] = ReadIni(AppConstants.ConfigSection, "UpoFolder", AppConstants.DefaultUpoFolder);
+                result["Token_TEST"] = ReadIni(AppConstants.ConfigSection, "Token_TEST", "");
+                result["Token_DEMO"] = ReadIni(AppConstants.ConfigSection, "Token_DEMO", "");
+                result["Token_PROD"] = ReadIni(AppConstants.ConfigSection, "Token_PROD", "");
 
                 // Legacy Token (jednotokenowy) -> przypisz do aktualnego srodowiska jesli nowe klucze puste
-                string legacyToken = ReadIni("KSeF", "Token", "");
+                string legacyToken = ReadIni(AppConstants.ConfigSection, "Token", "");
                 if (!string.IsNullOrEmpty(legacyToken))
                 {
                     string apiEnv = result["Environment"].ToUpperInvariant();
@@ -65,7 +66,7 @@ namespace KSeFClient.Services
                         result[envKey] = legacyToken;
                         // The single-token value is written back under the per-environment key, so
                         // later loads find that key filled and leave it as is.
-                        WriteIni("KSeF", envKey, legacyToken);
+                        WriteIni(AppConstants.ConfigSection, envKey, legacyToken);
                     }
                 }
 
@@ -78,10 +79,10 @@ namespace KSeFClient.Services
                     default:      result["Token"] = result["Token_TEST"]; break;
                 }
 
-                result["DownloadEnvironment"] = ReadIni("KSeF", "DownloadEnvironment", "");
-                result["DownloadToken"] = ReadIni("KSeF", "DownloadToken", "");
-                result["AutoSyncEnabled"] = ReadIni("KSeF", "AutoSyncEnabled", "0");
-                result["AutoSyncIntervalMinutes"] = ReadIni("KSeF", "AutoSyncIntervalMinutes", "15");
+                result["DownloadEnvironment"] = ReadIni(AppConstants.ConfigSection, "DownloadEnvironment", "");
+                result["DownloadToken"] = ReadIni(AppConstants.ConfigSection, "DownloadToken", "");
+                result["AutoSyncEnabled"] = ReadIni(AppConstants.ConfigSection, "AutoSyncEnabled", "0");
+                result["AutoSyncIntervalMinutes"] = ReadIni(AppConstants.ConfigSection, "AutoSyncIntervalMinutes", "15");
                 return result;
             }
             catch (Exception ex)
@@ -120,20 +121,20 @@ namespace KSeFClient.Services
                 EnsureBaseFolder();
                 string tokenKey = GetTokenKeyForEnv(environment);
 
-                WriteIni("KSeF", "NIP", normalizedNip);
+                WriteIni(AppConstants.ConfigSection, "NIP", normalizedNip);
                 // Only the token key of the chosen environment is written; tokens of the other two
                 // environments keep their stored values.
-                WriteIni("KSeF", tokenKey, token);
-                WriteIni("KSeF", "Environment", environment);
-                WriteIni("KSeF", "SyncDays", syncDays);
-                WriteIni("KSeF", "DownloadUpo", downloadUpo);
-                WriteIni("KSeF", "SyncFolder", syncFolder);
-                WriteIni("KSeF", "BatchFolder", batchFolder);
-                WriteIni("KSeF", "UpoFolder", upoFolder);
-                WriteIni("KSeF", "DownloadEnvironment", downloadEnvironment);
-                WriteIni("KSeF", "DownloadToken", downloadToken);
-                WriteIni("KSeF", "AutoSyncEnabled", autoSyncEnabled);
-                WriteIni("KSeF", "AutoSyncIntervalMinutes", autoSyncIntervalMinutes);
+                WriteIni(AppConstants.ConfigSection, tokenKey, token);
+                WriteIni(AppConstants.ConfigSection, "Environment", environment);
+                WriteIni(AppConstants.ConfigSection, "SyncDays", syncDays);
+                WriteIni(AppConstants.ConfigSection, "DownloadUpo", downloadUpo);
+                WriteIni(AppConstants.ConfigSection, "SyncFolder", syncFolder);
+                WriteIni(AppConstants.ConfigSection, "BatchFolder", batchFolder);
+                WriteIni(AppConstants.ConfigSection, "UpoFolder", upoFolder);
+                WriteIni(AppConstants.ConfigSection, "DownloadEnvironment", downloadEnvironment);
+                WriteIni(AppConstants.ConfigSection, "DownloadToken", downloadToken);
+                WriteIni(AppConstants.ConfigSection, "AutoSyncEnabled", autoSyncEnabled);
+                WriteIni(AppConstants.ConfigSection, "AutoSyncIntervalMinutes", autoSyncIntervalMinutes);
             }
             catch (Exception ex)
             {
@@ -183,9 +184,9 @@ namespace KSeFClient.Services
                         // The global [KSeF] section is used for a NIP only when its stored NIP
                         // matches after normalisation, so data from another taxpayer is never
                         // shown under this NIP.
-                        string bareNip = NipValidator.NormalizeNIP(ReadIni("KSeF", "NIP", ""));
+                        string bareNip = NipValidator.NormalizeNIP(ReadIni(AppConstants.ConfigSection, "NIP", ""));
                         if (bareNip == normalized)
-                            section = "KSeF";
+                            section = AppConstants.ConfigSection;
                         else
                         {
                             // A NIP with no profile gets fresh defaults with empty folders and
@@ -219,9 +220,9 @@ namespace KSeFClient.Services
                 result["Environment"] = ReadIni(section, "Environment", "TEST");
                 result["SyncDays"] = ReadIni(section, "SyncDays", "30");
                 result["DownloadUpo"] = ReadIni(section, "DownloadUpo", "1");
-                result["SyncFolder"] = ReadIni(section, "SyncFolder", @"C:\DALNEMEX\KSEF2027\in");
-                result["BatchFolder"] = ReadIni(section, "BatchFolder", @"C:\DALNEMEX\KSEF2027\out");
-                result["UpoFolder"] = ReadIni(section, "UpoFolder", @"C:\DALNEMEX\KSEF2027\upo");
+                result["SyncFolder"] = ReadIni(section, "SyncFolder", AppConstants.DefaultInFolder);
+                result["BatchFolder"] = ReadIni(section, "BatchFolder", AppConstants.DefaultOutFolder);
+                result["UpoFolder"] = ReadIni(section, "UpoFolder", AppConstants.DefaultUpoFolder);
                 result["DownloadEnvironment"] = ReadIni(section, "DownloadEnvironment", "");
                 result["DownloadToken"] = ReadIni(section, "DownloadToken", "");
                 result["AutoSyncEnabled"] = ReadIni(section, "AutoSyncEnabled", "0");
@@ -315,20 +316,20 @@ namespace KSeFClient.Services
                 if (!string.IsNullOrEmpty(autoSyncIntervalMinutes)) WriteIni(section, "AutoSyncIntervalMinutes", autoSyncIntervalMinutes);
 
                 // Zapisz NIP i ustawienia rowniez do [KSeF] jako aktualny kontekst
-                WriteIni("KSeF", "NIP", normalizedNip);
-                WriteIni("KSeF", tokenKey, token);
-                WriteIni("KSeF", "Environment", environment);
-                WriteIni("KSeF", "SyncDays", syncDays);
-                WriteIni("KSeF", "DownloadUpo", downloadUpo);
-                WriteIni("KSeF", "SyncFolder", syncFolder);
-                WriteIni("KSeF", "BatchFolder", batchFolder);
-                WriteIni("KSeF", "UpoFolder", upoFolder);
+                WriteIni(AppConstants.ConfigSection, "NIP", normalizedNip);
+                WriteIni(AppConstants.ConfigSection, tokenKey, token);
+                WriteIni(AppConstants.ConfigSection, "Environment", environment);
+                WriteIni(AppConstants.ConfigSection, "SyncDays", syncDays);
+                WriteIni(AppConstants.ConfigSection, "DownloadUpo", downloadUpo);
+                WriteIni(AppConstants.ConfigSection, "SyncFolder", syncFolder);
+                WriteIni(AppConstants.ConfigSection, "BatchFolder", batchFolder);
+                WriteIni(AppConstants.ConfigSection, "UpoFolder", upoFolder);
                 // In [KSeF] the download settings are only overwritten when given, while the
                 // per-NIP section above always takes them, even when empty.
-                if (!string.IsNullOrEmpty(downloadEnvironment)) WriteIni("KSeF", "DownloadEnvironment", downloadEnvironment);
-                if (!string.IsNullOrEmpty(downloadToken)) WriteIni("KSeF", "DownloadToken", downloadToken);
-                if (!string.IsNullOrEmpty(autoSyncEnabled)) WriteIni("KSeF", "AutoSyncEnabled", autoSyncEnabled);
-                if (!string.IsNullOrEmpty(autoSyncIntervalMinutes)) WriteIni("KSeF", "AutoSyncIntervalMinutes", autoSyncIntervalMinutes);
+                if (!string.IsNullOrEmpty(downloadEnvironment)) WriteIni(AppConstants.ConfigSection, "DownloadEnvironment", downloadEnvironment);
+                if (!string.IsNullOrEmpty(downloadToken)) WriteIni(AppConstants.ConfigSection, "DownloadToken", downloadToken);
+                if (!string.IsNullOrEmpty(autoSyncEnabled)) WriteIni(AppConstants.ConfigSection, "AutoSyncEnabled", autoSyncEnabled);
+                if (!string.IsNullOrEmpty(autoSyncIntervalMinutes)) WriteIni(AppConstants.ConfigSection, "AutoSyncIntervalMinutes", autoSyncIntervalMinutes);
             }
             catch (Exception ex)
             {
@@ -345,7 +346,7 @@ namespace KSeFClient.Services
         {
             try
             {
-                string root = @"C:\DALNEMEX\KSEF2027";
+                string root = AppConstants.BaseFolder;
                 if (!Directory.Exists(root))
                     return null;
                 string foundNip = null;
@@ -382,12 +383,12 @@ namespace KSeFClient.Services
             // An empty normalised NIP reads from [KSeF] directly; otherwise the per-NIP section is
             // tried first.
             string section = !string.IsNullOrEmpty(NipValidator.NormalizeNIP(nip))
-                ? GetConfigSectionForNIP(nip) : "KSeF";
+                ? GetConfigSectionForNIP(nip) : AppConstants.ConfigSection;
             string tokenKey = GetTokenKeyForEnv(envName);
             string token = ReadIni(section, tokenKey, "");
             // fallback: jeśli NIP-specific sekcja nie ma tokenu, spróbuj globalnie
-            if (string.IsNullOrEmpty(token) && section != "KSeF")
-                token = ReadIni("KSeF", tokenKey, "");
+            if (string.IsNullOrEmpty(token) && section != AppConstants.ConfigSection)
+                token = ReadIni(AppConstants.ConfigSection, tokenKey, "");
             return token;
         }
 
@@ -396,7 +397,7 @@ namespace KSeFClient.Services
         public Dictionary<string, string> GetFoldersForNIP(string nip)
         {
             var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            string baseRoot = @"C:\DALNEMEX\KSEF2027";
+            string baseRoot = AppConstants.BaseFolder;
             string normalized = NipValidator.NormalizeNIP(nip);
             // Empty or "0" puts every folder straight under the root, e.g. root\out; a NIP gives
             // root\1234567890\out.
@@ -410,7 +411,7 @@ namespace KSeFClient.Services
             result["UpoFolder"] = Path.Combine(baseFolder, "upo");
             result["BatchFolder"] = Path.Combine(baseFolder, "batch");
             // The signal folder is one shared path, the same for every NIP.
-            result["SignalFolder"] = @"C:\DALNEMEX\KSEF2027\signal";
+            result["SignalFolder"] = AppConstants.SignalFolder;
             result["ArchiveFolder"] = Path.Combine(baseFolder, "in", "archive");
             result["InfoFolder"] = Path.Combine(baseFolder, "out", "info");
             result["ErrorFolder"] = Path.Combine(baseFolder, "out", "error");
@@ -456,9 +457,9 @@ namespace KSeFClient.Services
         {
             switch ((environment ?? "").Trim().ToUpperInvariant())
             {
-                case "TEST": return "https://api-test.ksef.mf.gov.pl/v2";
-                case "DEMO": return "https://api-demo.ksef.mf.gov.pl/v2";
-                case "PROD": return "https://api.ksef.mf.gov.pl/v2";
+                case "TEST": return AppConstants.EnvTest;
+                case "DEMO": return AppConstants.EnvDemo;
+                case "PROD": return AppConstants.EnvProd;
             }
             // Any other environment name, including null or empty, uses the base address from the
             // current application config.
@@ -479,8 +480,8 @@ namespace KSeFClient.Services
         {
             try
             {
-                string batchFolder = ReadIni("KSeF", "BatchFolder", "");
-                string nip = NipValidator.NormalizeNIP(ReadIni("KSeF", "NIP", ""));
+                string batchFolder = ReadIni(AppConstants.ConfigSection, "BatchFolder", "");
+                string nip = NipValidator.NormalizeNIP(ReadIni(AppConstants.ConfigSection, "NIP", ""));
                 // Without a usable NIP in [KSeF] there is no per-NIP path to check against, so
                 // nothing is repaired.
                 if (string.IsNullOrEmpty(nip) || nip == "0") return;
@@ -492,9 +493,9 @@ namespace KSeFClient.Services
                 if (batchFolder.IndexOf(@"\" + nip + @"\", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     // BatchFolder w [KSeF] jest per-NIP - przywróć do domyślnych
-                    WriteIni("KSeF", "SyncFolder", @"C:\DALNEMEX\KSEF2027\in");
-                    WriteIni("KSeF", "BatchFolder", @"C:\DALNEMEX\KSEF2027\out");
-                    WriteIni("KSeF", "UpoFolder", @"C:\DALNEMEX\KSEF2027\upo");
+                    WriteIni(AppConstants.ConfigSection, "SyncFolder", AppConstants.DefaultInFolder);
+                    WriteIni(AppConstants.ConfigSection, "BatchFolder", AppConstants.DefaultOutFolder);
+                    WriteIni(AppConstants.ConfigSection, "UpoFolder", AppConstants.DefaultUpoFolder);
                     logger.Log("RepairConfigFolders: Naprawiono [KSeF] - usunięto per-NIP ścieżki");
                     bareFolderWasPerNip = true;
                 }
@@ -508,9 +509,9 @@ namespace KSeFClient.Services
                     ksefNipBatchFolder.IndexOf(@"\" + nip + @"\", StringComparison.OrdinalIgnoreCase) < 0)
                 {
                     // BatchFolder bez NIP - zamień na per-NIP
-                    WriteIni(section, "SyncFolder", @"C:\DALNEMEX\KSEF2027\" + nip + @"\in");
-                    WriteIni(section, "BatchFolder", @"C:\DALNEMEX\KSEF2027\" + nip + @"\out");
-                    WriteIni(section, "UpoFolder", @"C:\DALNEMEX\KSEF2027\" + nip + @"\upo");
+                    WriteIni(section, "SyncFolder", AppConstants.BaseFolder + @"\" + nip + @"\in");
+                    WriteIni(section, "BatchFolder", AppConstants.BaseFolder + @"\" + nip + @"\out");
+                    WriteIni(section, "UpoFolder", AppConstants.BaseFolder + @"\" + nip + @"\upo");
                     logger.Log("RepairConfigFolders: Naprawiono [" + section + "] - dodano per-NIP ścieżki (SyncFolder, BatchFolder, UpoFolder)");
                     bareFolderWasPerNip = true;
                 }
@@ -534,9 +535,9 @@ namespace KSeFClient.Services
                 if (!string.IsNullOrEmpty(upoFolder) && nip.Length == 10 &&
                     upoFolder.IndexOf(@"\" + nip + @"\", StringComparison.OrdinalIgnoreCase) < 0)
                 {
-                    WriteIni(section, "SyncFolder", @"C:\DALNEMEX\KSEF2027\" + nip + @"\in");
-                    WriteIni(section, "BatchFolder", @"C:\DALNEMEX\KSEF2027\" + nip + @"\out");
-                    WriteIni(section, "UpoFolder", @"C:\DALNEMEX\KSEF2027\" + nip + @"\upo");
+                    WriteIni(section, "SyncFolder", AppConstants.BaseFolder + @"\" + nip + @"\in");
+                    WriteIni(section, "BatchFolder", AppConstants.BaseFolder + @"\" + nip + @"\out");
+                    WriteIni(section, "UpoFolder", AppConstants.BaseFolder + @"\" + nip + @"\upo");
                     logger.Log("RepairConfigFolders: Naprawiono sciezki w [" + section + "] - UpoFolder byl: [" + upoFolder + "]");
                     bareFolderWasPerNip = true;
                 }
@@ -556,24 +557,24 @@ namespace KSeFClient.Services
         {
             // Update settings share the [KSeF] section and file with the profile, so their key
             // names must not clash with profile keys.
-            return IniFileHelper.ReadValue("KSeF", key, defaultValue, @"C:\DALNEMEX\KSEF2027\ksef_config.ini");
+            return IniFileHelper.ReadValue(AppConstants.ConfigSection, key, defaultValue, AppConstants.ConfigFile);
         }
 
         public void WriteUpdateSetting(string key, string value)
         {
-            IniFileHelper.WriteValue("KSeF", key, value, @"C:\DALNEMEX\KSEF2027\ksef_config.ini");
+            IniFileHelper.WriteValue(AppConstants.ConfigSection, key, value, AppConstants.ConfigFile);
         }
 
         // ---- private helpers ----
 
         private string ReadIni(string section, string key, string defaultValue)
         {
-            return IniFileHelper.ReadValue(section, key, defaultValue, @"C:\DALNEMEX\KSEF2027\ksef_config.ini");
+            return IniFileHelper.ReadValue(section, key, defaultValue, AppConstants.ConfigFile);
         }
 
         private void WriteIni(string section, string key, string value)
         {
-            IniFileHelper.WriteValue(section, key, value, @"C:\DALNEMEX\KSEF2027\ksef_config.ini");
+            IniFileHelper.WriteValue(section, key, value, AppConstants.ConfigFile);
         }
 
         /// <summary>
@@ -604,40 +605,40 @@ namespace KSeFClient.Services
 
                 result.AuthMethod = ReadIni(section, "AuthMethod", "");
                 if (string.IsNullOrEmpty(result.AuthMethod))
-                    result.AuthMethod = ReadIni("KSeF", "AuthMethod", "Token");
+                    result.AuthMethod = ReadIni(AppConstants.ConfigSection, "AuthMethod", KSeFAuthMethods.Token);
 
                 result.CertThumbprint = ReadIni(section, thumbKey, "");
                 if (string.IsNullOrEmpty(result.CertThumbprint))
-                    result.CertThumbprint = ReadIni("KSeF", thumbKey, "");
+                    result.CertThumbprint = ReadIni(AppConstants.ConfigSection, thumbKey, "");
 
                 result.PfxPath = ReadIni(section, "AuthPfxPath", "");
                 if (string.IsNullOrEmpty(result.PfxPath))
-                    result.PfxPath = ReadIni("KSeF", "AuthPfxPath", "");
+                    result.PfxPath = ReadIni(AppConstants.ConfigSection, "AuthPfxPath", "");
 
                 result.PfxPasswordProtected = ReadIni(section, "AuthPfxPassword", "");
                 if (string.IsNullOrEmpty(result.PfxPasswordProtected))
-                    result.PfxPasswordProtected = ReadIni("KSeF", "AuthPfxPassword", "");
+                    result.PfxPasswordProtected = ReadIni(AppConstants.ConfigSection, "AuthPfxPassword", "");
 
                 result.SubjectIdentifierType = ReadIni(section, "AuthSubjectIdType", "");
                 if (string.IsNullOrEmpty(result.SubjectIdentifierType))
-                    result.SubjectIdentifierType = ReadIni("KSeF", "AuthSubjectIdType", "certificateSubject");
+                    result.SubjectIdentifierType = ReadIni(AppConstants.ConfigSection, "AuthSubjectIdType", "certificateSubject");
 
                 result.KsefCertSerial = ReadIni(section, serialKey, "");
                 if (string.IsNullOrEmpty(result.KsefCertSerial))
-                    result.KsefCertSerial = ReadIni("KSeF", serialKey, "");
+                    result.KsefCertSerial = ReadIni(AppConstants.ConfigSection, serialKey, "");
 
                 // Offline24 certificate
                 string offThumbKey = GetAuthKeyForEnv("OfflineCertThumbprint", environment);
                 string offSerialKey = GetAuthKeyForEnv("OfflineCertSerial", environment);
                 result.OfflineCertThumbprint = ReadIni(section, offThumbKey, "");
                 if (string.IsNullOrEmpty(result.OfflineCertThumbprint))
-                    result.OfflineCertThumbprint = ReadIni("KSeF", offThumbKey, "");
+                    result.OfflineCertThumbprint = ReadIni(AppConstants.ConfigSection, offThumbKey, "");
                 result.OfflineCertSerial = ReadIni(section, offSerialKey, "");
                 if (string.IsNullOrEmpty(result.OfflineCertSerial))
-                    result.OfflineCertSerial = ReadIni("KSeF", offSerialKey, "");
+                    result.OfflineCertSerial = ReadIni(AppConstants.ConfigSection, offSerialKey, "");
 
                 if (string.IsNullOrEmpty(result.AuthMethod))
-                    result.AuthMethod = "Token";
+                    result.AuthMethod = KSeFAuthMethods.Token;
             }
             catch (Exception ex)
             {
@@ -673,16 +674,16 @@ namespace KSeFClient.Services
                 WriteAuthValue(section, offSerialKey, settings.OfflineCertSerial);
 
                 // Dublowanie jako fallback dla frameworka i starych czesci
-                if (section != "KSeF")
+                if (section != AppConstants.ConfigSection)
                 {
-                    WriteAuthValue("KSeF", "AuthMethod", settings.AuthMethod);
-                    WriteAuthValue("KSeF", thumbKey, settings.CertThumbprint);
-                    WriteAuthValue("KSeF", "AuthPfxPath", settings.PfxPath);
-                    WriteAuthValue("KSeF", "AuthPfxPassword", settings.PfxPasswordProtected);
-                    WriteAuthValue("KSeF", "AuthSubjectIdType", settings.SubjectIdentifierType);
-                    WriteAuthValue("KSeF", serialKey, settings.KsefCertSerial);
-                    WriteAuthValue("KSeF", offThumbKey, settings.OfflineCertThumbprint);
-                    WriteAuthValue("KSeF", offSerialKey, settings.OfflineCertSerial);
+                    WriteAuthValue(AppConstants.ConfigSection, "AuthMethod", settings.AuthMethod);
+                    WriteAuthValue(AppConstants.ConfigSection, thumbKey, settings.CertThumbprint);
+                    WriteAuthValue(AppConstants.ConfigSection, "AuthPfxPath", settings.PfxPath);
+                    WriteAuthValue(AppConstants.ConfigSection, "AuthPfxPassword", settings.PfxPasswordProtected);
+                    WriteAuthValue(AppConstants.ConfigSection, "AuthSubjectIdType", settings.SubjectIdentifierType);
+                    WriteAuthValue(AppConstants.ConfigSection, serialKey, settings.KsefCertSerial);
+                    WriteAuthValue(AppConstants.ConfigSection, offThumbKey, settings.OfflineCertThumbprint);
+                    WriteAuthValue(AppConstants.ConfigSection, offSerialKey, settings.OfflineCertSerial);
                 }
             }
             catch (Exception ex)
@@ -706,7 +707,7 @@ namespace KSeFClient.Services
 
         private void EnsureBaseFolder()
         {
-            Directory.CreateDirectory(@"C:\DALNEMEX\KSEF2027");
+            Directory.CreateDirectory(AppConstants.BaseFolder);
         }
 
         /// <summary>Zwraca pelny klucz tokena dla srodowiska: Token_TEST, Token_DEMO lub Token_PROD</summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using KSeFClient.Infrastructure;
 using KSeFClient.Models;
+using KSeFClient.Constants;
 
 namespace KSeFClient.Services
 {
@@ -41,9 +42,9 @@ namespace KSeFClient.Services
                 // stays null, and later URL concatenation then starts from an empty string.
                 switch ((config.BaseUrl ?? "").Trim().ToUpperInvariant())
                 {
-                    case "TEST": config.BaseUrl = "https://api-test.ksef.mf.gov.pl/v2"; break;
-                    case "DEMO": config.BaseUrl = "https://api-demo.ksef.mf.gov.pl/v2"; break;
-                    case "PROD": config.BaseUrl = "https://api.ksef.mf.gov.pl/v2"; break;
+                    case "TEST": config.BaseUrl = AppConstants.EnvTest; break;
+                    case "DEMO": config.BaseUrl = AppConstants.EnvDemo; break;
+                    case "PROD": config.BaseUrl = AppConstants.EnvProd; break;
                     // Pozostala wartosc to gotowy URL - zostawiamy bez zmian.
                 }
 
@@ -69,7 +70,7 @@ namespace KSeFClient.Services
             try
             {
                 var config = AppState.Instance.Config;
-                var url = config.BaseUrl + "/auth/challenge";
+                var url = config.BaseUrl + ApiEndpoints.AuthChallenge;
 
                 // An empty IdentifierType defaults to "Nip". The NIP and type are inserted into
                 // the JSON unescaped, so they must not contain quotes or backslashes.
@@ -149,7 +150,7 @@ namespace KSeFClient.Services
                 _logger.LogStartup("[DIAG] NIP = " + config.NIP);
                 // ===== END DIAGNOSTIC =====
 
-                var url = config.BaseUrl + "/auth/ksef-token";
+                var url = config.BaseUrl + ApiEndpoints.AuthKsefToken;
 
                 // ===== DIAGNOSTIC =====
                 _logger.LogStartup("[DIAG] URL = " + url);
@@ -291,7 +292,7 @@ namespace KSeFClient.Services
                     return result;
                 }
 
-                var url = config.BaseUrl + "/auth/xades-signature";
+                var url = config.BaseUrl + ApiEndpoints.AuthXades;
                 // This asks the server to skip chain validation, which lets a self-signed
                 // certificate sign in.
                 if (allowSelfSigned)
@@ -425,7 +426,7 @@ namespace KSeFClient.Services
                     return result;
                 }
 
-                var url = config.BaseUrl + "/auth/token/refresh";
+                var url = config.BaseUrl + ApiEndpoints.AuthTokenRefresh;
 
                 // The refresh token, not the access token, goes as the bearer, and the body is
                 // empty.
@@ -647,7 +648,7 @@ namespace KSeFClient.Services
             try
             {
                 var config = AppState.Instance.Config;
-                var url = config.BaseUrl + "/security/public-key-certificates";
+                var url = config.BaseUrl + ApiEndpoints.SecurityCerts;
 
                 var httpResult = _http.Get(url, null);
 
@@ -736,13 +737,13 @@ namespace KSeFClient.Services
 
                 // SessionId is the reference number of the login; empty before the first one
                 // ("/sessions//terminate").
-                var url = config.BaseUrl + "/sessions/" + config.SessionId + "/terminate";
-                var result = _http.Get(url, config.AccessToken);
+                var url = config.BaseUrl + ApiEndpoints.SessionsTerminate + config.SessionId + "/terminate";
+                var httpResult = _http.Get(url, config.AccessToken);
 
                 // Local tokens are cleared whatever the server answered, and also on exception.
                 // The return value reports only the server call.
                 ClearSession();
-                return result.Success;
+                return httpResult.Success;
             }
             catch (Exception ex)
             {
@@ -760,7 +761,7 @@ namespace KSeFClient.Services
             try
             {
                 var config = AppState.Instance.Config;
-                var url = config.BaseUrl + "/auth/" + referenceNumber;
+                var url = config.BaseUrl + ApiEndpoints.AuthStatus + referenceNumber;
 
                 _logger.LogStartup("[DIAG] CheckAuthStatus URL = " + url);
                 int maxRetries = 60; // 60 prob co 1 sekunde
@@ -872,7 +873,7 @@ namespace KSeFClient.Services
             try
             {
                 var config = AppState.Instance.Config;
-                var url = config.BaseUrl + "/auth/token/redeem";
+                var url = config.BaseUrl + ApiEndpoints.AuthTokenRedeem;
 
                 // POST /auth/token/redeem z pustym body i authenticationToken jako Bearer.
                 var httpResult = _http.PostJson(url, "", authToken);

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using KSeFClient.Infrastructure;
 using KSeFClient.Models;
 using KSeFClient.Services;
+using KSeFClient.Constants;
 
 namespace KSeFClient.Services
 {
@@ -39,7 +40,7 @@ namespace KSeFClient.Services
             CertLimitsResult result = new CertLimitsResult();
             try
             {
-                HttpResult response = _http.Get(BaseUrl + "/certificates/limits", AccessToken);
+                HttpResult response = _http.Get(BaseUrl + ApiEndpoints.CertificatesLimits, AccessToken);
                 if (!Ok(response, result)) return result;
 
                 Dictionary<string, object> json = JsonHelper.Parse(response.Body);
@@ -78,7 +79,7 @@ namespace KSeFClient.Services
             CertEnrollmentData result = new CertEnrollmentData();
             try
             {
-                HttpResult response = _http.Get(BaseUrl + "/certificates/enrollments/data", AccessToken);
+                HttpResult response = _http.Get(BaseUrl + ApiEndpoints.CertificatesEnrollmentsData, AccessToken);
 
                 if (!response.Success)
                 {
@@ -148,7 +149,7 @@ namespace KSeFClient.Services
                     + "\"certificateType\":\"" + certificateType + "\","
                     + "\"csr\":\"" + csrBase64 + "\""
                     + "}";
-                HttpResult response = _http.PostJson(BaseUrl + "/certificates/enrollments", requestBody, AccessToken);
+                HttpResult response = _http.PostJson(BaseUrl + ApiEndpoints.CertificatesEnrollments, requestBody, AccessToken);
                 if (!Ok(response, result)) return result;
 
                 Dictionary<string, object> json = JsonHelper.Parse(response.Body);
@@ -178,7 +179,7 @@ namespace KSeFClient.Services
                     return result;
                 }
 
-                HttpResult response = _http.Get(BaseUrl + "/certificates/enrollments/" + referenceNumber, AccessToken);
+                HttpResult response = _http.Get(BaseUrl + ApiEndpoints.CertificatesEnrollmentStatus + referenceNumber, AccessToken);
                 if (!Ok(response, result)) return result;
 
                 Dictionary<string, object> json = JsonHelper.Parse(response.Body);
@@ -255,7 +256,7 @@ namespace KSeFClient.Services
                 }
 
                 string requestBody = "{\"certificateSerialNumbers\":[\"" + EscapeJson(serialNumber) + "\"]}";
-                HttpResult response = _http.PostJson(BaseUrl + "/certificates/retrieve", requestBody, AccessToken);
+                HttpResult response = _http.PostJson(BaseUrl + ApiEndpoints.CertificatesRetrieve, requestBody, AccessToken);
                 if (!Ok(response, result)) return result;
 
                 Dictionary<string, object> json = JsonHelper.Parse(response.Body);
@@ -297,7 +298,7 @@ namespace KSeFClient.Services
                 string requestBody = string.IsNullOrEmpty(status)
                     ? "{}"
                     : "{\"status\":\"" + EscapeJson(status) + "\"}";
-                HttpResult response = _http.PostJson(BaseUrl + "/certificates/query", requestBody, AccessToken);
+                HttpResult response = _http.PostJson(BaseUrl + ApiEndpoints.CertificatesQuery, requestBody, AccessToken);
                 if (!Ok(response, result)) return result;
 
                 Dictionary<string, object> json = JsonHelper.Parse(response.Body);
@@ -347,7 +348,7 @@ namespace KSeFClient.Services
                     return result;
                 }
 
-                string url = BaseUrl + "/certificates/" + serialNumber + "/revoke";
+                string url = BaseUrl + ApiEndpoints.CertificatesRevoke + serialNumber + "/revoke";
                 string requestBody = "{\"revocationReason\":\"" + EscapeJson(reason) + "\"}";
                 HttpResult response = _http.PostJson(url, requestBody, AccessToken);
                 if (!Ok(response, result)) return result;

@@ -9,6 +9,7 @@ using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using KSeFClient.Infrastructure;
 using KSeFClient.Models;
+using KSeFClient.Constants;
 
 namespace KSeFClient.Services
 {
@@ -65,7 +66,7 @@ namespace KSeFClient.Services
                 // Online session invoice send - uzywamy poprawnego schematu API
                 string body = "{\"invoicePayload\":{\"type\":\"encrypted\",\"encryptedBody\":\"" + encrypted + "\"},\"invoiceHash\":{\"hashSHA\":{\"algorithm\":\"SHA-256\",\"encoding\":\"Base64\",\"value\":\"" + hash + "\"},\"fileSize\":" + contentSize + "}}";
 
-                string url = config.BaseUrl + "/invoices";
+                string url = config.BaseUrl + ApiEndpoints.InvoicesSend;
                 // Unlike the query methods, this call has no 401 refresh-and-retry; an expired
                 // token comes back as a failed result carrying the status code.
                 HttpResult r = _http.PostJson(url, body, config.AccessToken);
@@ -119,7 +120,7 @@ namespace KSeFClient.Services
 
                 while (waited < maxWaitSeconds * 1000)
                 {
-                    string url = config.BaseUrl + "/invoices/" + invoiceRef + "/status";
+                    string url = config.BaseUrl + ApiEndpoints.InvoicesStatus + invoiceRef + "/status";
                     HttpResult r = _http.Get(url, config.AccessToken);
 
                     // A failed HTTP call and an unrecognised processingCode below 400 both fall
@@ -179,7 +180,7 @@ namespace KSeFClient.Services
             try
             {
                 KSeFConfig config = AppState.Instance.Config;
-                string url = config.BaseUrl + "/invoices/ksef/" + invoiceRef;
+                string url = config.BaseUrl + ApiEndpoints.InvoicesGet + invoiceRef;
                 HttpResult r = _http.Get(url, config.AccessToken);
 
                 if (!r.Success)
@@ -214,7 +215,7 @@ namespace KSeFClient.Services
             try
             {
                 KSeFConfig config = AppState.Instance.Config;
-                string url = config.BaseUrl + "/invoices/" + invoiceRef + "/status";
+                string url = config.BaseUrl + ApiEndpoints.InvoicesStatus + invoiceRef + "/status";
                 HttpResult r = _http.Get(url, config.AccessToken);
 
                 if (!r.Success)
@@ -316,7 +317,7 @@ namespace KSeFClient.Services
                     return all;
                 }
 
-                string fullUrl = config.BaseUrl + "/invoices/query/metadata";
+                string fullUrl = config.BaseUrl + ApiEndpoints.InvoicesQueryMetadata;
 
                 string invoiceTypesJson = "";
                 if (!string.IsNullOrEmpty(invoiceTypes))
@@ -508,7 +509,7 @@ namespace KSeFClient.Services
             try
             {
                 KSeFConfig config = AppState.Instance.Config;
-                string url = config.BaseUrl + "/invoices/ksef/" + ksefNumber;
+                string url = config.BaseUrl + ApiEndpoints.InvoicesGet + ksefNumber;
                 HttpBytesResult r = _http.GetBytes(url, config.AccessToken);
 
                 result.StatusCode = r.StatusCode;
@@ -570,7 +571,7 @@ namespace KSeFClient.Services
 
                 // Pobierz XML faktury z API
                 KSeFConfig config = AppState.Instance.Config;
-                string downloadUrl = config.BaseUrl + "/invoices/ksef/" + ksefNumber;
+                string downloadUrl = config.BaseUrl + ApiEndpoints.InvoicesGet + ksefNumber;
                 HttpBytesResult xmlResult = _http.GetBytes(downloadUrl, config.AccessToken);
 
                 if (!xmlResult.Success || xmlResult.Data == null || xmlResult.Data.Length == 0)
@@ -636,7 +637,7 @@ namespace KSeFClient.Services
                 KSeFConfig config = AppState.Instance.Config;
                 // The placeholders are replaced inside the path literal before it is appended to
                 // BaseUrl. The refs are not URL-encoded.
-                string url = config.BaseUrl + "/sessions/{sessionRef}/invoices/{invoiceRef}/upo"
+                string url = config.BaseUrl + ApiEndpoints.Upo
                     .Replace("{sessionRef}", sessionRef)
                     .Replace("{invoiceRef}", invoiceRef);
 
@@ -743,7 +744,7 @@ namespace KSeFClient.Services
                     "}";
 
                 // 5. Wyślij żądanie eksportu
-                string url = config.BaseUrl + "/invoices/exports";
+                string url = config.BaseUrl + ApiEndpoints.InvoicesExports;
                 HttpResult r = _http.PostJson(url, exportBody, config.AccessToken);
 
                 // HTTP 401 - odnow token i ponow zapytanie raz
@@ -816,7 +817,7 @@ namespace KSeFClient.Services
             try
             {
                 KSeFConfig config = AppState.Instance.Config;
-                string url = config.BaseUrl + "/invoices/exports/{referenceNumber}"
+                string url = config.BaseUrl + ApiEndpoints.InvoicesExportsStatus
                     .Replace("{referenceNumber}", referenceNumber);
 
                 JavaScriptSerializer ser = new JavaScriptSerializer();

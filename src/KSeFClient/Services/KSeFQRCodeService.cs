@@ -3,6 +3,7 @@ using System.IO;
 using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 using QRCoder;
+using KSeFClient.Constants;
 
 namespace KSeFClient.Services
 {
@@ -12,7 +13,7 @@ namespace KSeFClient.Services
     /// </summary>
     public class KSeFQRCodeService
     {
-        private const string QRCodeFolder = @"C:\DALNEMEX\KSEF2027\qrcodes";
+        private const string QRCodeFolder = AppConstants.QRCodeFolder;
         private readonly KSeFClient.Infrastructure.Logger _logger;
 
         // Linki KODU I

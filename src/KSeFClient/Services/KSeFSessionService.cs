@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using KSeFClient.Constants;
 
 namespace KSeFClient.Services
 {
@@ -164,7 +165,7 @@ namespace KSeFClient.Services
                     "\"encryption\":{\"encryptedSymmetricKey\":\"" + encryptedKey + "\"" +
                     ",\"initializationVector\":\"" + initializationVector + "\"}}";
 
-                string batchUrl = config.BaseUrl + "/sessions/batch";
+                string batchUrl = config.BaseUrl + ApiEndpoints.SessionsBatch;
                 HttpResult openRes = _http.PostJson(batchUrl, openJson, config.AccessToken);
 
                 // Retry przy 401 (sesja wygasla w trakcie - auto-odnowienie tokena):
@@ -237,7 +238,7 @@ namespace KSeFClient.Services
                 _logger.Log("Batch: Upload OK (HTTP " + uploadRes.StatusCode + ")");
 
                 // 11. Zamknij sesję - KSeF zbuduje finalny ZIP z czesci i przetworzy
-                string closeUrl = config.BaseUrl + "/sessions/batch/{sessionRef}/close".Replace("{sessionRef}", result.SessionRef);
+                string closeUrl = config.BaseUrl + ApiEndpoints.SessionsBatchClose.Replace("{sessionRef}", result.SessionRef);
                 HttpResult closeRes = _http.PostEmpty(closeUrl, config.AccessToken);
                 // A failed close is only logged and does not mark the batch as failed, because
                 // processing may continue on the server.
@@ -338,7 +339,7 @@ namespace KSeFClient.Services
         {
             try
             {
-                string url = AppState.Instance.Config.BaseUrl + "/sessions/" + sessionRef;
+                string url = AppState.Instance.Config.BaseUrl + ApiEndpoints.SessionsStatus + sessionRef;
                 HttpResult res = GetWithAuthRecovery(url, "GetSessionStatus");
                 if (!res.Success)
                 {
@@ -364,7 +365,7 @@ namespace KSeFClient.Services
             {
                 // Reads only the first page, up to 500 invoices. Invoices beyond that are not seen
                 // by the searches that use this method.
-                string url = AppState.Instance.Config.BaseUrl + "/sessions/" + sessionRef + "/invoices?pageSize=500";
+                string url = AppState.Instance.Config.BaseUrl + ApiEndpoints.SessionsStatus + sessionRef + ApiEndpoints.SessionInvoices;
                 HttpResult res = GetWithAuthRecovery(url, "GetSessionInvoices");
                 if (!res.Success)
                 {
@@ -387,7 +388,7 @@ namespace KSeFClient.Services
         {
             try
             {
-                string url = AppState.Instance.Config.BaseUrl + "/sessions/" + sessionRef + "/invoices/failed?pageSize=500";
+                string url = AppState.Instance.Config.BaseUrl + ApiEndpoints.SessionsStatus + sessionRef + ApiEndpoints.SessionInvoicesFailed;
                 HttpResult res = GetWithAuthRecovery(url, "GetFailedInvoices");
                 if (!res.Success)
                 {
@@ -483,7 +484,7 @@ namespace KSeFClient.Services
             {
                 // sessionType and the dates are inserted into the query without escaping. Results
                 // are limited to the first 50 sessions.
-                string url = AppState.Instance.Config.BaseUrl + "/sessions?sessionType=" + sessionType + "&pageSize=50";
+                string url = AppState.Instance.Config.BaseUrl + ApiEndpoints.SessionsQuery + sessionType + "&pageSize=50";
                 // The date filter is sent only when both bounds are given.
                 if (!string.IsNullOrEmpty(dateFrom) && !string.IsNullOrEmpty(dateTo))
                 {
@@ -636,7 +637,7 @@ namespace KSeFClient.Services
             {
                 // Replace is applied to the path template before it is joined to BaseUrl. The
                 // values are not escaped.
-                string url = AppState.Instance.Config.BaseUrl + "/sessions/{sessionRef}/invoices/ksef/{ksefNumber}/upo"
+                string url = AppState.Instance.Config.BaseUrl + ApiEndpoints.UpoByKsefNumber
                     .Replace("{sessionRef}", sessionRef)
                     .Replace("{ksefNumber}", ksefNumber);
 
@@ -669,7 +670,7 @@ namespace KSeFClient.Services
                 // Empty references return a result with Success false and HttpStatus 0.
                 if (string.IsNullOrEmpty(sessionRef) || string.IsNullOrEmpty(invoiceRef)) return result;
 
-                string url = AppState.Instance.Config.BaseUrl + "/sessions/{sessionRef}/invoices/{invoiceRef}"
+                string url = AppState.Instance.Config.BaseUrl + ApiEndpoints.SessionInvoiceStatus
                     .Replace("{sessionRef}", sessionRef)
                     .Replace("{invoiceRef}", invoiceRef);
 

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
+using KSeFClient.Constants;
 using KSeFClient.Infrastructure;
 using KSeFClient.Models;
 
@@ -224,9 +225,9 @@ namespace KSeFClient.Services
                             _logger.Log($"Batch: Nowy XML nowszy niz archive .info - wysylam ponownie: {fileName}");
                             try { File.Delete(archiveInfoCheck); } catch { }
                             // Tez usun stary XML i .lock z archive
-                            string oldLockCheck = Path.Combine(archiveFolder, baseName + ".xml");
+                            string archiveXmlCheck = Path.Combine(archiveFolder, baseName + ".xml");
                             string lockCheck = Path.Combine(archiveFolder, baseName + ".lock");
-                            try { if (File.Exists(oldLockCheck)) File.Delete(oldLockCheck); } catch { }
+                            try { if (File.Exists(archiveXmlCheck)) File.Delete(archiveXmlCheck); } catch { }
                             try { if (File.Exists(lockCheck)) File.Delete(lockCheck); } catch { }
                             // Nie kontynuujemy - faktura pojdzie dalej do wysylki
                         }
@@ -718,7 +719,7 @@ namespace KSeFClient.Services
                 bool upoAutoEnabled = false;
                 // Fallback folder used when the config has no UpoFolder or it is empty. The
                 // per-NIP config is used when a profile NIP is set.
-                string upoFolder = "C:\\DALNEMEX\\KSEF2027\\upo"; // wartosc domyslna
+                string upoFolder = AppConstants.DefaultUpoFolder; // wartosc domyslna
 
                 // Odczytaj ksef_config.ini dla DownloadUpo i UpoFolder
                 try
@@ -744,7 +745,7 @@ namespace KSeFClient.Services
 
                 // Zapewnij niepusta sciezke (safety fallback)
                 if (string.IsNullOrEmpty(upoFolder))
-                    upoFolder = "C:\\DALNEMEX\\KSEF2027\\upo";
+                    upoFolder = AppConstants.DefaultUpoFolder;
 
                 if (upoAutoEnabled)
                 {
@@ -888,10 +889,10 @@ namespace KSeFClient.Services
                                 if (!string.IsNullOrEmpty(recoveredKSeF) && recoveredKSeF.Length > 10)
                                 {
                                     _logger.Log($"Batch: RECOVERY - {baseName} -> odzyskano KSeF: {recoveredKSeF}");
-                                    string beErrorFile = Path.Combine(errorFolder, baseName + ".error");
+                                    string staleErrorPath = Path.Combine(errorFolder, baseName + ".error");
                                     // The stale .error is removed so that step 0c of the next run
                                     // does not treat the invoice as a 440 duplicate.
-                                    try { if (File.Exists(beErrorFile)) File.Delete(beErrorFile); } catch { }
+                                    try { if (File.Exists(staleErrorPath)) File.Delete(staleErrorPath); } catch { }
                                     ksefNumber = recoveredKSeF;
                                     resultStatus = "OK";
                                     resultCode = "200";
@@ -998,14 +999,14 @@ namespace KSeFClient.Services
                                     // the order "demo", "test", otherwise PROD. A URL containing
                                     // both "demo" and "test" resolves to DEMO.
                                     string env = AppState.Instance.Config.BaseUrl.Contains("demo") ? "DEMO" : (AppState.Instance.Config.BaseUrl.Contains("test") ? "TEST" : "PROD");
-                                    string jsonResult;
-                                    _qrService.GenerateQRCode(xmlForQr, ksefNumber, env, out jsonResult);
-                                    if (!string.IsNullOrEmpty(jsonResult))
+                                    string qrUrl;
+                                    _qrService.GenerateQRCode(xmlForQr, ksefNumber, env, out qrUrl);
+                                    if (!string.IsNullOrEmpty(qrUrl))
                                     {
                                         string infoPath = Path.Combine(infoFolder, baseName + ".info");
                                         if (File.Exists(infoPath))
                                         {
-                                            File.AppendAllText(infoPath, "QR_URL=" + jsonResult + "\r\n", System.Text.Encoding.GetEncoding(1250));
+                                            File.AppendAllText(infoPath, "QR_URL=" + qrUrl + "\r\n", Win1250);
                                         }
                                     }
                                 }
@@ -1139,9 +1140,9 @@ namespace KSeFClient.Services
 
                 foreach (string sessionRef in sessionRefs)
                 {
-                    string respose = _sessionService.GetSessionInvoices(sessionRef);
-                    if (!string.IsNullOrEmpty(respose))
-                        UpdateProcessingInvoices(respose, infoFolder, outFolder, archiveFolder, sessionRef);
+                    string response = _sessionService.GetSessionInvoices(sessionRef);
+                    if (!string.IsNullOrEmpty(response))
+                        UpdateProcessingInvoices(response, infoFolder, outFolder, archiveFolder, sessionRef);
                 }
 
                 // Pruning runs after all sessions have been checked, and it drops only entries
@@ -1169,14 +1170,14 @@ namespace KSeFClient.Services
                 bool has440 = false;
                 foreach (string xmlFile in archiveXmls)
                 {
-                    string bn = Path.GetFileNameWithoutExtension(xmlFile);
-                    string archInfo = Path.Combine(infoFolder, bn + ".info");
+                    string baseName = Path.GetFileNameWithoutExtension(xmlFile);
+                    string infoPath = Path.Combine(infoFolder, baseName + ".info");
                     // Any .info in infoFolder for this base name excludes the XML from recovery.
-                    if (_fileService.IsInfoFileComplete(archInfo) ||
-                        File.Exists(archInfo)) continue;
+                    if (_fileService.IsInfoFileComplete(infoPath) ||
+                        File.Exists(infoPath)) continue;
 
-                    string errorPath = Path.Combine(errorFolder, bn + ".error");
-                    string archErrorPath = Path.Combine(archiveFolder, bn + ".error");
+                    string errorPath = Path.Combine(errorFolder, baseName + ".error");
+                    string archErrorPath = Path.Combine(archiveFolder, baseName + ".error");
                     // A .error in errorFolder is preferred over one in the archive.
                     string anyErr = File.Exists(errorPath) ? errorPath :
                                    File.Exists(archErrorPath) ? archErrorPath : null;
@@ -1194,13 +1195,13 @@ namespace KSeFClient.Services
                 // 2. Pelny recovery: szukaj numeru KSeF w KSeF
                 foreach (string xmlFile in archiveXmls)
                 {
-                    string bn = Path.GetFileNameWithoutExtension(xmlFile);
-                    string archInfo = Path.Combine(infoFolder, bn + ".info");
-                    if (_fileService.IsInfoFileComplete(archInfo) ||
-                        File.Exists(archInfo)) continue;
+                    string baseName = Path.GetFileNameWithoutExtension(xmlFile);
+                    string infoPath = Path.Combine(infoFolder, baseName + ".info");
+                    if (_fileService.IsInfoFileComplete(infoPath) ||
+                        File.Exists(infoPath)) continue;
 
-                    string errorPath = Path.Combine(errorFolder, bn + ".error");
-                    string archErrorPath = Path.Combine(archiveFolder, bn + ".error");
+                    string errorPath = Path.Combine(errorFolder, baseName + ".error");
+                    string archErrorPath = Path.Combine(archiveFolder, baseName + ".error");
                     string anyErr = File.Exists(errorPath) ? errorPath :
                                    File.Exists(archErrorPath) ? archErrorPath : null;
                     if (anyErr == null) continue;
@@ -1270,7 +1271,7 @@ namespace KSeFClient.Services
                         // here, and the XML stays in the archive.
                         try { if (File.Exists(errorPath)) File.Delete(errorPath); } catch { }
                         try { if (File.Exists(archErrorPath)) File.Delete(archErrorPath); } catch { }
-                        _fileService.WriteInfoFile(infoFolder, bn, "OK", "200", "Faktura odzyskana (440 recovery)", invoiceNumber, invoiceRef, ksefNum, sessionRef, acquisitionDate, invoicingDate);
+                        _fileService.WriteInfoFile(infoFolder, baseName, "OK", "200", "Faktura odzyskana (440 recovery)", invoiceNumber, invoiceRef, ksefNum, sessionRef, acquisitionDate, invoicingDate);
                         _logger.Log($"Recovery 440: {Path.GetFileName(xmlFile)} -> KSeF: {ksefNum}");
                         recovered++;
                     }
@@ -1349,10 +1350,10 @@ namespace KSeFClient.Services
                 {
                     var obj = item as Dictionary<string, object>;
                     if (obj == null) continue;
-                    string num = JsonHelper.GetString(obj, "invoiceNumber");
+                    string itemInvoiceNumber = JsonHelper.GetString(obj, "invoiceNumber");
                     // Exact ordinal comparison with the invoice number. The first match overwrites
                     // all three ref values, even with empty strings.
-                    if (num != invoiceNumber) continue;
+                    if (itemInvoiceNumber != invoiceNumber) continue;
                     ksefNum = JsonHelper.GetString(obj, "ksefNumber");
                     if (string.IsNullOrEmpty(ksefNum))
                     {
@@ -1404,7 +1405,7 @@ namespace KSeFClient.Services
                 if (!File.Exists(indexPath)) return;
 
                 // Usuwaj z indeksu tylko wpisy, ktorych .info ma STATUS=OK
-                string[] lines = File.ReadAllLines(indexPath, System.Text.Encoding.GetEncoding(1250));
+                string[] lines = File.ReadAllLines(indexPath, Win1250);
                 var kept = new System.Collections.Generic.List<string>();
                 int removed = 0;
 
@@ -1432,7 +1433,7 @@ namespace KSeFClient.Services
                         string firstLine = "";
                         try
                         {
-                            using (var reader = new System.IO.StreamReader(infoFile, System.Text.Encoding.GetEncoding(1250)))
+                            using (var reader = new System.IO.StreamReader(infoFile, Win1250))
                             {
                                 firstLine = reader.ReadLine() ?? "";
                             }
@@ -1453,7 +1454,7 @@ namespace KSeFClient.Services
                 // The index is rewritten only when at least one entry was removed.
                 if (removed > 0)
                 {
-                    System.IO.File.WriteAllLines(indexPath, kept, System.Text.Encoding.GetEncoding(1250));
+                    System.IO.File.WriteAllLines(indexPath, kept, Win1250);
                     _logger.Log($"Recovery: usunieto {removed} wpisow z processing_index.txt");
                 }
             }
@@ -1488,7 +1489,7 @@ namespace KSeFClient.Services
                 // Empty or unparsable results leave every .info and the index as they are.
                 if (invoicesArray == null || invoicesArray.Count == 0) return;
 
-                string[] lines = File.ReadAllLines(indexPath, Encoding.GetEncoding(1250));
+                string[] lines = File.ReadAllLines(indexPath, Win1250);
                 foreach (string line in lines)
                 {
                     string[] parts = line.Split('|');
@@ -1531,11 +1532,11 @@ namespace KSeFClient.Services
                         if (File.Exists(xmlPath))
                         {
                             string environment = AppState.Instance.Config.BaseUrl.Contains("demo") ? "DEMO" : (AppState.Instance.Config.BaseUrl.Contains("test") ? "TEST" : "PROD");
-                            string qrJson;
-                            _qrService.GenerateQRCode(xmlPath, ksefNumber, environment, out qrJson);
-                            if (!string.IsNullOrEmpty(qrJson) && File.Exists(infoPath))
+                            string qrUrl;
+                            _qrService.GenerateQRCode(xmlPath, ksefNumber, environment, out qrUrl);
+                            if (!string.IsNullOrEmpty(qrUrl) && File.Exists(infoPath))
                             {
-                                File.AppendAllText(infoPath, "QR_URL=" + qrJson + "\r\n", Encoding.GetEncoding(1250));
+                                File.AppendAllText(infoPath, "QR_URL=" + qrUrl + "\r\n", Win1250);
                             }
                         }
                     }
@@ -1597,7 +1598,7 @@ namespace KSeFClient.Services
                 // empty value keeps the caller's range.
                 if (useHwm)
                 {
-                    string salesHwm = IniFileHelper.ReadValue(hwmSection, "LastHwmDate_Subject1", "", "C:\\DALNEMEX\\KSEF2027\\ksef_config.ini");
+                    string salesHwm = IniFileHelper.ReadValue(hwmSection, "LastHwmDate_Subject1", "", AppConstants.ConfigFile);
                     if (!string.IsNullOrEmpty(salesHwm))
                     {
                         dateFrom = salesHwm;
@@ -1609,21 +1610,21 @@ namespace KSeFClient.Services
                     }
                 }
 
-                DateTime fromTest, toTest;
+                DateTime parsedFrom, parsedTo;
                 // Both sides are parsed with the same styles, so only their relative order matters
                 // for the three-month comparison.
-                if (DateTime.TryParse(dateFrom, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out fromTest) &&
-                    DateTime.TryParse(dateTo, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out toTest))
+                if (DateTime.TryParse(dateFrom, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out parsedFrom) &&
+                    DateTime.TryParse(dateTo, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out parsedTo))
                 {
                     // AddMonths counts three calendar months back from To and clamps to the
                     // month's length. A To on the 31st of a month whose third-previous month has
                     // 30 days gives a limit on the 30th. If either date fails to parse, no
                     // trimming happens and the strings are sent as given.
-                    DateTime limitDate = toTest.AddMonths(-3);
-                    if (fromTest < limitDate)
+                    DateTime limitDate = parsedTo.AddMonths(-3);
+                    if (parsedFrom < limitDate)
                     {
                         _logger.Log("Sync: Sprzedazowe - ograniczono zakres do max 3 miesiecy");
-                        ZapiszPrzyciecieZakresu(fromTest, limitDate, toTest);
+                        ZapiszPrzyciecieZakresu(parsedFrom, limitDate, parsedTo);
                         dateFrom = limitDate.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
                     }
                 }
@@ -1733,7 +1734,7 @@ namespace KSeFClient.Services
                             // A failed write is only logged and the method still returns true. The
                             // next run repeats the range from the old cursor, and existing files
                             // are then skipped.
-                            IniFileHelper.WriteValue(hwmSection, "LastHwmDate_Subject1", lastHwmSales, "C:\\DALNEMEX\\KSEF2027\\ksef_config.ini");
+                            IniFileHelper.WriteValue(hwmSection, "LastHwmDate_Subject1", lastHwmSales, AppConstants.ConfigFile);
                             _logger.Log("Sync: Sprzedazowe - zapisano HWM cursor: " + lastHwmSales + " (IsTruncated=" + exportStatus.Package.IsTruncated + ")");
                         }
                         catch (Exception hwmEx)
@@ -1850,7 +1851,7 @@ namespace KSeFClient.Services
                 // With useHwm false the cursor is neither read nor written, so the "KSeF" section
                 // passed here has no effect. Unlike SyncInvoices, this path neither checks the
                 // export cooldown nor creates the busy lock file.
-                bool ok = DownloadSalesExport(dateFrom, dateTo, salesFolder, false, "KSeF", out salesDownloaded, out salesSkipped, out salesErrors);
+                bool ok = DownloadSalesExport(dateFrom, dateTo, salesFolder, false, AppConstants.ConfigSection, out salesDownloaded, out salesSkipped, out salesErrors);
                 LastSyncDownloadedSales = salesDownloaded;
                 LastSyncSkippedSales = salesSkipped;
                 LastSyncErrorsSales = salesErrors;
@@ -1946,11 +1947,11 @@ namespace KSeFClient.Services
                 var config = AppState.Instance.Config;
                 string currentBaseUrl = config.BaseUrl ?? "";
                 // Production is recognised by host substrings of BaseUrl.
-                bool isProductionToken = currentBaseUrl.Contains("api.ksef.mf.gov.pl") &&
+                bool isProductionUrl = currentBaseUrl.Contains("api.ksef.mf.gov.pl") &&
                                          !currentBaseUrl.Contains("api-test") &&
                                          !currentBaseUrl.Contains("api-demo");
 
-                if (isProductionToken)
+                if (isProductionUrl)
                 {
                     DateTime prodDownloadDate = KSeFClient.Constants.AppConstants.ProdDownloadStartDate;
                     // Before the configured start date the method returns true without downloading
@@ -1972,8 +1973,8 @@ namespace KSeFClient.Services
 
                 // Kursor HWM w sekcji per-profil (KSeF_<NIP>) lub w sekcji KSeF
                 string hwmSection = !string.IsNullOrEmpty(AppState.Instance.CurrentProfileNIP)
-                    ? "KSeF_" + AppState.Instance.CurrentProfileNIP : "KSeF";
-                string lastHwmDate = IniFileHelper.ReadValue(hwmSection, "LastHwmDate_Subject2", "", "C:\\DALNEMEX\\KSEF2027\\ksef_config.ini");
+                    ? "KSeF_" + AppState.Instance.CurrentProfileNIP : AppConstants.ConfigSection;
+                string lastHwmDate = IniFileHelper.ReadValue(hwmSection, "LastHwmDate_Subject2", "", AppConstants.ConfigFile);
                 // Sprzedazowe licza zakres od pierwotnej daty (maja wlasny kursor HWM)
                 string savedDateFrom = dateFrom;
 
@@ -2236,7 +2237,7 @@ namespace KSeFClient.Services
                             {
                                 try
                                 {
-                                    IniFileHelper.WriteValue(hwmSection, "LastHwmDate_Subject2", lastHwm, "C:\\DALNEMEX\\KSEF2027\\ksef_config.ini");
+                                    IniFileHelper.WriteValue(hwmSection, "LastHwmDate_Subject2", lastHwm, AppConstants.ConfigFile);
                                     _logger.Log("Sync: Zapisano HWM cursor: " + lastHwm + " (IsTruncated=" + exportStatus.Package.IsTruncated + ")");
                                 }
                                 catch (Exception hwmEx)
@@ -2260,15 +2261,15 @@ namespace KSeFClient.Services
                 _logger.Log($"Sync: Zakupowe - Pobrano {downloadedCount} faktur, Pominieto {skippedCount}, Bledy {errorCount}");
 
                 // === SPRZEDAZOWE: DownloadSubject1 odczytywane bezposrednio z ini (sekcja profilu, potem KSeF, potem sekcja NIP sesji) ===
-                string downloadSubject1Value = IniFileHelper.ReadValue(hwmSection, "DownloadSubject1", "", "C:\\DALNEMEX\\KSEF2027\\ksef_config.ini");
-                if (string.IsNullOrEmpty(downloadSubject1Value) && hwmSection != "KSeF")
+                string downloadSubject1Value = IniFileHelper.ReadValue(hwmSection, "DownloadSubject1", "", AppConstants.ConfigFile);
+                if (string.IsNullOrEmpty(downloadSubject1Value) && hwmSection != AppConstants.ConfigSection)
                 {
-                    downloadSubject1Value = IniFileHelper.ReadValue("KSeF", "DownloadSubject1", "", "C:\\DALNEMEX\\KSEF2027\\ksef_config.ini");
+                    downloadSubject1Value = IniFileHelper.ReadValue(AppConstants.ConfigSection, "DownloadSubject1", "", AppConstants.ConfigFile);
                 }
                 // Without a profile the checkbox value sits in the section of the form's NIP
                 // (chkPobierajSprzedazowe_CheckedChanged), which is the session's NIP.
                 if (string.IsNullOrEmpty(downloadSubject1Value))
-                    downloadSubject1Value = IniFileHelper.ReadValue(_configService.GetConfigSectionForNIP(config.NIP), "DownloadSubject1", "", "C:\\DALNEMEX\\KSEF2027\\ksef_config.ini");
+                    downloadSubject1Value = IniFileHelper.ReadValue(_configService.GetConfigSectionForNIP(config.NIP), "DownloadSubject1", "", AppConstants.ConfigFile);
 
                 int salesDownloaded = 0;
                 int salesSkipped = 0;
@@ -2347,7 +2348,7 @@ namespace KSeFClient.Services
             try
             {
                 // The list holds one KSeF number per line; blank lines are ignored.
-                string deletedListPath = Path.Combine("C:\\DALNEMEX\\KSEF2027\\signal", "deleted_list.txt");
+                string deletedListPath = Path.Combine(AppConstants.SignalFolder, "deleted_list.txt");
                 if (!File.Exists(deletedListPath)) return;
 
                 string[] lines = File.ReadAllLines(deletedListPath, Win1250);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Security.Cryptography;
+using KSeFClient.Constants;
 
 namespace KSeFClient.Services
 {
@@ -12,7 +13,7 @@ namespace KSeFClient.Services
     /// </summary>
     public class SignalFileService
     {
-        private const string SignalDir = @"C:\DALNEMEX\KSEF2027\signal";
+        private const string SignalDir = AppConstants.SignalFolder;
         /// <summary>
         /// Code page 1250 is used for all exchange files except progress.txt, which is written as
         /// UTF-8 without a BOM.
@@ -125,7 +126,7 @@ namespace KSeFClient.Services
                             sb.Append("ERROR_").Append(n).Append('=').Append(docs[i].Error).Append("\r\n");
                     }
                 }
-                File.WriteAllText(Path.Combine(SignalDir, "qr_offline.result"), sb.ToString(), Win1250);
+                File.WriteAllText(Path.Combine(SignalDir, AppConstants.SignalFileQrOfflineResult), sb.ToString(), Win1250);
             }
             catch { }
         }
@@ -147,7 +148,7 @@ namespace KSeFClient.Services
             try
             {
                 Directory.CreateDirectory(SignalDir);
-                File.WriteAllText(Path.Combine(SignalDir, "done.cmd"), "OK" + Environment.NewLine, Win1250);
+                File.WriteAllText(Path.Combine(SignalDir, AppConstants.SignalFileDone), "OK" + Environment.NewLine, Win1250);
             }
             catch { }
         }
@@ -160,7 +161,7 @@ namespace KSeFClient.Services
             try
             {
                 Directory.CreateDirectory(SignalDir);
-                File.WriteAllText(Path.Combine(SignalDir, "nowe_faktury.cmd"),
+                File.WriteAllText(Path.Combine(SignalDir, AppConstants.SignalFileNoweFaktury),
                     "ZAKUPY=" + zakupowe + Environment.NewLine +
                     "SPRZEDAZ=" + sprzedazowe + Environment.NewLine, Win1250);
                 return true;
@@ -173,7 +174,7 @@ namespace KSeFClient.Services
             try
             {
                 Directory.CreateDirectory(SignalDir);
-                File.WriteAllText(Path.Combine(SignalDir, "error.cmd"), errorCode + Environment.NewLine, Win1250);
+                File.WriteAllText(Path.Combine(SignalDir, AppConstants.SignalFileError), errorCode + Environment.NewLine, Win1250);
             }
             catch { }
         }
@@ -200,7 +201,7 @@ namespace KSeFClient.Services
             {
                 Directory.CreateDirectory(SignalDir);
                 File.WriteAllText(
-                    Path.Combine(SignalDir, "progress.txt"),
+                    Path.Combine(SignalDir, AppConstants.SignalFileProgress),
                     message + Environment.NewLine,
                     new UTF8Encoding(false));
             }
@@ -213,12 +214,12 @@ namespace KSeFClient.Services
             {
                 Directory.CreateDirectory(SignalDir);
                 // The file holds the local creation time, yyyy-MM-dd HH:mm:ss.
-                File.WriteAllText(Path.Combine(SignalDir, "busy.lock"),
+                File.WriteAllText(Path.Combine(SignalDir, AppConstants.SignalFileBusy),
                     DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), Win1250);
             }
             catch { }
         }
 
-        public void RemoveBusyLock() => DeleteSignalFile("busy.lock");
+        public void RemoveBusyLock() => DeleteSignalFile(AppConstants.SignalFileBusy);
     }
 }

@@ -214,7 +214,7 @@ namespace KSeFClient.Services
                 ServicePointManager.SecurityProtocol =
                     SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 var req = (HttpWebRequest)WebRequest.Create(AppConstants.UpdateVersionUrl);
-                req.Timeout = 10000;
+                req.Timeout = AppConstants.HttpTimeoutUpdateMs;
                 req.UserAgent = "KSeF-Client/" + AppConstants.ModuleVersion;
                 using (var resp = (HttpWebResponse)req.GetResponse())
                 using (var reader = new System.IO.StreamReader(resp.GetResponseStream(), Encoding.UTF8))
