@@ -72,8 +72,8 @@ namespace KSeFClient.Tests
             string ksef = JsonHelper.GetString(Search("Subject1", DateTime.Today.AddDays(-7)).Single(), "ksefNumber");
 
             // Preview: the QR link hashes the exact bytes the invoice was sent with.
-            string sha;
-            string url = _stub.Invoices.BuildPreviewUrl(ksef, out sha);
+            string errMsg;
+            string url = _stub.Invoices.BuildPreviewUrl(ksef, out errMsg);
             string hash = Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(original))).Replace('+', '-').Replace('/', '_').TrimEnd('=');
             Assert.Equal("https://qr.ksef.mf.gov.pl/invoice/" + nip + "/15-02-2026/" + hash, url);
 

@@ -262,10 +262,8 @@ namespace KSeFClient.Forms
                     return;
                 }
 
-                List<Dictionary<string, object>> invoices = allInvoices;
-
                 int count = 0;
-                foreach (var inv in invoices)
+                foreach (var inv in allInvoices)
                 {
                     // Each field is read under its primary name first and under an alternative
                     // name when empty. The invoice number and date below work the same way.
@@ -507,12 +505,12 @@ namespace KSeFClient.Forms
 
         private void UpdateStatus()
         {
-            int checked_ = 0;
+            int checkedCount = 0;
             for (int i = 0; i < lvInvoices.Items.Count; i++)
             {
-                if (lvInvoices.Items[i].Checked) checked_++;
+                if (lvInvoices.Items[i].Checked) checkedCount++;
             }
-            lblStatus.Text = "Zaznaczono " + checked_ + " z " + lvInvoices.Items.Count + " faktur";
+            lblStatus.Text = "Zaznaczono " + checkedCount + " z " + lvInvoices.Items.Count + " faktur";
         }
 
         /// <summary>
@@ -538,13 +536,13 @@ namespace KSeFClient.Forms
                     return;
                 }
 
-                int checked_ = 0;
+                int checkedCount = 0;
                 for (int i = 0; i < lvInvoices.Items.Count; i++)
                 {
-                    if (lvInvoices.Items[i].Checked) checked_++;
+                    if (lvInvoices.Items[i].Checked) checkedCount++;
                 }
 
-                if (checked_ == 0)
+                if (checkedCount == 0)
                 {
                     MessageBox.Show("Zaznacz faktury do pobrania UPO", "Info", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
@@ -570,11 +568,11 @@ namespace KSeFClient.Forms
 
                 Cursor = Cursors.WaitCursor;
                 SetBatchControlsEnabled(false);
-                int downloaded = 0, failed = 0, skipped = 0, skippedUnprocessed = 0, failedPresignedUrl = 0, failedPresignedException = 0, notRecoveredFallback = 0, retryLater7 = 0, directStatusOk = 0, recoveredByFallback = 0;
+                int downloaded = 0, failed = 0, skipped = 0, skippedUnprocessed = 0, failedPresignedUrl = 0, failedPresignedException = 0, notRecoveredFallback = 0, retryLaterCount = 0, directStatusOk = 0, recoveredByFallback = 0;
                 bool enableScanFallback = EnableScanFallbackDefault;
 
                 prgDownload.Minimum = 0;
-                prgDownload.Maximum = checked_;
+                prgDownload.Maximum = checkedCount;
                 prgDownload.Value = 0;
                 prgDownload.Visible = true;
 
@@ -586,7 +584,7 @@ namespace KSeFClient.Forms
                     Application.DoEvents();
                     // Each invoice adds exactly one to downloaded, failed or skipped, so this sum
                     // plus one is the position of the current invoice.
-                    lblStatus.Text = "Pobieranie UPO " + (downloaded + failed + skipped + 1) + " z " + checked_ + "...";
+                    lblStatus.Text = "Pobieranie UPO " + (downloaded + failed + skipped + 1) + " z " + checkedCount + "...";
                     prgDownload.Value = Math.Min(downloaded + failed + skipped + 1, prgDownload.Maximum);
 
                     string ksefNum = _invoiceKsefNumbers[invoiceIdx];
@@ -596,7 +594,7 @@ namespace KSeFClient.Forms
                     string invoiceRef = invoiceIdx < _invoiceInvoiceRefs.Count ? _invoiceInvoiceRefs[invoiceIdx] : "";
 
                     bool legacyWithoutRefs = false;
-                    bool retryLaterThisInvoice7 = false;
+                    bool retryLaterThisInvoice = false;
 
                     // Sprawdź czy plik UPO już istnieje
                     string upoFileName = "UPO_" + FileService.SanitizeFilename(ksefNum) + ".xml";
@@ -669,14 +667,14 @@ namespace KSeFClient.Forms
                     // 2. Przet. (100/150) = PROCESSING - faktura w trakcie przetwarzania, UPO niedostepne
                     if (statusFromList == 100 || statusFromList == 150)
                     {
-                        retryLaterThisInvoice7 = true;
-                        retryLater7++;
+                        retryLaterThisInvoice = true;
+                        retryLaterCount++;
                         skipped++;
                         _logger.Log("UPO: Faktura w trakcie przetwarzania (status=" + statusFromList + ") dla " + ksefNum);
                     }
 
                     // 3. Najpierw spróbuj przez URL do pobrania UPO (dla faktury przyjętej - status 200)
-                    if (!retryLaterThisInvoice7 && !string.IsNullOrEmpty(upoUrl) && upoUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase))
+                    if (!retryLaterThisInvoice && !string.IsNullOrEmpty(upoUrl) && upoUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase))
                     {
                         try
                         {
@@ -698,7 +696,7 @@ namespace KSeFClient.Forms
                             _logger.Log("UPO: Presigned URL blad dla " + ksefNum + ": " + ex.Message);
                         }
                     }
-                    else if (!retryLaterThisInvoice7)
+                    else if (!retryLaterThisInvoice)
                     {
                         // This counts invoices with no usable URL; the fallback below may still
                         // find their UPO.
@@ -711,7 +709,7 @@ namespace KSeFClient.Forms
                         // The fallback runs only when scanning is enabled or the invoice has no
                         // refs, and never for processing invoices. Otherwise the invoice is left
                         // checked and counted for retry.
-                        bool canRunFallback = ((enableScanFallback || legacyWithoutRefs) && !retryLaterThisInvoice7);
+                        bool canRunFallback = ((enableScanFallback || legacyWithoutRefs) && !retryLaterThisInvoice);
                         if (canRunFallback)
                         {
                             if (legacyWithoutRefs && !enableScanFallback)
@@ -733,10 +731,10 @@ namespace KSeFClient.Forms
                                 recoveredByFallback++;
                             }
                         }
-                        else if (string.IsNullOrEmpty(upoContent) && retryLaterThisInvoice7 == false)
+                        else if (string.IsNullOrEmpty(upoContent) && retryLaterThisInvoice == false)
                         {
-                            retryLater7++;
-                            retryLaterThisInvoice7 = true;
+                            retryLaterCount++;
+                            retryLaterThisInvoice = true;
                             skipped++;
                             _logger.Log("UPO: Scan fallback wylaczony domyslnie - oznaczam do ponowienia " + ksefNum);
                         }
@@ -752,7 +750,7 @@ namespace KSeFClient.Forms
                     }
                     else
                     {
-                        if (retryLaterThisInvoice7)
+                        if (retryLaterThisInvoice)
                         {
                             _logger.Log("UPO: POMINIETO do ponowienia dla " + ksefNum);
                         }
@@ -780,7 +778,7 @@ namespace KSeFClient.Forms
                         "\n\nSzczegóły:\n- Presigned URL niedostepny: " + failedPresignedUrl
                         + "\n- Presigned URL blad: " + failedPresignedException
                         + "\n- Direct status /sessions/{sessionRef}/invoices/{invoiceRef}: " + directStatusOk
-                        + "\n- Do ponowienia: " + retryLater7
+                        + "\n- Do ponowienia: " + retryLaterCount
                         + "\n- Fallback odzyskal UPO: " + recoveredByFallback
                         + "\n- Fallback nie pobrał UPO: " + notRecoveredFallback
                         + "\n- Pominieto (status != OK): " + skippedUnprocessed,
@@ -792,7 +790,7 @@ namespace KSeFClient.Forms
                         "\n\nSzczegóły:\n- Presigned URL niedostepny: " + failedPresignedUrl
                         + "\n- Presigned URL blad: " + failedPresignedException
                         + "\n- Direct status /sessions/{sessionRef}/invoices/{invoiceRef}: " + directStatusOk
-                        + "\n- Do ponowienia: " + retryLater7
+                        + "\n- Do ponowienia: " + retryLaterCount
                         + "\n- Fallback odzyskal UPO: " + recoveredByFallback
                         + "\n- Fallback nie pobrał UPO: " + notRecoveredFallback
                         + "\n- Pominieto (status != OK): " + skippedUnprocessed +
@@ -1051,15 +1049,15 @@ namespace KSeFClient.Forms
                 }
 
                 Cursor = Cursors.WaitCursor;
-                string sha;
+                string errMsg;
                 // On failure the URL is empty and the out value carries the text shown to the
                 // user.
-                string url = _invoiceService.BuildPreviewUrl(ksefNumber, out sha);
+                string url = _invoiceService.BuildPreviewUrl(ksefNumber, out errMsg);
                 Cursor = Cursors.Default;
 
                 if (string.IsNullOrEmpty(url))
                 {
-                    MessageBox.Show("Nie udało się przygotować podglądu:" + "\n" + sha, "Podgląd", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    MessageBox.Show("Nie udało się przygotować podglądu:" + "\n" + errMsg, "Podgląd", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
 

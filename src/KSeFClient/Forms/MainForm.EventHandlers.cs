@@ -801,7 +801,7 @@ namespace KSeFClient.Forms
     string archiveFolder = folders.ContainsKey("OutArchiveFolder") ? folders["OutArchiveFolder"] : "";
     string skippedFolder = folders.ContainsKey("OutSkippedFolder") ? folders["OutSkippedFolder"] : "";
                         string envName = GetSelectedEnvironmentName();
-                        bool reject = !chkWysylajZagraniczne.Checked;
+                        bool rejectForeign = !chkWysylajZagraniczne.Checked;
                         bool rejectPrivate = !chkWysylajPrywatne.Checked;
                         // Matches the exact display text of the combo item; renaming that item
                         // silently turns this off.
@@ -809,7 +809,7 @@ namespace KSeFClient.Forms
 
                         if (!string.IsNullOrEmpty(outFolder))
                         {
-                            string batchReferenceId = _syncService.BatchUploadFromFolder(outFolder, infoFolder, errorFolder, archiveFolder, skippedFolder, envName, reject, rejectPrivate, useNewMinStatusDate);
+                            string batchReferenceId = _syncService.BatchUploadFromFolder(outFolder, infoFolder, errorFolder, archiveFolder, skippedFolder, envName, rejectForeign, rejectPrivate, useNewMinStatusDate);
                             // A reference that is empty or null counts as neither success nor
                             // error: processing continues to the sync and batchOk stays false.
                             if (!string.IsNullOrEmpty(batchReferenceId) && !batchReferenceId.StartsWith("ERROR"))

@@ -27,13 +27,13 @@ namespace KSeFClient.Forms
                 if (processingBaseFolders.Count == 0)
                     return;
 
-                foreach (string s in processingBaseFolders)
+                foreach (string baseFolder in processingBaseFolders)
                 {
                     // Missing .info files are rebuilt before the split-brain pass, so recreated
                     // PROCESSING entries can be reconciled in the same run, and both run before
                     // the scan below reads the files.
-                    RecoverMissingInfoFiles(s);
-                    ReconcileSplitBrainStatuses(s); // Auto-recovery: PROCESSING + KsefNumber w error
+                    RecoverMissingInfoFiles(baseFolder);
+                    ReconcileSplitBrainStatuses(baseFolder); // Auto-recovery: PROCESSING + KsefNumber w error
                 }
 
                 List<string> processingFiles = new List<string>();
@@ -61,14 +61,14 @@ namespace KSeFClient.Forms
                                 double recoveryAgeDays = 0;
                                 if (isAwaitingKsef && st == "ERROR")
                                 {
-                                    string sdRaw = info.ContainsKey("SEND_DATE") ? info["SEND_DATE"] : "";
-                                    DateTime sdParsed;
-                                    if (!string.IsNullOrEmpty(sdRaw) && DateTime.TryParse(sdRaw, out sdParsed))
+                                    string sendDateRaw = info.ContainsKey("SEND_DATE") ? info["SEND_DATE"] : "";
+                                    DateTime sendDate;
+                                    if (!string.IsNullOrEmpty(sendDateRaw) && DateTime.TryParse(sendDateRaw, out sendDate))
                                     {
-                                        recoveryAgeDays = (DateTime.Now - sdParsed).TotalDays;
-                                        bool isTransientErrExcl = errCodeRaw == "TIMEOUT" || errCodeRaw == "500";
+                                        recoveryAgeDays = (DateTime.Now - sendDate).TotalDays;
+                                        bool isTransientError = errCodeRaw == "TIMEOUT" || errCodeRaw == "500";
                                         // 7 dni dla permanent error, 30 dni dla transient
-                                        double cutoffDays = isTransientErrExcl ? 30 : 7;
+                                        double cutoffDays = isTransientError ? 30 : 7;
                                         // Example: ERROR with TIMEOUT sent 12 days ago is still
                                         // checked (cutoff 30), while ERROR with any other code
                                         // sent 8 days ago is skipped (cutoff 7). Code 500 gets the
@@ -152,12 +152,12 @@ namespace KSeFClient.Forms
                     }
 
                     // Pusta odpowiedz sesji - QueryMetadata tylko dla sesji z listy stale
-                    bool coldStart = string.IsNullOrEmpty(checkResult);
+                    bool sessionReplyEmpty = string.IsNullOrEmpty(checkResult);
 
                     // The metadata query runs only when the session call returned nothing at all
                     // and the session is in the stale set. A non-empty reply with no invoices, or
                     // a session outside the set, leaves every file unchanged until the next tick.
-                    if ((foundInvoices == null || foundInvoices.Count == 0) && (!coldStart || !ksefSessionsStale.Contains(ksefSession)))
+                    if ((foundInvoices == null || foundInvoices.Count == 0) && (!sessionReplyEmpty || !ksefSessionsStale.Contains(ksefSession)))
                     {
                         _logger.Log("Processing: Sesja " + ksefSession + " - brak wynikow /invoices, retry przy nastepnym ticku (bez QueryMetadata)");
                         foundInvoices = new ArrayList();
@@ -186,47 +186,47 @@ namespace KSeFClient.Forms
                             _logger.Log("Processing: Sesja " + ksefSession + " wygasla - fallback QueryMetadata...");
                             usingQueryMetadataFallback = true;
 
-                            DateTime meta_from;
-                            string meta_dayRange = cboSyncDays.SelectedItem?.ToString();
-                            if (meta_dayRange == "Od 01.04.2026")
+                            DateTime metaFrom;
+                            string metaDayRange = cboSyncDays.SelectedItem?.ToString();
+                            if (metaDayRange == "Od 01.04.2026")
                             {
-                                meta_from = new DateTime(2026, 4, 1);
+                                metaFrom = new DateTime(2026, 4, 1);
                             }
                             else
                             {
-                                int meta_lookbackDays = 85;
-                                int meta_parsed;
-                                if (!string.IsNullOrEmpty(meta_dayRange) && int.TryParse(meta_dayRange, out meta_parsed) && meta_parsed > meta_lookbackDays)
-                                    meta_lookbackDays = meta_parsed;
-                                meta_from = DateTime.UtcNow.AddDays(-meta_lookbackDays);
+                                int metaLookbackDays = 85;
+                                int metaParsed;
+                                if (!string.IsNullOrEmpty(metaDayRange) && int.TryParse(metaDayRange, out metaParsed) && metaParsed > metaLookbackDays)
+                                    metaLookbackDays = metaParsed;
+                                metaFrom = DateTime.UtcNow.AddDays(-metaLookbackDays);
                             }
                             // Clamps the metadata start into the window from 85 to 30 days back. A
                             // lookback of 10 days becomes 30 days back, a selection of 120 becomes
                             // 85 days back, and the fixed-date option is clamped the same way.
-                            DateTime meta_minStart = DateTime.UtcNow.AddDays(-30);
-                            if (meta_from > meta_minStart) meta_from = meta_minStart;
-                            DateTime meta_upperCap = DateTime.UtcNow.AddDays(-85);
-                            if (meta_from < meta_upperCap) meta_from = meta_upperCap;
+                            DateTime latestMetaStart = DateTime.UtcNow.AddDays(-30);
+                            if (metaFrom > latestMetaStart) metaFrom = latestMetaStart;
+                            DateTime earliestMetaStart = DateTime.UtcNow.AddDays(-85);
+                            if (metaFrom < earliestMetaStart) metaFrom = earliestMetaStart;
 
-                            string metaDateFrom = meta_from.ToString("yyyy-MM-dd") + "T00:00:00Z";
+                            string metaDateFrom = metaFrom.ToString("yyyy-MM-dd") + "T00:00:00Z";
                             string metaDateTo = DateTime.UtcNow.AddDays(1).ToString("yyyy-MM-dd") + "T23:59:59Z";
 
                             var metaInvoices = _invoiceService.QueryAllInvoicesMetadata(metaDateFrom, metaDateTo, "Subject1", null, "PermanentStorage");
 
                             // Subject2 tylko gdy Subject1 zwrocil pusty wynik bez bledu HTTP
-                            string meta_lastErr = _invoiceService.LastQueryError;
+                            string metaLastError = _invoiceService.LastQueryError;
                             // LastQueryError reflects only the latest call, so it is read right
                             // after each query. Subject2 is tried only when Subject1 came back
                             // empty without an error.
-                            if ((metaInvoices == null || metaInvoices.Count == 0) && string.IsNullOrEmpty(meta_lastErr))
+                            if ((metaInvoices == null || metaInvoices.Count == 0) && string.IsNullOrEmpty(metaLastError))
                             {
                                 _logger.Log("Processing: Subject1 pusty, probuje Subject2 dla sesji " + ksefSession);
                                 metaInvoices = _invoiceService.QueryAllInvoicesMetadata(metaDateFrom, metaDateTo, "Subject2", null, "PermanentStorage");
-                                meta_lastErr = _invoiceService.LastQueryError;
+                                metaLastError = _invoiceService.LastQueryError;
                             }
-                            else if (!string.IsNullOrEmpty(meta_lastErr))
+                            else if (!string.IsNullOrEmpty(metaLastError))
                             {
-                                _logger.Log("Processing: QueryMetadata nieudane (" + meta_lastErr + ") - pomijam fallback Subject2 dla sesji " + ksefSession);
+                                _logger.Log("Processing: QueryMetadata nieudane (" + metaLastError + ") - pomijam fallback Subject2 dla sesji " + ksefSession);
                             }
 
                             foundInvoices = new ArrayList();
@@ -247,7 +247,7 @@ namespace KSeFClient.Forms
                             }
 
                             // Przy bledzie HTTP nie cache'uj wyniku
-                            if (string.IsNullOrEmpty(meta_lastErr))
+                            if (string.IsNullOrEmpty(metaLastError))
                             {
                                 _procMetaCache = foundInvoices;
                                 _procMetaCacheUntil = DateTime.Now.AddMinutes(15); // TTL 15 min
@@ -382,14 +382,14 @@ namespace KSeFClient.Forms
                             {
                                 foreach (object item in foundInvoices)
                                 {
-                                    var i = item as Dictionary<string, object>;
-                                    if (i != null && InvoiceNumbersEqual(JsonHelper.GetString(i, "invoiceNumber"), existingInvoiceNumber))
+                                    var inv = item as Dictionary<string, object>;
+                                    if (inv != null && InvoiceNumbersEqual(JsonHelper.GetString(inv, "invoiceNumber"), existingInvoiceNumber))
                                     {
-                                        newKsef = JsonHelper.GetString(i, "ksefNumber");
-                                        if (string.IsNullOrEmpty(newKsef)) newKsef = JsonHelper.GetString(i, "ksefReferenceNumber");
-                                        ksefInvoiceRef = JsonHelper.GetString(i, "referenceNumber");
-                                        acquisitionDate = JsonHelper.GetString(i, "acquisitionDate");
-                                        invoicingDate = JsonHelper.GetString(i, "invoicingDate");
+                                        newKsef = JsonHelper.GetString(inv, "ksefNumber");
+                                        if (string.IsNullOrEmpty(newKsef)) newKsef = JsonHelper.GetString(inv, "ksefReferenceNumber");
+                                        ksefInvoiceRef = JsonHelper.GetString(inv, "referenceNumber");
+                                        acquisitionDate = JsonHelper.GetString(inv, "acquisitionDate");
+                                        invoicingDate = JsonHelper.GetString(inv, "invoicingDate");
                                         break;
                                     }
                                 }
@@ -398,13 +398,13 @@ namespace KSeFClient.Forms
                             {
                                 foreach (object item in foundInvoices)
                                 {
-                                    var i = item as Dictionary<string, object>;
-                                    if (i != null && JsonHelper.GetString(i, "referenceNumber") == existingInvoiceRef)
+                                    var inv = item as Dictionary<string, object>;
+                                    if (inv != null && JsonHelper.GetString(inv, "referenceNumber") == existingInvoiceRef)
                                     {
-                                        newKsef = JsonHelper.GetString(i, "ksefNumber");
-                                        if (string.IsNullOrEmpty(newKsef)) newKsef = JsonHelper.GetString(i, "ksefReferenceNumber");
-                                        acquisitionDate = JsonHelper.GetString(i, "acquisitionDate");
-                                        invoicingDate = JsonHelper.GetString(i, "invoicingDate");
+                                        newKsef = JsonHelper.GetString(inv, "ksefNumber");
+                                        if (string.IsNullOrEmpty(newKsef)) newKsef = JsonHelper.GetString(inv, "ksefReferenceNumber");
+                                        acquisitionDate = JsonHelper.GetString(inv, "acquisitionDate");
+                                        invoicingDate = JsonHelper.GetString(inv, "invoicingDate");
                                         break;
                                     }
                                 }
@@ -688,10 +688,10 @@ namespace KSeFClient.Forms
                         Dictionary<string, string> err;
                         if (!File.Exists(cand) || !TryReadInfoFile(cand, out err)) continue;
 
-                        string errCodeProbe = err.ContainsKey("ERROR_CODE") ? err["ERROR_CODE"] : (err.ContainsKey("STATUS_CODE") ? err["STATUS_CODE"] : "");
+                        string errorCode = err.ContainsKey("ERROR_CODE") ? err["ERROR_CODE"] : (err.ContainsKey("STATUS_CODE") ? err["STATUS_CODE"] : "");
                         // Only an error with code 440 is searched for a KSeF number; ERROR_CODE
                         // takes precedence over STATUS_CODE.
-                        if (errCodeProbe != "440") continue;
+                        if (errorCode != "440") continue;
 
                         foundKsef = ExtractKsefNumberFromErrorDetails(
                             err.ContainsKey("ERROR_DETAILS") ? err["ERROR_DETAILS"] : (err.ContainsKey("STATUS_DETAILS") ? err["STATUS_DETAILS"] : (err.ContainsKey("ERROR_MESSAGE") ? err["ERROR_MESSAGE"] : "")));

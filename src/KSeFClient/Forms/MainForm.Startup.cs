@@ -336,7 +336,7 @@ private void MainForm_Load(object sender, EventArgs e)
             // log line below marks exactly that case.
             bool doAuth = _modeRestore.ShouldAutoAuthOnStartup(startModeOn);
                 string bgToken = txtToken.Text.Trim();
-                var (bgRawNip, bgNip) = NipValidator.ParseIdentifier(txtNIP.Text.Trim());
+                var (bgIdentifierType, bgNip) = NipValidator.ParseIdentifier(txtNIP.Text.Trim());
                 string bgUrl = GetSelectedEnvironmentUrl();
                 string bgEnvName = GetSelectedEnvironmentName();
 

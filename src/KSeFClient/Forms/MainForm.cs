@@ -446,12 +446,11 @@ namespace KSeFClient.Forms
         private bool AuthenticateWithCertificate(System.Security.Cryptography.X509Certificates.X509Certificate2 cert) {
             try {
                 KSeFClient.Models.KSeFConfig config = KSeFClient.Infrastructure.AppState.Instance.Config;
-                // ParseIdentifier returns (type, value); Item1 is the identifier type and Item2
-                // the identifier itself, stored back into the shared config before the auth
-                // service is initialized with it.
-                ValueTuple<string, string> parsedId = KSeFClient.Services.NipValidator.ParseIdentifier(txtNIP.Text.Trim());
-                config.NIP = parsedId.Item2;
-                config.IdentifierType = parsedId.Item1;
+                // The identifier and its type are stored back into the shared config before the
+                // auth service is initialized with it.
+                var parsedId = KSeFClient.Services.NipValidator.ParseIdentifier(txtNIP.Text.Trim());
+                config.NIP = parsedId.Value;
+                config.IdentifierType = parsedId.Mode;
                 config.BaseUrl = GetSelectedEnvironmentUrl();
                 // The auth service is reinitialized on every login so it picks up the environment
                 // URL and identifier currently chosen on the form.
@@ -461,14 +460,14 @@ namespace KSeFClient.Forms
                 _authService.LoadPublicKeys();
 
                 _logger.Log("Logowanie podpisem (" + KSeFClient.Models.KSeFAuthMethods.GetDisplayName(_authSettings.AuthMethod) + ")...");
-                KSeFClient.Models.KSeFAuthChallenge chall = _authService.GetAuthChallenge("nip");
-                if (chall == null || !chall.Success) {
-                    _logger.Log("BŁĄD: nie udało się pobrać challenge - " + (chall != null ? chall.ErrorMessage : "brak odpowiedzi"));
+                KSeFClient.Models.KSeFAuthChallenge challenge = _authService.GetAuthChallenge("nip");
+                if (challenge == null || !challenge.Success) {
+                    _logger.Log("BŁĄD: nie udało się pobrać challenge - " + (challenge != null ? challenge.ErrorMessage : "brak odpowiedzi"));
                     return false;
                 }
                 // The signed request carries the challenge just fetched, so the challenge must be
                 // obtained in the same attempt, right before signing.
-                string unsignedXml = _xadesSigner.BuildAuthTokenRequestXml(chall.Challenge, config.IdentifierType, config.NIP,
+                string unsignedXml = _xadesSigner.BuildAuthTokenRequestXml(challenge.Challenge, config.IdentifierType, config.NIP,
                     _authSettings.SubjectIdentifierType);
                 string signedXml = _xadesSigner.SignXadesEnveloped(unsignedXml, cert);
                 if (string.IsNullOrEmpty(signedXml)) {

@@ -65,7 +65,7 @@ namespace KSeFClient.Infrastructure
 				// Blocks the calling thread until the response arrives. If this runs on the UI
 				// thread, the tray and the form freeze for up to the 120 s timeout.
 				var response = _client.SendAsync(request).GetAwaiter().GetResult();
-				int retryAfterDelta = 0;
+				int retryAfterSeconds = 0;
 				var retryAfter = response.Headers.RetryAfter;
 				if (retryAfter != null)
 				{
@@ -74,16 +74,16 @@ namespace KSeFClient.Infrastructure
 					// 3, and a date already in the past becomes 0. Without the header the value
 					// stays 0.
 					if (retryAfter.Delta.HasValue)
-						retryAfterDelta = (int)Math.Max(0, Math.Ceiling(retryAfter.Delta.Value.TotalSeconds));
+						retryAfterSeconds = (int)Math.Max(0, Math.Ceiling(retryAfter.Delta.Value.TotalSeconds));
 					else if (retryAfter.Date.HasValue)
-						retryAfterDelta = (int)Math.Max(0, Math.Ceiling((retryAfter.Date.Value - DateTimeOffset.UtcNow).TotalSeconds));
+						retryAfterSeconds = (int)Math.Max(0, Math.Ceiling((retryAfter.Date.Value - DateTimeOffset.UtcNow).TotalSeconds));
 				}
 				return new HttpResult
 				{
 					StatusCode = (int)response.StatusCode,
 					Body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult(),
 					Success = response.IsSuccessStatusCode,
-					RetryAfterSeconds = retryAfterDelta
+					RetryAfterSeconds = retryAfterSeconds
 				};
 			}
 			catch (TaskCanceledException)
@@ -118,21 +118,21 @@ namespace KSeFClient.Infrastructure
 
 				_logger.Log("POST " + url);
 				var response = _client.SendAsync(request).GetAwaiter().GetResult();
-				int retryAfterDelta = 0;
+				int retryAfterSeconds = 0;
 				var retryAfter = response.Headers.RetryAfter;
 				if (retryAfter != null)
 				{
 					if (retryAfter.Delta.HasValue)
-						retryAfterDelta = (int)Math.Max(0, Math.Ceiling(retryAfter.Delta.Value.TotalSeconds));
+						retryAfterSeconds = (int)Math.Max(0, Math.Ceiling(retryAfter.Delta.Value.TotalSeconds));
 					else if (retryAfter.Date.HasValue)
-						retryAfterDelta = (int)Math.Max(0, Math.Ceiling((retryAfter.Date.Value - DateTimeOffset.UtcNow).TotalSeconds));
+						retryAfterSeconds = (int)Math.Max(0, Math.Ceiling((retryAfter.Date.Value - DateTimeOffset.UtcNow).TotalSeconds));
 				}
 				return new HttpResult
 				{
 					StatusCode = (int)response.StatusCode,
 					Body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult(),
 					Success = response.IsSuccessStatusCode,
-					RetryAfterSeconds = retryAfterDelta
+					RetryAfterSeconds = retryAfterSeconds
 				};
 			}
 			catch (TaskCanceledException)
@@ -235,14 +235,14 @@ namespace KSeFClient.Infrastructure
 
 				_logger.Log("GET (bytes) " + url);
 				var response = _client.SendAsync(request).GetAwaiter().GetResult();
-				int retryAfterDelta = 0;
+				int retryAfterSeconds = 0;
 				var retryAfter = response.Headers.RetryAfter;
 				if (retryAfter != null)
 				{
 					if (retryAfter.Delta.HasValue)
-						retryAfterDelta = (int)Math.Max(0, Math.Ceiling(retryAfter.Delta.Value.TotalSeconds));
+						retryAfterSeconds = (int)Math.Max(0, Math.Ceiling(retryAfter.Delta.Value.TotalSeconds));
 					else if (retryAfter.Date.HasValue)
-						retryAfterDelta = (int)Math.Max(0, Math.Ceiling((retryAfter.Date.Value - DateTimeOffset.UtcNow).TotalSeconds));
+						retryAfterSeconds = (int)Math.Max(0, Math.Ceiling((retryAfter.Date.Value - DateTimeOffset.UtcNow).TotalSeconds));
 				}
 				return new HttpBytesResult
 				{
@@ -250,7 +250,7 @@ namespace KSeFClient.Infrastructure
 					Data = response.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult(),
 					Success = response.IsSuccessStatusCode,
 					ContentType = response.Content.Headers.ContentType?.MediaType ?? "",
-					RetryAfterSeconds = retryAfterDelta
+					RetryAfterSeconds = retryAfterSeconds
 				};
 			}
 			catch (TaskCanceledException)

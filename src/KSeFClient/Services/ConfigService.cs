@@ -487,7 +487,7 @@ namespace KSeFClient.Services
                 if (string.IsNullOrEmpty(nip) || nip == "0") return;
 
                 // Napraw [KSeF] - usuń per-NIP ścieżki przypisane do głównej sekcji
-                bool bareFolderWasPerNip = false;
+                bool anyRepaired = false;
                 // The NIP is matched between backslashes so it only counts as a whole folder name,
                 // e.g. C:\DALNEMEX\KSEF2027\1234567890\out matches 1234567890.
                 if (batchFolder.IndexOf(@"\" + nip + @"\", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -497,7 +497,7 @@ namespace KSeFClient.Services
                     WriteIni(AppConstants.ConfigSection, "BatchFolder", AppConstants.DefaultOutFolder);
                     WriteIni(AppConstants.ConfigSection, "UpoFolder", AppConstants.DefaultUpoFolder);
                     logger.Log("RepairConfigFolders: Naprawiono [KSeF] - usunięto per-NIP ścieżki");
-                    bareFolderWasPerNip = true;
+                    anyRepaired = true;
                 }
 
                 // Napraw [KSeF_<NIP>] - jeśli ma BatchFolder bazowy (bez NIP), zamień na per-NIP
@@ -513,7 +513,7 @@ namespace KSeFClient.Services
                     WriteIni(section, "BatchFolder", AppConstants.BaseFolder + @"\" + nip + @"\out");
                     WriteIni(section, "UpoFolder", AppConstants.BaseFolder + @"\" + nip + @"\upo");
                     logger.Log("RepairConfigFolders: Naprawiono [" + section + "] - dodano per-NIP ścieżki (SyncFolder, BatchFolder, UpoFolder)");
-                    bareFolderWasPerNip = true;
+                    anyRepaired = true;
                 }
 
                 // Napraw NIP w [KSeF_<NIP>] jeśli jest niepoprawny (np. z myślnikami)
@@ -525,7 +525,7 @@ namespace KSeFClient.Services
                 {
                     WriteIni(section, "NIP", nip);
                     logger.Log("RepairConfigFolders: Naprawiono NIP w [" + section + "]: [" + storedNip + "] -> [" + nip + "]");
-                    bareFolderWasPerNip = true;
+                    anyRepaired = true;
                 }
 
                 // Napraw [KSeF_<NIP>] jeśli ma bazowe UpoFolder (bez \NIP\)
@@ -539,10 +539,10 @@ namespace KSeFClient.Services
                     WriteIni(section, "BatchFolder", AppConstants.BaseFolder + @"\" + nip + @"\out");
                     WriteIni(section, "UpoFolder", AppConstants.BaseFolder + @"\" + nip + @"\upo");
                     logger.Log("RepairConfigFolders: Naprawiono sciezki w [" + section + "] - UpoFolder byl: [" + upoFolder + "]");
-                    bareFolderWasPerNip = true;
+                    anyRepaired = true;
                 }
 
-                if (!bareFolderWasPerNip)
+                if (!anyRepaired)
                 {
                     logger.Log("RepairConfigFolders: Konfiguracja OK - brak napraw");
                 }
@@ -591,7 +591,7 @@ namespace KSeFClient.Services
         }
 
         // ==========================================================
-        // Auth configuration persistence (FAZA 0)
+        // Auth configuration persistence
         // ==========================================================
 
         public KSeFAuthSettings LoadAuthConfig(string nip, string environment)

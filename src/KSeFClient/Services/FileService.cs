@@ -412,9 +412,8 @@ namespace KSeFClient.Services
 
             var status = info.ContainsKey("STATUS") ? info["STATUS"] : "";
             var statusCode = info.ContainsKey("STATUS_CODE") ? info["STATUS_CODE"] : "";
-            // This holds the KSEF_NUMBER text, not a bool. A missing key and an empty value are
-            // treated alike, as "no number yet".
-            var hasKsefNumber = info.ContainsKey("KSEF_NUMBER") ? info["KSEF_NUMBER"] : "";
+            // A missing key and an empty value are treated alike, as "no number yet".
+            var ksefNumber = info.ContainsKey("KSEF_NUMBER") ? info["KSEF_NUMBER"] : "";
 
             if (status == "PROCESSING")
             {
@@ -422,13 +421,13 @@ namespace KSeFClient.Services
             }
 
             // STATUS=ERROR z TIMEOUT lub HTTP 500 bez KSEF_NUMBER
-            if (status == "ERROR" && (statusCode == "TIMEOUT" || statusCode == "500") && string.IsNullOrEmpty(hasKsefNumber))
+            if (status == "ERROR" && (statusCode == "TIMEOUT" || statusCode == "500") && string.IsNullOrEmpty(ksefNumber))
             {
                 return true;
             }
 
             // STATUS=OK bez KSEF_NUMBER
-            if (status == "OK" && string.IsNullOrEmpty(hasKsefNumber))
+            if (status == "OK" && string.IsNullOrEmpty(ksefNumber))
             {
                 return true;
             }
@@ -561,14 +560,14 @@ namespace KSeFClient.Services
             // The status files sit beside the XML and share its name without the extension. An
             // .info file takes precedence over an .error file. The .skipped and .lock files are
             // not considered here.
-            var baseName = Path.ChangeExtension(xmlFilePath, null);
+            var basePath = Path.ChangeExtension(xmlFilePath, null);
 
-            if (File.Exists(baseName + ".info"))
+            if (File.Exists(basePath + ".info"))
             {
                 return "SENT";
             }
 
-            if (File.Exists(baseName + ".error"))
+            if (File.Exists(basePath + ".error"))
             {
                 return "ERROR";
             }

@@ -124,11 +124,11 @@ namespace KSeFClient.Services
             CertEnrollResult result = new CertEnrollResult();
             try
             {
-                string validInput = ValidateCertificateName(certificateName);
-                if (validInput != null)
+                string nameError = ValidateCertificateName(certificateName);
+                if (nameError != null)
                 {
                     result.ErrorCode = "INVALID_NAME";
-                    result.ErrorMessage = validInput;
+                    result.ErrorMessage = nameError;
                     return result;
                 }
                 if (string.IsNullOrEmpty(csrBase64))

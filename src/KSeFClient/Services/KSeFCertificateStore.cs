@@ -346,11 +346,11 @@ namespace KSeFClient.Services
                                         0xf7, 0x0d, 0x01, 0x01, 0x01, 0x05, 0x00 };
             byte[] version = new byte[] { 0x02, 0x01, 0x00 };
 
-            byte[] octed = Asn1Tlv(0x04, pkcs1);
-            byte[] content = new byte[version.Length + algId.Length + octed.Length];
+            byte[] octetString = Asn1Tlv(0x04, pkcs1);
+            byte[] content = new byte[version.Length + algId.Length + octetString.Length];
             Buffer.BlockCopy(version, 0, content, 0, version.Length);
             Buffer.BlockCopy(algId, 0, content, version.Length, algId.Length);
-            Buffer.BlockCopy(octed, 0, content, version.Length + algId.Length, octed.Length);
+            Buffer.BlockCopy(octetString, 0, content, version.Length + algId.Length, octetString.Length);
 
             return Asn1Tlv(0x30, content);
         }

@@ -194,8 +194,8 @@ namespace KSeFClient.Services
                 {
                     foreach (string name in new[] { "P_8B", "P_10", "P_11", "P_11A", "P_11Vat", "KwotaAkcyzy" })
                     {
-                        XElement value = wiersz.Element(ns + name);
-                        if (value != null) value.Value = Negate(value.Value);
+                        XElement element = wiersz.Element(ns + name);
+                        if (element != null) element.Value = Negate(element.Value);
                     }
                 }
 

@@ -21,7 +21,7 @@ namespace KSeFClient.Services
     {
         private readonly Logger _logger;
         private AsymmetricKeyParameter _tokenKey;
-        private AsymmetricKeyParameter _symmetricKeyKey;
+        private AsymmetricKeyParameter _symmetricKeyEncryptionKey;
 
         public KSeFCryptoService(Logger logger)
         {
@@ -39,7 +39,7 @@ namespace KSeFClient.Services
         public void SetCertificates(string tokenEncryptionCertB64, string invoiceEncryptionCertB64)
         {
             _tokenKey = ReadPublicKey(tokenEncryptionCertB64, "tokenEncryption");
-            _symmetricKeyKey = ReadPublicKey(invoiceEncryptionCertB64, "invoiceEncryption");
+            _symmetricKeyEncryptionKey = ReadPublicKey(invoiceEncryptionCertB64, "invoiceEncryption");
         }
 
         /// <summary>
@@ -72,12 +72,12 @@ namespace KSeFClient.Services
         {
             try
             {
-                if (_symmetricKeyKey == null)
+                if (_symmetricKeyEncryptionKey == null)
                 {
                     _logger.Error("EncryptAESKeyWithRSA: brak klucza publicznego KSeF do szyfrowania klucza AES");
                     return "";
                 }
-                return Convert.ToBase64String(RsaOaepEncrypt(_symmetricKeyKey, aesKey));
+                return Convert.ToBase64String(RsaOaepEncrypt(_symmetricKeyEncryptionKey, aesKey));
             }
             catch (Exception ex)
             {

@@ -51,7 +51,7 @@ namespace KSeFClient.Services
 
                 // 2. Para kluczy RSA 2048. Zwracana przez out do pozniejszego
                 //    zainstalowania certyfikatu. Domyslnie RSA.Create; przy cngKey RSA przez CNG.
-                RSA rsa = cngKey ? (RSA)new RSACng(2048) : RSA.Create(2048);
+                RSA rsa = cngKey ? new RSACng(2048) : RSA.Create(2048);
 
                 // 3. Sam CertificateRequest bez extensionRequest.
                 CertificateRequest request = new CertificateRequest(

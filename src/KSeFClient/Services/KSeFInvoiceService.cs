@@ -73,11 +73,11 @@ namespace KSeFClient.Services
 
                 if (!r.Success)
                 {
-                    KSeFExceptionInfo ex = JsonHelper.ParseException(r.Body, r.StatusCode);
+                    KSeFExceptionInfo exInfo = JsonHelper.ParseException(r.Body, r.StatusCode);
                     result.ErrorCode = r.StatusCode.ToString();
                     // The platform's exception description is preferred when the error body parses
                     // as one; otherwise the raw body becomes the message.
-                    result.ErrorMessage = ex.HasException ? ex.ExceptionDescription : r.Body;
+                    result.ErrorMessage = exInfo.HasException ? exInfo.ExceptionDescription : r.Body;
                     return result;
                 }
 
@@ -455,8 +455,7 @@ namespace KSeFClient.Services
                         break;
                     }
 
-                    string json = r.Body;
-                    Dictionary<string, object> parsed = JsonHelper.Parse(json);
+                    Dictionary<string, object> parsed = JsonHelper.Parse(r.Body);
                     if (parsed == null) break;
 
                     // Dodaj entries z biezacej strony

@@ -252,8 +252,8 @@ namespace KSeFClient.Services
                 // ECC level M with 5 pixels per module; the -1 lets the library choose the QR
                 // version to fit the URL length.
                 using (var qrGenerator = new QRCodeGenerator())
-                using (var qrCodeData = new QRCoder.QRCode(qrGenerator.CreateQrCode(url, QRCodeGenerator.ECCLevel.M, false, false, QRCodeGenerator.EciMode.Default, -1)))
-                using (var qrBitmap = qrCodeData.GetGraphic(5))
+                using (var qrCode = new QRCoder.QRCode(qrGenerator.CreateQrCode(url, QRCodeGenerator.ECCLevel.M, false, false, QRCodeGenerator.EciMode.Default, -1)))
+                using (var qrBitmap = qrCode.GetGraphic(5))
                 using (var ms = new MemoryStream())
                 {
                     qrBitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);

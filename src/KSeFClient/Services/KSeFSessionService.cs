@@ -709,16 +709,16 @@ namespace KSeFClient.Services
 
         private string ScanSessionsForInvoice(string sessionsJson, string ksefNumber, int maxSessions)
         {
-            int idx = 0;
-            int found = 0;
+            int searchFrom = 0;
+            int scannedCount = 0;
             // Counts every referenceNumber it reads, including empty ones, up to maxSessions. It
             // may also pick up a referenceNumber that is not a session key.
-            while (found < maxSessions)
+            while (scannedCount < maxSessions)
             {
-                int itemIdx = sessionsJson.IndexOf("\"referenceNumber\"", idx, StringComparison.Ordinal);
-                if (itemIdx < 0) break;
+                int keyIdx = sessionsJson.IndexOf("\"referenceNumber\"", searchFrom, StringComparison.Ordinal);
+                if (keyIdx < 0) break;
                 // 17 is the length of "referenceNumber" with its quotes.
-                int colonIdx = sessionsJson.IndexOf(':', itemIdx + 17);
+                int colonIdx = sessionsJson.IndexOf(':', keyIdx + 17);
                 if (colonIdx < 0) break;
                 // Assumes the value is a string. A non-string value would make the scan read the
                 // next quoted text as the reference.
@@ -727,14 +727,14 @@ namespace KSeFClient.Services
                 int endQuote = sessionsJson.IndexOf('"', startQuote + 1);
                 if (endQuote < 0) break;
                 string refNum = sessionsJson.Substring(startQuote + 1, endQuote - startQuote - 1);
-                idx = endQuote + 1;
-                found++;
+                searchFrom = endQuote + 1;
+                scannedCount++;
 
                 if (string.IsNullOrEmpty(refNum)) continue;
 
                 // Sprawdzamy czy ta sesja zawiera nasza fakture
-                string invoices = GetSessionInvoices(refNum);
-                if (!string.IsNullOrEmpty(invoices) && invoices.Contains("\"" + ksefNumber + "\""))
+                string invoicesJson = GetSessionInvoices(refNum);
+                if (!string.IsNullOrEmpty(invoicesJson) && invoicesJson.Contains("\"" + ksefNumber + "\""))
                 {
                     _logger.Log("FindSessionForInvoice: Znaleziono w sesji " + refNum);
                     return refNum;
