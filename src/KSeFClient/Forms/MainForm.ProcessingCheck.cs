@@ -234,7 +234,7 @@ namespace KSeFClient.Forms
                             {
                                 foreach (var mInv in metaInvoices)
                                 {
-                                    // Normalize to lowercase keys compatible with JsonHelper.GetString
+                                    // Normalize the keys for JsonHelper.GetString
                                     var normalized = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                                     // Copies into a case-insensitive dictionary so lookups work
                                     // whatever casing the API uses.

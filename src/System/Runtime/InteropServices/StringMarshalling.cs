@@ -3,7 +3,7 @@
 namespace System.Runtime.InteropServices
 {
     /// <summary>
-    /// Keep these values in step with StringEncodingMode, which uses the same numbers.
+    /// The values are numbered explicitly, from Custom = 0.
     /// </summary>
     internal enum StringMarshalling
     {
