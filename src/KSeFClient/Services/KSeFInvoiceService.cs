@@ -327,7 +327,7 @@ namespace KSeFClient.Services
                     invoiceTypesJson = "\"invoiceTypes\":[" + invoiceTypes + "],";
                 }
 
-                string bodyTemplate = "{\"subjectType\":\"" + subjectType + "\",\"dateRange\":{\"dateType\":\"" + dateType + "\",\"from\":\"" + dateFrom + "\",\"to\":\"" + dateTo + "\"}," + invoiceTypesJson + "\"sort\":{\"field\":\"AcquisitionTimestamp\",\"order\":\"Ascending\"}}";
+                string requestBody = "{\"subjectType\":\"" + subjectType + "\",\"dateRange\":{\"dateType\":\"" + dateType + "\",\"from\":\"" + dateFrom + "\",\"to\":\"" + dateTo + "\"}," + invoiceTypesJson + "\"sort\":{\"field\":\"AcquisitionTimestamp\",\"order\":\"Ascending\"}}";
 
                 // Walidacja zakresu dat (max 3 miesiace: DateFrom > DateTo - 3M)
                 DateTime fromDt, toDt;
@@ -341,17 +341,17 @@ namespace KSeFClient.Services
                     // The range is clipped, not rejected: for dateTo 2024-06-30 the earliest
                     // allowed from is 2024-03-31 (30 June minus three months plus one day), so a
                     // from of 2024-01-01 becomes "2024-03-31T00:00:00Z". The body is rebuilt
-                    // because bodyTemplate was built earlier from the old dateFrom.
+                    // because requestBody was built earlier from the old dateFrom.
                     if (fromDt < toDt.AddMonths(-3).AddDays(1))
                     {
                         // Ogranicz DateFrom do DateTo - 3M + 1 dzien
                         _logger.Log("QueryAllInvoices: Zakres " + rangeDays + " dni > 3 miesiace - ograniczam DateFrom automatycznie");
                         DateTime limitedFrom = toDt.AddMonths(-3).AddDays(1);
                         dateFrom = limitedFrom.ToString("yyyy-MM-dd") + "T00:00:00Z";
-                        // This must match the bodyTemplate built above, except for dateFrom; if
+                        // This must match the requestBody built above, except for dateFrom; if
                         // the two are edited separately, clipped and unclipped queries send
                         // different filters.
-                        bodyTemplate = "{\"subjectType\":\"" + subjectType + "\",\"dateRange\":{\"dateType\":\"" + dateType + "\",\"from\":\"" + dateFrom + "\",\"to\":\"" + dateTo + "\"}," + invoiceTypesJson + "\"sort\":{\"field\":\"AcquisitionTimestamp\",\"order\":\"Ascending\"}}";
+                        requestBody = "{\"subjectType\":\"" + subjectType + "\",\"dateRange\":{\"dateType\":\"" + dateType + "\",\"from\":\"" + dateFrom + "\",\"to\":\"" + dateTo + "\"}," + invoiceTypesJson + "\"sort\":{\"field\":\"AcquisitionTimestamp\",\"order\":\"Ascending\"}}";
                     }
                 }
 
@@ -366,9 +366,7 @@ namespace KSeFClient.Services
                 {
                     string url = fullUrl + "?pageSize=250&pageOffset=" + pageOffset;
 
-                    string body = bodyTemplate; // zawiera request body
-
-                    HttpResult r = _http.PostJson(url, body, config.AccessToken);
+                    HttpResult r = _http.PostJson(url, requestBody, config.AccessToken);
 
                     // Token wygasl podczas petli - odswiez i ponow raz
                     if (r.StatusCode == 401)
@@ -383,7 +381,7 @@ namespace KSeFClient.Services
                             KSeFOperationResult refreshResult = _authService.RefreshToken();
                             if (refreshResult.Success)
                             {
-                                r = _http.PostJson(url, body, config.AccessToken);
+                                r = _http.PostJson(url, requestBody, config.AccessToken);
                                 _logger.Log("QueryAllInvoices: Retry po refresh - status " + r.StatusCode);
                             }
                         }
@@ -407,7 +405,7 @@ namespace KSeFClient.Services
                         int waitSec = r.RetryAfterSeconds > 0 ? r.RetryAfterSeconds : 65;
                         _logger.Log("QueryAllInvoices: 429 Rate Limit - czekam " + waitSec + "s przed ponowieniem...");
                         System.Threading.Thread.Sleep(waitSec * 1000);
-                        r = _http.PostJson(url, body, config.AccessToken);
+                        r = _http.PostJson(url, requestBody, config.AccessToken);
                         if (r.StatusCode == 429)
                         {
                             // Drugi raz rate limit - cooldown i przerwij całą sesję
